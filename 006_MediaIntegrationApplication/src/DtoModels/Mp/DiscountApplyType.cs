@@ -1,0 +1,12 @@
+namespace MediaIntegration.Application.DtoModels.Mp
+{
+    /// <summary>
+    /// Zero is Discount; Margin is the markup case.
+    /// </summary>
+    public enum DiscountApplyType
+    {
+        Discount = 0,
+        Margin = 1,
+        None = 2,
+    }
+}

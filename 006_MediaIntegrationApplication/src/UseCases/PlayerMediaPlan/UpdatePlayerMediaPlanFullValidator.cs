@@ -1,0 +1,29 @@
+using FluentValidation;
+using MediaIntegration.Domain.ApiModels.Enums;
+
+namespace MediaIntegration.Application.UseCases.PlayerMediaPlan
+{
+    public class UpdatePlayerMediaPlanFullValidator : AbstractValidator<UpdatePlayerMediaPlanFullCommand>
+    {
+        public UpdatePlayerMediaPlanFullValidator()
+        {
+            RuleFor(x => x.ApiClientId)
+                .NotEmpty();
+            // ChildRules reads MediaPlan.Id, so a null MediaPlan inside a non-null
+            // PlayerMediaPlanFull is not guarded here.
+            RuleFor(x => x.PlayerMediaPlanFull)
+                .NotNull()
+                .ChildRules(x => { x.RuleFor(i => i.MediaPlan.Id).NotEmpty(); });
+            // Interval is required only for Regular plans; the null check keeps this condition
+            // from throwing when PlayerMediaPlanFull itself is missing.
+            RuleFor(x => x.Interval)
+                .NotEmpty()
+                .When(x => x.PlayerMediaPlanFull != null && x.PlayerMediaPlanFull.Status == MediaPlanStatus.Regular);
+            // Compared only when both bounds are given, so an open-ended range with either side
+            // null passes.
+            RuleFor(x => x.EndTime)
+                .GreaterThan(x => x.StartTime)
+                .When(x => x.StartTime.HasValue && x.EndTime.HasValue);
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace MediaIntegration.Domain.D2Models.Enums
+{
+    /// <summary>
+    /// Serialized by name; BlockShow is the default.
+    /// </summary>
+    [JsonConverter(typeof(StringEnumConverter))]
+    public enum SpotShowType
+    {
+        BlockShow,
+        Sponsoring,
+        DirectInclusion
+    }
+}
