@@ -20,30 +20,30 @@ namespace MediaIntegration.Application
         private const string DENY_MESSAGE = "Insufficient access rights to perform the request";
 
         /// <summary>
-        /// Draft, Controlled and Monitoring are open to every caller; Finished and Deleted need a
-        /// flag in CreateMediaPlan; OutOfControl and DraftDeleted are always denied.
+        /// New, Agreed and Reserved are open to every caller; Approved and OnAir need a flag in
+        /// CreateMediaPlan; Blocked and Closed are always denied.
         /// </summary>
         public static BusinessActionResult CheckCreateMediaPlanPermission(MediaPlanStatus status,
             Permissions permissions)
         {
             switch (status)
             {
-                case MediaPlanStatus.Draft:
-                case MediaPlanStatus.Controlled:
-                case MediaPlanStatus.Monitoring:
+                case MediaPlanStatus.New:
+                case MediaPlanStatus.Agreed:
+                case MediaPlanStatus.Reserved:
                     return new BusinessActionResult();
-                case MediaPlanStatus.Finished:
+                case MediaPlanStatus.Approved:
                     // HasFlag is true only when every bit of the asked flag is set in the caller's
                     // value.
-                    return permissions.CreateMediaPlan.HasFlag(MediaPlanPermission.FinishedMediaPlanAccess) == false
+                    return permissions.CreateMediaPlan.HasFlag(MediaPlanPermission.Approved) == false
                         ? DenyResult
                         : new BusinessActionResult();
-                case MediaPlanStatus.Deleted:
-                    return permissions.CreateMediaPlan.HasFlag(MediaPlanPermission.DeletedMediaPlanAccess) == false
+                case MediaPlanStatus.OnAir:
+                    return permissions.CreateMediaPlan.HasFlag(MediaPlanPermission.OnAir) == false
                         ? DenyResult
                         : new BusinessActionResult();
-                case MediaPlanStatus.OutOfControl:
-                case MediaPlanStatus.DraftDeleted:
+                case MediaPlanStatus.Blocked:
+                case MediaPlanStatus.Closed:
                     return DenyResult;
                 default:
                     throw new System.ArgumentOutOfRangeException(nameof(status), status, null);
@@ -59,24 +59,24 @@ namespace MediaIntegration.Application
         {
             switch (status)
             {
-                case MediaPlanStatus.Draft:
-                case MediaPlanStatus.Controlled:
-                case MediaPlanStatus.Monitoring:
+                case MediaPlanStatus.New:
+                case MediaPlanStatus.Agreed:
+                case MediaPlanStatus.Reserved:
                     return new BusinessActionResult();
-                case MediaPlanStatus.Finished:
-                    return permissions.ModifyMediaPlan.HasFlag(MediaPlanPermission.FinishedMediaPlanAccess) == false
+                case MediaPlanStatus.Approved:
+                    return permissions.ModifyMediaPlan.HasFlag(MediaPlanPermission.Approved) == false
                         ? DenyResult
                         : new BusinessActionResult();
-                case MediaPlanStatus.Deleted:
-                    return permissions.ModifyMediaPlan.HasFlag(MediaPlanPermission.DeletedMediaPlanAccess) == false
+                case MediaPlanStatus.OnAir:
+                    return permissions.ModifyMediaPlan.HasFlag(MediaPlanPermission.OnAir) == false
                         ? DenyResult
                         : new BusinessActionResult();
-                case MediaPlanStatus.DraftDeleted:
-                    return permissions.ModifyMediaPlan.HasFlag(MediaPlanPermission.DraftDeletedMediaPlanAccess) == false
+                case MediaPlanStatus.Closed:
+                    return permissions.ModifyMediaPlan.HasFlag(MediaPlanPermission.Closed) == false
                         ? DenyResult
                         : new BusinessActionResult();
-                case MediaPlanStatus.OutOfControl:
-                    return permissions.ModifyMediaPlan.HasFlag(MediaPlanPermission.OutOfControlMediaPlanAccess) == false
+                case MediaPlanStatus.Blocked:
+                    return permissions.ModifyMediaPlan.HasFlag(MediaPlanPermission.Blocked) == false
                         ? DenyResult
                         : new BusinessActionResult();
                 default:
@@ -85,37 +85,37 @@ namespace MediaIntegration.Application
         }
 
         /// <summary>
-        /// Monitoring also needs a flag here, so spot edits are stricter than plan edits;
-        /// DraftDeleted is denied whatever the flags.
+        /// Reserved also needs a flag here, so spot edits are stricter than plan edits; Closed is
+        /// denied whatever the flags.
         /// </summary>
         public static BusinessActionResult CheckEditMediaPlanSpotsPermission(MediaPlanStatus status,
             Permissions permissions)
         {
             switch (status)
             {
-                case MediaPlanStatus.Draft:
-                case MediaPlanStatus.Controlled:
+                case MediaPlanStatus.New:
+                case MediaPlanStatus.Agreed:
                     return new BusinessActionResult();
-                case MediaPlanStatus.Monitoring:
-                    return permissions.ModifyMediaPlanSpots.HasFlag(MediaPlanPermission.MonitoringMediaPlanAccess) ==
+                case MediaPlanStatus.Reserved:
+                    return permissions.ModifyMediaPlanSpots.HasFlag(MediaPlanPermission.Reserved) ==
                            false
                         ? DenyResult
                         : new BusinessActionResult();
-                case MediaPlanStatus.Finished:
-                    return permissions.ModifyMediaPlanSpots.HasFlag(MediaPlanPermission.FinishedMediaPlanAccess) ==
+                case MediaPlanStatus.Approved:
+                    return permissions.ModifyMediaPlanSpots.HasFlag(MediaPlanPermission.Approved) ==
                            false
                         ? DenyResult
                         : new BusinessActionResult();
-                case MediaPlanStatus.Deleted:
-                    return permissions.ModifyMediaPlanSpots.HasFlag(MediaPlanPermission.DeletedMediaPlanAccess) == false
+                case MediaPlanStatus.OnAir:
+                    return permissions.ModifyMediaPlanSpots.HasFlag(MediaPlanPermission.OnAir) == false
                         ? DenyResult
                         : new BusinessActionResult();
-                case MediaPlanStatus.OutOfControl:
-                    return permissions.ModifyMediaPlanSpots.HasFlag(MediaPlanPermission.OutOfControlMediaPlanAccess) ==
+                case MediaPlanStatus.Blocked:
+                    return permissions.ModifyMediaPlanSpots.HasFlag(MediaPlanPermission.Blocked) ==
                            false
                         ? DenyResult
                         : new BusinessActionResult();
-                case MediaPlanStatus.DraftDeleted:
+                case MediaPlanStatus.Closed:
                     return DenyResult;
                 default:
                     throw new System.ArgumentOutOfRangeException(nameof(status), status, null);
@@ -138,32 +138,32 @@ namespace MediaIntegration.Application
 
             switch (new_status)
             {
-                case MediaPlanStatus.Draft:
-                    return permissions_value.HasFlag(MediaPlanPermission.SetStatusDraft) == false
+                case MediaPlanStatus.New:
+                    return permissions_value.HasFlag(MediaPlanPermission.New) == false
                         ? DenyResult
                         : new BusinessActionResult();
-                case MediaPlanStatus.Controlled:
-                    return permissions_value.HasFlag(MediaPlanPermission.SetStatusControlled) == false
+                case MediaPlanStatus.Agreed:
+                    return permissions_value.HasFlag(MediaPlanPermission.Agreed) == false
                         ? DenyResult
                         : new BusinessActionResult();
-                case MediaPlanStatus.Monitoring:
-                    return permissions_value.HasFlag(MediaPlanPermission.SetStatusMonitoring) == false
+                case MediaPlanStatus.Reserved:
+                    return permissions_value.HasFlag(MediaPlanPermission.Reserved) == false
                         ? DenyResult
                         : new BusinessActionResult();
-                case MediaPlanStatus.Finished:
-                    return permissions_value.HasFlag(MediaPlanPermission.SetStatusFinished) == false
+                case MediaPlanStatus.Approved:
+                    return permissions_value.HasFlag(MediaPlanPermission.Approved) == false
                         ? DenyResult
                         : new BusinessActionResult();
-                case MediaPlanStatus.Deleted:
-                    return permissions_value.HasFlag(MediaPlanPermission.SetStatusDeleted) == false
+                case MediaPlanStatus.OnAir:
+                    return permissions_value.HasFlag(MediaPlanPermission.OnAir) == false
                         ? DenyResult
                         : new BusinessActionResult();
-                case MediaPlanStatus.OutOfControl:
-                    return permissions_value.HasFlag(MediaPlanPermission.SetStatusOutOfControl) == false
+                case MediaPlanStatus.Blocked:
+                    return permissions_value.HasFlag(MediaPlanPermission.Blocked) == false
                         ? DenyResult
                         : new BusinessActionResult();
-                case MediaPlanStatus.DraftDeleted:
-                    return permissions_value.HasFlag(MediaPlanPermission.SetStatusDeleteDraft) == false
+                case MediaPlanStatus.Closed:
+                    return permissions_value.HasFlag(MediaPlanPermission.Closed) == false
                         ? DenyResult
                         : new BusinessActionResult();
                 // An unknown target status is denied, not thrown as in the other checks.

@@ -22,7 +22,7 @@ namespace MediaIntegration.Application
             services.AddValidatorsFromAssemblies(new[] { application_assembly }, ServiceLifetime.Transient);
             // Process-wide setting: validation messages come out in the default language whatever
             // the current culture.
-            FluentValidation.ValidatorOptions.LanguageManager.Enabled = false;
+            FluentValidation.ValidatorOptions.Global.LanguageManager.Enabled = false;
             return services;
         }
 

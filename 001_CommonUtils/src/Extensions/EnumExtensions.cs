@@ -17,7 +17,7 @@ namespace CommonUtils.Extensions
 			return result;
 		}
 
-		public static T ToEnum<T>( this int value, T defaultValue ) where T : struct
+		public static T ToEnum<T>( this int value, T defaultValue = default ) where T : struct
 		{
 			if( !typeof( T ).IsEnum )
 				throw new ArgumentException( "T must be an enumerated type" );

@@ -27,7 +27,7 @@ namespace CommonUtils.Extensions
 			return result;
 		}
 
-		public static int ToInt( this XAttribute a, int def )
+		public static int ToInt( this XAttribute a, int def = default )
 		{
 			if( a?.Value == null )
 				return def;
@@ -38,7 +38,7 @@ namespace CommonUtils.Extensions
 			return result;
 		}
 
-		public static int? ToIntNullable( this XAttribute a, int? def )
+		public static int? ToIntNullable( this XAttribute a, int? def = null )
 		{
 			if( a?.Value == null )
 				return def;
@@ -47,7 +47,7 @@ namespace CommonUtils.Extensions
 			return result;
 		}
 
-		public static short ToShort( this XAttribute a, short def )
+		public static short ToShort( this XAttribute a, short def = default )
 		{
 			if( a?.Value == null )
 				return def;
@@ -77,7 +77,7 @@ namespace CommonUtils.Extensions
 			return result;
 		}
 
-		public static TimeSpan? ToTimeSpanNullable( this XAttribute a, TimeSpan? def, CultureInfo culture_info = null )
+		public static TimeSpan? ToTimeSpanNullable( this XAttribute a, TimeSpan? def = null, CultureInfo culture_info = null )
 		{
 			if( a?.Value == null )
 				return def;
@@ -86,7 +86,7 @@ namespace CommonUtils.Extensions
 			return result;
 		}
 
-		public static DateTime ToDateTime( this XAttribute a, DateTime def, IFormatProvider format_provider = null, DateTimeStyles date_time_styles =  DateTimeStyles.None )
+		public static DateTime ToDateTime( this XAttribute a, DateTime def = default, IFormatProvider format_provider = null, DateTimeStyles date_time_styles =  DateTimeStyles.None )
 		{
 			if( a?.Value == null )
 				return def;

@@ -48,7 +48,7 @@ namespace MediaIntegration.API.Controllers
 
 
         /// <summary>
-        /// Throws for a null version or an unlisted user type; ACCESS_DENIED never matches any
+        /// Throws for a null version or an unlisted user type; None never matches any
         /// version.
         /// </summary>
         public static bool IsSupported(this ApiVersion version, ApiUserType user_type)
@@ -57,10 +57,10 @@ namespace MediaIntegration.API.Controllers
 
             return user_type switch
             {
-                ApiUserType.ACCESS_DENIED => false,
-                ApiUserType.STAND_ALONE => version == Version_1_0 || version == Version_1_1,
-                ApiUserType.CLOUDMEDIA => version == Version_1_0 || version == Version_1_1,
-                ApiUserType.MEDIABOX => version == Version_1_1_MediaBox,
+                ApiUserType.None => false,
+                ApiUserType.MelveNor => version == Version_1_0 || version == Version_1_1,
+                ApiUserType.JalvoLin => version == Version_1_0 || version == Version_1_1,
+                ApiUserType.MediaBox => version == Version_1_1_MediaBox,
                 _ => throw new ArgumentOutOfRangeException(nameof(user_type), user_type, null)
             };
         }

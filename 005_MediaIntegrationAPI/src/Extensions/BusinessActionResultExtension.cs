@@ -64,7 +64,7 @@ namespace MediaIntegration.API.Extensions
         }
 
 
-        public static IActionResult ErrorResult(IBusinessActionResult result)
+        public static IActionResult ErrorResult(this IBusinessActionResult result)
         {
             IActionResult error;
 

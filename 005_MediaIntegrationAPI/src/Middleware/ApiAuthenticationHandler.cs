@@ -64,7 +64,7 @@ namespace MediaIntegration.API.Middleware
                 }
 
                 // A valid key is still rejected when its user type may not call the requested
-                // version, e.g. a MEDIABOX key on 1.0.
+                // version, e.g. a MediaBox key on 1.0.
                 if (!version.IsSupported(api_user.Type))
                 {
                     return AuthenticateResult.Fail("unauthorized");

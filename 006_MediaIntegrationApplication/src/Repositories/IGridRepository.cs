@@ -1,6 +1,7 @@
 using MediaIntegration.Application.DtoModels.Grids;
 using System.Collections;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace MediaIntegration.Application.Repositories
 {
@@ -10,11 +11,8 @@ namespace MediaIntegration.Application.Repositories
     /// </summary>
     public interface IGridRepository
     {
-        /// <summary>
-        /// Returns a plain sequence despite the Async name, so results are produced synchronously.
-        /// </summary>
-        IEnumerable<GridDto> GetGridsAsync(int network_id);
-        IEnumerable<GridDayDto> GetGridDaysAsync(int grid_id);
-        IEnumerable<GridClockPosDto> GetDayClocksWithBlocksAsync(int grid_day_id);
+        Task<IEnumerable<GridDto>> GetGridsAsync(int network_id);
+        Task<IEnumerable<GridDayDto>> GetGridDaysAsync(int grid_id);
+        Task<IEnumerable<GridClockPosDto>> GetDayClocksWithBlocksAsync(int grid_day_id);
     }
 }

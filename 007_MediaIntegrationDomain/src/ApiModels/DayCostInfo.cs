@@ -30,5 +30,11 @@ namespace MediaIntegration.Domain.ApiModels
         [JsonProperty(PropertyName = "hourCosts")]
         [Required]
         public List<HourCostInfo> HourCosts { get; set; }
+
+        /// <summary>
+        /// Коэффициенты ступенчатой тарификации по длительности спота
+        /// </summary>
+        [JsonProperty(PropertyName = "stepTariffications")]
+        public List<StepTariffication> StepTariffications { get; set; }
     }
 }

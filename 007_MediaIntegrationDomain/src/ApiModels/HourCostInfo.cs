@@ -26,5 +26,11 @@ namespace MediaIntegration.Domain.ApiModels
         /// </summary>
         [JsonProperty(PropertyName = "spotDuration")]
         public int SpotDuration { get; set; }
+
+        /// <summary>
+        /// Тип тарифной сетки
+        /// </summary>
+        [JsonProperty(PropertyName = "tariffType")]
+        public TariffScaleType TariffType { get; set; }
     }
 }

@@ -1,9 +1,11 @@
 namespace MediaIntegration.Domain.Enums
 {
     /// <summary>
-    /// Event ids for logging. Codes 400 to 503 match HTTP status codes. From 1000 on, each handler
-    /// has its own hundred, and steps within it go up by 10, ordered as reached, start, ending,
-    /// leave.
+    /// Event ids for logging. Codes 101 on name operations on items, 201 on the outcome of an
+    /// operation, 301 on the steps of a media plan calculation, each group counting up by one.
+    /// Codes 400 to 503 match HTTP status codes; codes 600 on are background work and outgoing
+    /// calls. From 1000 on, each handler has its own hundred, and steps within it go up by 10,
+    /// ordered as reached, start, ending, leave.
     /// </summary>
     public enum LoggingEvents
     {
@@ -28,6 +30,46 @@ namespace MediaIntegration.Domain.Enums
         /// Represent an event for DeleteXXX operation
         /// </summary>
         DeleteItem = 105,
+        GenerateItems = 106,
+        InsertItem = 107,
+        InsertRequest = 108,
+        ViewRequest = 109,
+        MediaItemCreate = 110,
+        UpdateMediaItem = 111,
+        MediaItemDelete = 112,
+        RemoveRelativeMediaItemSpots = 113,
+        MediaPlanUpdate = 114,
+        UpdatePlayerMediaPlan = 115,
+        ClmMediaPlanCreateUpdate = 116,
+        ClmMediaPlanChangeStatus = 117,
+        ClmMediaPlanDelete = 118,
+        Subscription = 119,
+        Unsubscription = 120,
+        OperationIsSucceeded = 201,
+        OperationIsFinished = 202,
+        OperationIsFailed = 203,
+        OperationIsCanceled = 204,
+        OperationIsInterrupted = 205,
+        SimplifiedState = 301,
+        SendChanges = 302,
+        ApplyChanges = 303,
+        RecalculateCostAndDiscounts = 304,
+        CalculateCoeffs = 305,
+        CalculateBudget = 306,
+        AddingPositions = 307,
+        ChangingPositions = 308,
+        DeletingPositions = 309,
+        TSChangingContext = 310,
+        TSApplyingFilters = 311,
+        TSCalculatingStats = 312,
+        TSApplyingSorting = 313,
+        TSApplyingPaging = 314,
+        CalculateMeasuresAndBudget = 315,
+        CalculateBaseCosts = 316,
+        CalculateDiscounts = 317,
+        CalculatePlacementMethods = 318,
+        CalculateBaseDiscountsAndMarkups = 319,
+        CalculateSpecialPositions = 320,
         /// <summary>
         /// Represent a response wiht 400-Bad request status code
         /// </summary>
@@ -56,6 +98,12 @@ namespace MediaIntegration.Domain.Enums
         /// Represent a response wiht 503-Service unavailable status code
         /// </summary>
         ServiceUnavailable = 503,
+        ApplicationError = 600,
+        CacheUpdater = 601,
+        ResetMediaPlanFromReserveCacheError = 602,
+        SendTelemetry = 603,
+        HttpMessageSend = 604,
+        InvalidHeader = 605,
         /// <summary>
         /// Represent a Handler
         /// </summary>

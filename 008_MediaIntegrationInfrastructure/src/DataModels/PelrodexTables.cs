@@ -338,4 +338,377 @@ namespace MediaIntegration.Infrastructure.DataModels
 		public virtual ICollection<mp_mediaplans> mp_mediaplans { get; set; }
 		public virtual ICollection<mp_positions> mp_positions { get; set; }
 	}
+
+	/// <summary>
+	/// API client of the integration service; configJson holds its serialized settings, and a
+	/// non-zero deleted hides it from every cache.
+	/// </summary>
+	public class ApiUsers
+	{
+		public ApiUsers()
+		{
+			ApiUserHooks = new HashSet<ApiUserHooks>();
+			ApiUser_AttribVals = new HashSet<ApiUser_AttribVals>();
+			ApiUser_Schedules = new HashSet<ApiUser_Schedules>();
+			ApiUsers_PlayBlocks = new HashSet<ApiUsers_PlayBlocks>();
+			dmdb_PlayerProfiles = new HashSet<dmdb_PlayerProfiles>();
+			dmdb_Players = new HashSet<dmdb_Players>();
+		}
+
+		public int id { get; set; }
+		public string name { get; set; }
+		public int type { get; set; }
+		public string apiKey { get; set; }
+		public string details { get; set; }
+		public string configJson { get; set; }
+		public int? covenanteeId { get; set; }
+		public int? networkId { get; set; }
+		public int? phCategoryId { get; set; }
+		public int deleted { get; set; }
+		public byte[] stamp { get; set; }
+		[ForeignKey(nameof(covenanteeId))]
+		public virtual mp_covenantees mp_covenantees { get; set; }
+		[ForeignKey(nameof(phCategoryId))]
+		public virtual ATTRIB_VALS ATTRIB_VALS { get; set; }
+		public virtual ICollection<ApiUserHooks> ApiUserHooks { get; set; }
+		public virtual ICollection<ApiUser_AttribVals> ApiUser_AttribVals { get; set; }
+		public virtual ICollection<ApiUser_Schedules> ApiUser_Schedules { get; set; }
+		public virtual ICollection<ApiUsers_PlayBlocks> ApiUsers_PlayBlocks { get; set; }
+		public virtual ICollection<dmdb_PlayerProfiles> dmdb_PlayerProfiles { get; set; }
+		public virtual ICollection<dmdb_Players> dmdb_Players { get; set; }
+	}
+
+	public class ApiUserHooks
+	{
+		public int id { get; set; }
+		public int apiUserId { get; set; }
+		public string url { get; set; }
+		public string configJson { get; set; }
+		public byte[] stamp { get; set; }
+		public virtual ApiUsers apiUser { get; set; }
+	}
+
+	public class ApiUser_Schedules
+	{
+		public int id { get; set; }
+		public int apiUserId { get; set; }
+		public int scheduleId { get; set; }
+		public int tariffScaleId { get; set; }
+		public byte[] stamp { get; set; }
+		public virtual ApiUsers apiUser { get; set; }
+		public virtual SCHEDULES schedule { get; set; }
+		public virtual mp_tariff_scales tariffScale { get; set; }
+	}
+
+	public class ApiUser_AttribVals
+	{
+		public int id { get; set; }
+		public int apiUserId { get; set; }
+		public int attribValsId { get; set; }
+		public byte[] stamp { get; set; }
+		public virtual ApiUsers apiUser { get; set; }
+		public virtual ATTRIB_VALS attribVals { get; set; }
+	}
+
+	public class ApiUsers_PlayBlocks
+	{
+		public int id { get; set; }
+		public int api_user_id { get; set; }
+		public int play_block_id { get; set; }
+		public byte[] stamp { get; set; }
+		public virtual ApiUsers ApiUsers { get; set; }
+		public virtual PLAY_BLOCKS PLAY_BLOCKS { get; set; }
+	}
+
+	public class ATTRIBS
+	{
+		public ATTRIBS()
+		{
+			ATTRIB_VALS = new HashSet<ATTRIB_VALS>();
+		}
+
+		public int id { get; set; }
+		public string Name { get; set; }
+		public int Type { get; set; }
+		public byte[] TmStamp { get; set; }
+		public virtual ICollection<ATTRIB_VALS> ATTRIB_VALS { get; set; }
+	}
+
+	/// <summary>
+	/// Phonogram category; like PH it uses PascalCase columns and a TmStamp version column.
+	/// </summary>
+	public class ATTRIB_VALS
+	{
+		public ATTRIB_VALS()
+		{
+			ApiUser_AttribVals = new HashSet<ApiUser_AttribVals>();
+			ApiUsers = new HashSet<ApiUsers>();
+			PH_TO_ATTRVALS = new HashSet<PH_TO_ATTRVALS>();
+		}
+
+		public int id { get; set; }
+		public int? attr_id { get; set; }
+		public string Name { get; set; }
+		public MediaType Type { get; set; }
+		public byte[] TmStamp { get; set; }
+		public virtual ATTRIBS ATTRIBS { get; set; }
+		public virtual ICollection<ApiUser_AttribVals> ApiUser_AttribVals { get; set; }
+		public virtual ICollection<ApiUsers> ApiUsers { get; set; }
+		public virtual ICollection<PH_TO_ATTRVALS> PH_TO_ATTRVALS { get; set; }
+	}
+
+	public class GRIDS
+	{
+		public GRIDS()
+		{
+			GRID_DAYS = new HashSet<GRID_DAYS>();
+		}
+
+		public int id { get; set; }
+		public string name { get; set; }
+		public DateTime? bdate { get; set; }
+		public DateTime last_changed_dt { get; set; }
+		public int? network_id { get; set; }
+		public int? schedule_id { get; set; }
+		public byte[] stamp { get; set; }
+		public virtual NETWORKS network_ { get; set; }
+		public virtual SCHEDULES schedule_ { get; set; }
+		public virtual ICollection<GRID_DAYS> GRID_DAYS { get; set; }
+	}
+
+	/// <summary>
+	/// Template day of a grid; the null-able day fields select the dates it applies to.
+	/// </summary>
+	public class GRID_DAYS
+	{
+		public GRID_DAYS()
+		{
+			GRID_CLOCK_POS = new HashSet<GRID_CLOCK_POS>();
+		}
+
+		public int id { get; set; }
+		public int grid_id { get; set; }
+		public int? week_day { get; set; }
+		public int? month_num { get; set; }
+		public int? month_day { get; set; }
+		public int? week { get; set; }
+		public byte[] stamp { get; set; }
+		public virtual GRIDS grid_ { get; set; }
+		public virtual ICollection<GRID_CLOCK_POS> GRID_CLOCK_POS { get; set; }
+	}
+
+	public class GRID_CLOCKS
+	{
+		public GRID_CLOCKS()
+		{
+			GRID_BLOCKS = new HashSet<GRID_BLOCKS>();
+			GRID_CLOCK_POS = new HashSet<GRID_CLOCK_POS>();
+		}
+
+		public int id { get; set; }
+		public string name { get; set; }
+		public int? network_id { get; set; }
+		public int? sch_id { get; set; }
+		public byte[] stamp { get; set; }
+		public virtual NETWORKS network_ { get; set; }
+		public virtual SCHEDULES sch_ { get; set; }
+		public virtual ICollection<GRID_BLOCKS> GRID_BLOCKS { get; set; }
+		public virtual ICollection<GRID_CLOCK_POS> GRID_CLOCK_POS { get; set; }
+	}
+
+	/// <summary>
+	/// Places a clock in a grid day at hour_num (0-23).
+	/// </summary>
+	public class GRID_CLOCK_POS
+	{
+		public int id { get; set; }
+		public int day_id { get; set; }
+		public int clock_id { get; set; }
+		public int hour_num { get; set; }
+		public byte[] stamp { get; set; }
+		public virtual GRID_CLOCKS clock_ { get; set; }
+		public virtual GRID_DAYS day_ { get; set; }
+	}
+
+	public class GRID_BLOCKS
+	{
+		public GRID_BLOCKS()
+		{
+			mp_positions = new HashSet<mp_positions>();
+		}
+
+		public int id { get; set; }
+		public int clock_id { get; set; }
+		public int play_block_id { get; set; }
+		public byte[] stamp { get; set; }
+		public virtual GRID_CLOCKS clock_ { get; set; }
+		public virtual PLAY_BLOCKS play_block_ { get; set; }
+		public virtual ICollection<mp_positions> mp_positions { get; set; }
+	}
+
+	public class dmdb_Players
+	{
+		public dmdb_Players()
+		{
+			dmdb_Player_MediaPlan = new HashSet<dmdb_Player_MediaPlan>();
+			dmdb_Player_PlayerProfile = new HashSet<dmdb_Player_PlayerProfile>();
+		}
+
+		public int id { get; set; }
+		public string name { get; set; }
+		public string description { get; set; }
+		public string extName { get; set; }
+		public string extPlayerId { get; set; }
+		public string remoteName { get; set; }
+		public string ipAddress { get; set; }
+		/// <summary>
+		/// 1 means sync is enabled; any other value, or null, means it is not.
+		/// </summary>
+		public int? activated { get; set; }
+		public bool playbackEnabled { get; set; }
+		public int? requestPeriod { get; set; }
+		public int? schedulePeriodOffset { get; set; }
+		public int? scheduleLiveTime { get; set; }
+		public int? scheduleId { get; set; }
+		public int? apiUserId { get; set; }
+		public byte[] stamp { get; set; }
+		public virtual ApiUsers apiUser { get; set; }
+		public virtual SCHEDULES schedule { get; set; }
+		public virtual dmdb_PlayerStates dmdb_PlayerStates { get; set; }
+		public virtual ICollection<dmdb_Player_MediaPlan> dmdb_Player_MediaPlan { get; set; }
+		public virtual ICollection<dmdb_Player_PlayerProfile> dmdb_Player_PlayerProfile { get; set; }
+	}
+
+	public class dmdb_PlayerStates
+	{
+		public int id { get; set; }
+		public int playerId { get; set; }
+		public DateTime? lastSync { get; set; }
+		public DateTime? fullLogUploadTime { get; set; }
+		public byte[] stamp { get; set; }
+		public virtual dmdb_Players player { get; set; }
+	}
+
+	/// <summary>
+	/// Player group; pathToRootId holds the '/'-separated ids of its ancestors from the root.
+	/// </summary>
+	public class dmdb_PlayerProfiles
+	{
+		public dmdb_PlayerProfiles()
+		{
+			dmdb_PlayerProfile_MediaPlan = new HashSet<dmdb_PlayerProfile_MediaPlan>();
+			dmdb_Player_PlayerProfile = new HashSet<dmdb_Player_PlayerProfile>();
+		}
+
+		public int id { get; set; }
+		public int apiUserId { get; set; }
+		public string name { get; set; }
+		public string address { get; set; }
+		public string pathToRootId { get; set; }
+		public byte[] stamp { get; set; }
+		public virtual ApiUsers apiUser { get; set; }
+		public virtual ICollection<dmdb_PlayerProfile_MediaPlan> dmdb_PlayerProfile_MediaPlan { get; set; }
+		public virtual ICollection<dmdb_Player_PlayerProfile> dmdb_Player_PlayerProfile { get; set; }
+	}
+
+	public class dmdb_Player_MediaPlan
+	{
+		public int id { get; set; }
+		public int playerId { get; set; }
+		public int mediaPlanId { get; set; }
+		public byte[] stamp { get; set; }
+		public virtual dmdb_Players player { get; set; }
+		public virtual mp_mediaplans mediaPlan { get; set; }
+	}
+
+	public class dmdb_PlayerProfile_MediaPlan
+	{
+		public int id { get; set; }
+		public int playerProfileId { get; set; }
+		public int mediaPlanId { get; set; }
+		public byte[] stamp { get; set; }
+		public virtual dmdb_PlayerProfiles playerProfile { get; set; }
+		public virtual mp_mediaplans mediaPlan { get; set; }
+	}
+
+	public class dmdb_Player_PlayerProfile
+	{
+		public int id { get; set; }
+		public int playerId { get; set; }
+		public int playerProfileId { get; set; }
+		public byte[] stamp { get; set; }
+		public virtual dmdb_Players player { get; set; }
+		public virtual dmdb_PlayerProfiles playerProfile { get; set; }
+	}
+
+	public class mp_covenantees
+	{
+		public mp_covenantees()
+		{
+			mp_mediaplans = new HashSet<mp_mediaplans>();
+		}
+
+		public int id { get; set; }
+		public int users_id { get; set; }
+		public string name { get; set; }
+		public byte[] stamp { get; set; }
+		public virtual USERS USERS { get; set; }
+		[InverseProperty(nameof(DataModels.ApiUsers.mp_covenantees))]
+		public virtual ApiUsers ApiUsers { get; set; }
+		public virtual ICollection<mp_mediaplans> mp_mediaplans { get; set; }
+	}
+
+	/// <summary>
+	/// One price of a tariff scale; cost is money, so it keeps four decimal places.
+	/// </summary>
+	public class mp_base_costs
+	{
+		public int id { get; set; }
+		public int tariff_scales_id { get; set; }
+		public DateTime? date { get; set; }
+		public short? day { get; set; }
+		public decimal cost { get; set; }
+		public short? hour { get; set; }
+		public SpotShowType show_type { get; set; }
+		public short? tariff_type { get; set; }
+		public int spot_duration { get; set; }
+		public int? broadcast_id { get; set; }
+		public bool? holiday { get; set; }
+		public byte[] stamp { get; set; }
+		public virtual mp_tariff_scales tariff_scales_ { get; set; }
+	}
+
+	public class mp_discount_types
+	{
+		public mp_discount_types()
+		{
+			mp_discount_values = new HashSet<mp_discount_values>();
+		}
+
+		public int id { get; set; }
+		public string name { get; set; }
+		public short apply_method { get; set; }
+		public int? base_discount_id { get; set; }
+		public virtual ICollection<mp_discount_values> mp_discount_values { get; set; }
+	}
+
+	public class mp_discount_values
+	{
+		public int id { get; set; }
+		public int tariff_scales_id { get; set; }
+		public int? type_id { get; set; }
+		public string name { get; set; }
+		public short default_value { get; set; }
+		public short min_value { get; set; }
+		public short max_value { get; set; }
+		public short apply_method { get; set; }
+		public short? apply_type { get; set; }
+		public short? combination_type { get; set; }
+		public double default_value_f { get; set; }
+		public double min_value_f { get; set; }
+		public double max_value_f { get; set; }
+		public bool? use_in_max_discount_calculation { get; set; }
+		public virtual mp_tariff_scales tariff_scales_ { get; set; }
+		public virtual mp_discount_types type_ { get; set; }
+	}
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using AutoMapper;
 using MediaIntegration.Application.DtoModels;
@@ -277,7 +278,7 @@ namespace MediaIntegration.Infrastructure.MapProfiles
                     o.MapFrom(s => s.dmdb_PlayerStates);
                 })
                 .ForMember(d => d.PlayerToMediaPlans, o => {
-                    o.MapFrom(s => s.dmdb_PlayerToMediaPlans);
+                    o.MapFrom(s => s.dmdb_Player_MediaPlan);
                 })
                 .ForMember(d => d.SyncEnabled, o => {
                     // Only a stored value of exactly 1 enables sync; null, 0 or any other number
@@ -290,7 +291,7 @@ namespace MediaIntegration.Infrastructure.MapProfiles
                     o.MapFrom(s => s.requestPeriod ?? 0);
                 })
                 .ForMember(d => d.PlayerToPlayerProfiles, o => {
-                    o.MapFrom(s => s.dmdb_PlayerToPlayerProfile);
+                    o.MapFrom(s => s.dmdb_Player_PlayerProfile);
                 });
 
             CreateMap<dmdb_PlayerStates, PlayerStateDto>()
@@ -300,10 +301,10 @@ namespace MediaIntegration.Infrastructure.MapProfiles
 
             CreateMap<dmdb_PlayerProfiles, PlayerProfileDto>()
                 .ForMember(d => d.PlayerProfileToPlayers, o => {
-                    o.MapFrom(s => s.dmdb_PlayerToPlayerProfile);
+                    o.MapFrom(s => s.dmdb_Player_PlayerProfile);
                 })
                 .ForMember(d => d.PlayerProfileToMediaPlans, o => {
-                    o.MapFrom(s => s.dmdb_PlayerProfileToMediaPlan);
+                    o.MapFrom(s => s.dmdb_PlayerProfile_MediaPlan);
                 })
                 .AfterMap((s, d) => {
                     // Runs after the collections are mapped, so PlayerProfileToPlayers is already
@@ -338,6 +339,19 @@ namespace MediaIntegration.Infrastructure.MapProfiles
                 });
 
             #endregion
+
+            // Child rows kept in ConcurrentDictionary members are keyed by their id.
+            CreateKeyedMap<PH_TO_ATTRVALS, PhToCategoryDto>(s => s.id);
+            CreateKeyedMap<mp_mediaplans, MediaPlanDto>(s => s.id);
+            CreateKeyedMap<dmdb_Player_MediaPlan, PlayerToMediaPlanDto>(s => s.id);
+            CreateKeyedMap<dmdb_Player_PlayerProfile, PlayerToPlayerProfileDto>(s => s.id);
+            CreateKeyedMap<dmdb_PlayerProfile_MediaPlan, PlayerProfileToMediaPlanDto>(s => s.id);
+        }
+
+        private void CreateKeyedMap<TSource, TDestination>(Func<TSource, int> get_key)
+        {
+            CreateMap<TSource, KeyValuePair<int, TDestination>>()
+                .ConvertUsing((s, d, ctx) => new KeyValuePair<int, TDestination>(get_key(s), ctx.Mapper.Map<TDestination>(s)));
         }
     }
 }

@@ -11,12 +11,12 @@ namespace CommonUtils.Helpers.Collections
         /// adds and changes in a single pass.
         /// </summary>
         public static void Compare<TItem>(
-            IReadOnlyList<TItem> sorted_old_items,
-            IReadOnlyList<TItem> sorted_new_items,
-            Func<TItem, TItem, bool> comparer,
-            Action< TItem, TItem > on_changed_action,
-            Action<TItem> on_add_action = null,
-            Action<TItem> on_delete_action = null )
+            IReadOnlyList<TItem> old_list,
+            IReadOnlyList<TItem> new_list,
+            Func<TItem, TItem, bool> exactly_equals,
+            Action< TItem, TItem > on_found_changed,
+            Action<TItem> on_added = null,
+            Action<TItem> on_deleted = null )
 		    where TItem : IBaseModel
         {
             var oldIndex = 0;
@@ -25,20 +25,20 @@ namespace CommonUtils.Helpers.Collections
             {
                 TItem odl_item;
                 // Once the old list runs out, every remaining new item is an add.
-                if( !sorted_old_items.TryGetByIndex(oldIndex, out odl_item))
+                if( !old_list.TryGetByIndex(oldIndex, out odl_item))
                 {
                     TItem new_item_now_old;
-                    while( sorted_new_items.TryGetByIndex( newIndex++, out new_item_now_old ) )
-                        on_add_action?.Invoke( new_item_now_old );
+                    while( new_list.TryGetByIndex( newIndex++, out new_item_now_old ) )
+                        on_added?.Invoke( new_item_now_old );
                     return;
                 }
 
                 TItem mewItem;
                 // Once the new list runs out, every remaining old item is a delete.
-                if( !sorted_new_items.TryGetByIndex( newIndex, out mewItem ) )
+                if( !new_list.TryGetByIndex( newIndex, out mewItem ) )
                 {
-                    while( sorted_old_items.TryGetByIndex( oldIndex++, out odl_item ) )
-                        on_delete_action?.Invoke( odl_item );
+                    while( old_list.TryGetByIndex( oldIndex++, out odl_item ) )
+                        on_deleted?.Invoke( odl_item );
                     return;
                 }
 
@@ -46,25 +46,25 @@ namespace CommonUtils.Helpers.Collections
                 if( odl_item.Id < mewItem.Id )
                 {
                     oldIndex++;
-                    on_delete_action?.Invoke( odl_item );
+                    on_deleted?.Invoke( odl_item );
                     continue;
                 }
                 // The smaller new Id has no counterpart in the old list, so it was added.
                 if( odl_item.Id > mewItem.Id )
                 {
                     newIndex++;
-                    on_add_action?.Invoke( mewItem );
+                    on_added?.Invoke( mewItem );
                     continue;
                 }
 
-                // Same Id: both cursors advance, and comparer returning true means unchanged.
+                // Same Id: both cursors advance, and exactly_equals returning true means unchanged.
                 oldIndex++;
                 newIndex++;
 
-                if( comparer( odl_item, mewItem ) )
+                if( exactly_equals( odl_item, mewItem ) )
                     continue;
 
-                on_changed_action?.Invoke( odl_item, mewItem );
+                on_found_changed?.Invoke( odl_item, mewItem );
             }
         }
     }

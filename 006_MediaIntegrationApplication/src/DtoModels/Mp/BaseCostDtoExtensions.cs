@@ -1,6 +1,7 @@
 using CommonUtils.Extensions;
 using SelneVia.Helpers;
 using SelneVia.Models;
+using MediaIntegration.Domain.ApiModels;
 using MediaIntegration.Domain.D2Models.Enums;
 using System;
 using System.Collections.Generic;

@@ -10,6 +10,7 @@ namespace MediaIntegration.Application.DtoModels.Mp
     /// </summary>
     public enum BaseDiscountId
     {
+        Unknown = -1,
         FreePositionDiscount = 1,
         FirstPositionMarkup = 2,
         AmountDiscount = 3,

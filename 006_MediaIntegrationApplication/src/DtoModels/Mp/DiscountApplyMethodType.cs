@@ -5,6 +5,7 @@ namespace MediaIntegration.Application.DtoModels.Mp
     /// </summary>
     public enum DiscountApplyMethodType
     {
+        Unknown = -1,
         Auto = 0,
         Manual = 1,
         NotApply = 2,

@@ -5,6 +5,7 @@ namespace MediaIntegration.Application.DtoModels.Mp
     /// </summary>
     public enum DiscountApplyType
     {
+        Unknown = -1,
         Discount = 0,
         Margin = 1,
         None = 2,

@@ -5,6 +5,7 @@ namespace MediaIntegration.Application.DtoModels.Mp
     /// </summary>
     public enum DiscountCombinationType
     {
+        Unknown = -1,
         Addition = 0,
         Multiplication = 1
     }

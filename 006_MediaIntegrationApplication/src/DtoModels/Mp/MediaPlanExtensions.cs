@@ -14,20 +14,20 @@ namespace MediaIntegration.Application.DtoModels.Mp
     public static class MediaPlanExtensions
     {
         /// <summary>
-        /// Only an airing plan is reserved, starting at the current local time; any other status
+        /// Only a Reserved plan is reserved, starting at the current local time; any other status
         /// gives null.
         /// </summary>
-        public static DateTime? GetReservedFrom(MediaPlanStatus status)
+        public static DateTime? GetReservedFrom(this MediaPlanStatus status)
         {
-            return status == MediaPlanStatus.Airing ? DateTime.Now : (DateTime?) null;
+            return status == MediaPlanStatus.Reserved ? DateTime.Now : (DateTime?) null;
         }
 
         /// <summary>
-        /// The interval passes through only while airing, matching GetReservedFrom.
+        /// The interval passes through only while Reserved, matching GetReservedFrom.
         /// </summary>
-        public static int? GetReservedHours(MediaPlanStatus status, int? interval)
+        public static int? GetReservedHours(this MediaPlanStatus status, int? interval)
         {
-            return status == MediaPlanStatus.Airing ? interval : (int?) null;
+            return status == MediaPlanStatus.Reserved ? interval : (int?) null;
         }
         
         /// <summary>

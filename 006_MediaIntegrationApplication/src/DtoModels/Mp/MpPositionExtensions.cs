@@ -35,30 +35,30 @@ namespace MediaIntegration.Application.DtoModels.Mp
         /// </summary>
         public static BaseDiscountId GetBaseDiscountId(this IMpPosition mp_position)
         {
-            // Undefined is priced like a free position. Any value not listed throws, so a new
+            // ClockBound is priced like a free position. Any value not listed throws, so a new
             // PlacementMethod member needs a case here.
             return mp_position.PlacementMethod switch
             {
-                PlacementMethod.Undefined => BaseDiscountId.FreePositionDiscount,
-                PlacementMethod.FreePosition => BaseDiscountId.FreePositionDiscount,
-                PlacementMethod.FixedPosition => BaseDiscountId.FirstPositionMarkup,
-                PlacementMethod.FixedPositionStart => BaseDiscountId.SecondPositionMarkup,
-                PlacementMethod.FixedPositionFinish => BaseDiscountId.ThirdPositionMarkup,
-                PlacementMethod.FixedPositionRoundOffs => BaseDiscountId.LastPositionMarkup,
+                PlacementMethod.ClockBound => BaseDiscountId.FreePositionDiscount,
+                PlacementMethod.Unbound => BaseDiscountId.FreePositionDiscount,
+                PlacementMethod.FirstInBlock => BaseDiscountId.FirstPositionMarkup,
+                PlacementMethod.SecondInBlock => BaseDiscountId.SecondPositionMarkup,
+                PlacementMethod.ThirdInBlock => BaseDiscountId.ThirdPositionMarkup,
+                PlacementMethod.LastInBlock => BaseDiscountId.LastPositionMarkup,
                 _ => throw new ArgumentOutOfRangeException("PlacementMethod", mp_position.PlacementMethod, null)
             };
         }
 
         /// <summary>
-        /// True exactly for the methods that map to a markup in GetBaseDiscountId; Undefined and
-        /// FreePosition give false.
+        /// True exactly for the methods that map to a markup in GetBaseDiscountId; ClockBound and
+        /// Unbound give false.
         /// </summary>
         public static bool IsSpecialPositionDiscount(this IMpPosition mp_position)
         {
-            return mp_position.PlacementMethod == PlacementMethod.FixedPosition ||
-                mp_position.PlacementMethod == PlacementMethod.FixedPositionStart ||
-                mp_position.PlacementMethod == PlacementMethod.FixedPositionFinish ||
-                mp_position.PlacementMethod == PlacementMethod.FixedPositionRoundOffs;
+            return mp_position.PlacementMethod == PlacementMethod.FirstInBlock ||
+                mp_position.PlacementMethod == PlacementMethod.SecondInBlock ||
+                mp_position.PlacementMethod == PlacementMethod.ThirdInBlock ||
+                mp_position.PlacementMethod == PlacementMethod.LastInBlock;
         }
 
         #endregion CustomMethods

@@ -22,12 +22,12 @@ namespace MediaIntegration.Application.DtoModels.Mp
             if (used_discount.BaseId == null) return BaseDiscountType.VolumeDiscount;
             switch (used_discount.BaseId)
             {
-                case BaseDiscountId.PreemptiveDiscount:
-                case BaseDiscountId.SponsorDiscount:
-                case BaseDiscountId.IncreaseDiscount:
-                case BaseDiscountId.ReducingDiscount:
-                case BaseDiscountId.RightPositionDiscount:
-                case BaseDiscountId.LeftPositionDiscount:
+                case BaseDiscountId.FreePositionDiscount:
+                case BaseDiscountId.FirstPositionMarkup:
+                case BaseDiscountId.SecondPositionMarkup:
+                case BaseDiscountId.ThirdPositionMarkup:
+                case BaseDiscountId.LastPositionMarkup:
+                case BaseDiscountId.BonusDiscount:
                 case BaseDiscountId.CustomSpotDiscount: return BaseDiscountType.SpotDiscount;
             }
             return BaseDiscountType.VolumeDiscount;
@@ -53,7 +53,7 @@ namespace MediaIntegration.Application.DtoModels.Mp
             
             foreach (var mp in enabled_non_special_discounts.Where(x => x.CombinationType == DiscountCombinationType.Addition))
             {
-                var value = mp.ApplyType == DiscountApplyType.Decrease ? -(decimal)mp.Value : (decimal)mp.Value;
+                var value = mp.ApplyType == DiscountApplyType.Discount ? -(decimal)mp.Value : (decimal)mp.Value;
                 ratio += value;
             }
             ratio = decimal.One + ratio / 100;
@@ -77,23 +77,23 @@ namespace MediaIntegration.Application.DtoModels.Mp
             
             switch (used_discount.BaseId)
             {
-                case BaseDiscountId.PreemptiveDiscount:
-                case BaseDiscountId.SponsorDiscount:
-                case BaseDiscountId.IncreaseDiscount:
-                case BaseDiscountId.ReducingDiscount:
-                case BaseDiscountId.RightPositionDiscount:
-                case BaseDiscountId.LeftPositionDiscount: return true; 
+                case BaseDiscountId.FreePositionDiscount:
+                case BaseDiscountId.FirstPositionMarkup:
+                case BaseDiscountId.SecondPositionMarkup:
+                case BaseDiscountId.ThirdPositionMarkup:
+                case BaseDiscountId.LastPositionMarkup:
+                case BaseDiscountId.BonusDiscount: return true; 
             }
             return false;
         }
 
         /// <summary>
-        /// Value 20 gives 1.2 for Increase and 0.8 for any other apply type.
+        /// Value 20 gives 1.2 for Margin and 0.8 for any other apply type.
         /// </summary>
         private static decimal GetDiscountRate(this MpUsedDiscountDto used_discount)
         {
             decimal rate = (decimal)used_discount.Value / 100;
-            return used_discount.ApplyType == DiscountApplyType.Increase ? decimal.One + rate : decimal.One - rate;
+            return used_discount.ApplyType == DiscountApplyType.Margin ? decimal.One + rate : decimal.One - rate;
         }
     }
 }

@@ -18,10 +18,10 @@ namespace MediaIntegration.Application.DtoModels.Mp
         public static MediaItemStatus Cmd2ToStatus(int? cmd2)
         {
             // A null Cmd2 counts as not accessible, the same as a missing ready flag.
-            if (cmd2 == null) return MediaItemStatus.NotAccessible;
-            if ((cmd2 & PLCMD2_REJECTED_FROM_AIR) != 0) return MediaItemStatus.Exclude;
-            if ((cmd2 & PLCMD2_READY_ON_AIR) == 0) return MediaItemStatus.NotAccessible;
-            return MediaItemStatus.Accessible;
+            if (cmd2 == null) return MediaItemStatus.New;
+            if ((cmd2 & PLCMD2_REJECTED_FROM_AIR) != 0) return MediaItemStatus.Declined;
+            if ((cmd2 & PLCMD2_READY_ON_AIR) == 0) return MediaItemStatus.New;
+            return MediaItemStatus.Approved;
         }
     }
 }

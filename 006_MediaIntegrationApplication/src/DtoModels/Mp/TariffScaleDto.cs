@@ -45,6 +45,7 @@ namespace MediaIntegration.Application.DtoModels.Mp
 
         public virtual NetworkDto Network { get; set; }
         public virtual System.Collections.Generic.IList<BaseCostDto> MpBaseCosts { get; set; }
+        public virtual System.Collections.Generic.IList<StepTarifficationDto> StepTariffications { get; set; }
         #endregion
     }
 }

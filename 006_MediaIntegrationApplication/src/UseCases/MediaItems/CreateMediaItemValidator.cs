@@ -12,7 +12,7 @@ namespace MediaIntegration.Application.UseCases.MediaItems
 			// rules instead.
 			RuleFor(x => x.Id).Empty();
 			RuleFor(x => x.Name).NotEmpty().MaximumLength(260);
-			RuleFor(x => x.Type).NotEqual(MediaType.Unknown);
+			RuleFor(x => x.Type).NotEqual(MediaType.Undefined);
 			// Duration is in milliseconds: 60 * 60 * 1000 = 3,600,000, so zero up to exactly one
 			// hour passes.
 			RuleFor(x => x.Duration).InclusiveBetween(0, 60 * 60 * 1000); // 1 hour

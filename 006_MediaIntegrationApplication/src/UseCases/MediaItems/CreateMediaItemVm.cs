@@ -3,7 +3,6 @@ using FluentValidation;
 using MediaIntegration.Application.Logger;
 using MediaIntegration.Application.Services.Api;
 using MediaIntegration.Domain.ApiModels;
-using MediaIntegration.Domain.ApiModels.Rules;
 using MediaIntegration.Domain.Enums;
 using MediatR;
 using Microsoft.Extensions.Logging;

@@ -4,7 +4,6 @@ using MediaIntegration.Application.Configs;
 using MediaIntegration.Application.Logger;
 using MediaIntegration.Application.Services.Api;
 using MediaIntegration.Domain.ApiModels;
-using MediaIntegration.Domain.ApiModels.Rules;
 using MediaIntegration.Domain.Enums;
 using MediatR;
 using Microsoft.AspNetCore.Http;

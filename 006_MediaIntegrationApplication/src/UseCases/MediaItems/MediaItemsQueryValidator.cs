@@ -1,4 +1,3 @@
-using SelneVia.Filters.FluentValidationBase;
 using MediaIntegration.Domain.ApiModels;
 
 namespace MediaIntegration.Application.UseCases.MediaItems

@@ -13,7 +13,7 @@ namespace MediaIntegration.Application.UseCases.MediaItems
             // Name, type and duration rules must stay the same as in CreateMediaItemValidator so
             // both paths accept the same items.
             RuleFor(x => x.Name).NotEmpty().MaximumLength(260);
-            RuleFor(x => x.Type).NotEqual(MediaType.Unknown);
+            RuleFor(x => x.Type).NotEqual(MediaType.Undefined);
             RuleFor(x => x.Duration).InclusiveBetween(0, 60 * 60 * 1000); // 1 hour
         }
     }

@@ -28,7 +28,7 @@ namespace MediaIntegration.Application.UseCases.MediaPlans
         {
             _logger.ApiLog(LoggingEvents.ViewRequest, "Executing change media plan status: {request}", request);
             // No validator for this command is defined alongside it, so an Interval missing for a
-            // Regular status reaches the API as is.
+            // Reserved status reaches the API as is.
             return await _mediaPlanIntegrationApi.ChangeMediaPlanStatusAsync(request.ApiClientId, request.Id, request.MediaPlanStatus, request.Interval);
         }
     }

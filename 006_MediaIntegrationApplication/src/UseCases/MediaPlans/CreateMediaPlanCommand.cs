@@ -6,7 +6,7 @@ using Newtonsoft.Json;
 namespace MediaIntegration.Application.UseCases.MediaPlans
 {
     /// <summary>
-    /// Request to create a media plan for an API client, with an interval used by Regular plans.
+    /// Request to create a media plan for an API client, with an interval used by Reserved plans.
     /// </summary>
     public class CreateMediaPlanCommand : IRequest<BusinessActionResult<MediaPlanInfo>>
     {

@@ -12,11 +12,11 @@ namespace MediaIntegration.Application.UseCases.MediaPlans
                 .NotEmpty();
             RuleFor(x => x.MediaPlan)
                .NotNull();
-            // Null Interval or zero fails for Regular plans; the MediaPlan null check prevents an
+            // Null Interval or zero fails for Reserved plans; the MediaPlan null check prevents an
             // exception when NotNull already failed.
             RuleFor(x => x.Interval)
                 .NotEmpty()
-                .When(x => x.MediaPlan != null && x.MediaPlan.Status == MediaPlanStatus.Regular);
+                .When(x => x.MediaPlan != null && x.MediaPlan.Status == MediaPlanStatus.Reserved);
 
         }
     }

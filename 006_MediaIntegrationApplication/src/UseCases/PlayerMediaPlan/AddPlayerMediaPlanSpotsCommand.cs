@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using CommonUtils;
 using FluentValidation;
 using MediaIntegration.Application.Services.Api;
-using MediaPlannerControl.I10n;
-using MediaPlannerControl.MediaPlan;
 using MediatR;
 using Newtonsoft.Json;
 

@@ -9,10 +9,7 @@ using MediaIntegration.Domain.ApiModels;
 using MediaIntegration.Domain.ApiModels.Enums;
 using MediaIntegration.Domain.ApiModels.RemotePlayers;
 using MediaIntegration.Domain.Enums;
-using MediaPlannerControl.IwMedia;
-using MediaPlannerControl.MediaPlan;
 using MediatR;
-using ConsistencyCheckError = MediaPlannerControl.MediaPlan.ConsistencyCheckError;
 // ReSharper disable once CheckNamespace
 
 namespace MediaIntegration.Application.UseCases.PlayerMediaPlan
@@ -21,7 +18,7 @@ namespace MediaIntegration.Application.UseCases.PlayerMediaPlan
 
     /// <summary>
     /// Sets a new status on an existing player media plan. Interval only matters when the status is
-    /// Ok.
+    /// Reserved.
     /// </summary>
     public class ChangePlayerMediaPlanStatusCommand : IRequest<BusinessActionResult<PlayerMediaPlanInfo>>
     {
@@ -57,9 +54,9 @@ namespace MediaIntegration.Application.UseCases.PlayerMediaPlan
             // Rejects integer values cast to MediaPlanStatus that match no declared member.
             RuleFor(x => x.MediaPlanStatus).IsInEnum();
 
-            // With status Ok, Interval must be set and within 1 to 72 inclusive, so a null fails.
+            // With status Reserved, Interval must be set and within 1 to 72 inclusive, so a null fails.
             // With any other status Interval is not checked and is passed on as given.
-            When(x => x.MediaPlanStatus == MediaPlanStatus.Ok, () =>
+            When(x => x.MediaPlanStatus == MediaPlanStatus.Reserved, () =>
             {
                 RuleFor(x => x.Interval).InclusiveBetween(1, 72);
             });

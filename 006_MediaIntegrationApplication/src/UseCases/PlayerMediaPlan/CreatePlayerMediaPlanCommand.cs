@@ -11,7 +11,6 @@ using MediaIntegration.Domain.ApiModels.RemotePlayers;
 using MediaIntegration.Domain.Enums;
 using MediatR;
 using Newtonsoft.Json;
-using ConsistencyCheckError = MediaPlannerControl.MediaPlan.ConsistencyCheckError;
 // ReSharper disable once CheckNamespace
 
 namespace MediaIntegration.Application.UseCases.PlayerMediaPlan
@@ -60,9 +59,9 @@ namespace MediaIntegration.Application.UseCases.PlayerMediaPlan
 
             // The conditional access lets this condition run on a null plan, which the NotNull
             // rule above already reports.
-            When(x => x.PlayerMediaPlan?.Status == MediaPlanStatus.Ok, () =>
+            When(x => x.PlayerMediaPlan?.Status == MediaPlanStatus.Reserved, () =>
             {
-                // Status Ok needs an Interval, and NotEmpty also rejects 0. Unlike the status
+                // Status Reserved needs an Interval, and NotEmpty also rejects 0. Unlike the status
                 // change command, no upper bound is checked here.
                 RuleFor(x => x.Interval).NotEmpty();
             });

@@ -11,7 +11,6 @@ using MediaIntegration.Domain.ApiModels.RemotePlayers;
 using MediaIntegration.Domain.Enums;
 using MediatR;
 using Newtonsoft.Json;
-using ConsistencyCheckError = MediaPlannerControl.MediaPlan.ConsistencyCheckError;
 // ReSharper disable once CheckNamespace
 
 namespace MediaIntegration.Application.UseCases.PlayerMediaPlan
@@ -60,7 +59,7 @@ namespace MediaIntegration.Application.UseCases.PlayerMediaPlan
                 RuleFor(x => x.PlayerMediaPlanFull.MediaPlan.Status).NotEmpty();
             });
 
-            When(x => x.PlayerMediaPlanFull?.MediaPlan?.Status == MediaPlanStatus.Ok, () =>
+            When(x => x.PlayerMediaPlanFull?.MediaPlan?.Status == MediaPlanStatus.Reserved, () =>
             {
                 RuleFor(x => x.Interval).NotEmpty();
             });       

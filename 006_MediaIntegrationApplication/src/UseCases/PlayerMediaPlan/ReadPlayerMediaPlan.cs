@@ -1,5 +1,6 @@
 using AutoMapper;
 using CommonUtils;
+using FluentValidation;
 using MediaIntegration.Application.Services.Api;
 using MediaIntegration.Application.Utils;
 using MediaIntegration.Domain.ApiModels.RemotePlayers;

@@ -14,11 +14,11 @@ namespace MediaIntegration.Application.UseCases.PlayerMediaPlan
             RuleFor(x => x.PlayerMediaPlanFull)
                 .NotNull()
                 .ChildRules(x => { x.RuleFor(i => i.MediaPlan.Id).NotEmpty(); });
-            // Interval is required only for Regular plans; the null check keeps this condition
+            // Interval is required only for Reserved plans; the null check keeps this condition
             // from throwing when PlayerMediaPlanFull itself is missing.
             RuleFor(x => x.Interval)
                 .NotEmpty()
-                .When(x => x.PlayerMediaPlanFull != null && x.PlayerMediaPlanFull.Status == MediaPlanStatus.Regular);
+                .When(x => x.PlayerMediaPlanFull != null && x.PlayerMediaPlanFull.Status == MediaPlanStatus.Reserved);
             // Compared only when both bounds are given, so an open-ended range with either side
             // null passes.
             RuleFor(x => x.EndTime)

@@ -11,6 +11,10 @@ namespace MediaIntegration.Domain.ApiModels.Enums
     {
         New,
         Approved,
-        Declined
+        Declined,
+        /// <summary>
+        /// No known status; the change trackers send no status for it.
+        /// </summary>
+        Undefined
     }
 }

@@ -11,6 +11,10 @@ namespace MediaIntegration.Domain.D2Models.Enums
     {
         BlockShow,
         Sponsoring,
-        DirectInclusion
+        DirectInclusion,
+        /// <summary>
+        /// A base cost that holds for every show type.
+        /// </summary>
+        All
     }
 }

@@ -97,7 +97,7 @@ namespace MediaIntegration.Infrastructure.DataModels.DbTables
 			{
 				case PelrodexTable.AttributeValues:
 				case PelrodexTable.PhToAttributeValues:
-				case PelrodexTable.RpPlayerProfileToMediaPlan:
+				case PelrodexTable.Ph:
 					return "TmStamp";
 			}
 

@@ -250,18 +250,18 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
             var category_ids = new List<int>();
             switch (api_user_dto.Type)
             {
-                case ApiUserType.CrudProgramming:
-                case ApiUserType.ReadProgramming:
+                case ApiUserType.MediaBox:
                     {
-                        // Programming users are bound to exactly one category and must have it
+                        // MediaBox users are bound to exactly one category and must have it
                         // set.
                         var category_id = api_user_dto.PhCategoryId ?? throw new PublicBusinessException($"Category for Api User with id={api_user_dto.Id} not found");
                         category_ids.Add(category_id);
                         break;
                     }
-                case ApiUserType.RepresentativeAccess:
+                case ApiUserType.MelveNor:
+                case ApiUserType.JalvoLin:
                     {
-                        // Representative users may span several categories; the list may be empty.
+                        // These users may span several categories; the list may be empty.
                         var api_category_ids = api_user_dto.ApiUserToCategories.Select(x => x.CategoryId);
                         category_ids.AddRange(api_category_ids);
                         break;

@@ -71,7 +71,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
                 {
                     Enabled = true,
                     Name = MEDIA_PLAN_PRECISION_TYPE_STR,
-                    Value = PrecissionType.Round
+                    Value = PrecissionType.MathPrecission
                 };
 
             return MpSettingDtoToSetting<PrecissionType>(result);

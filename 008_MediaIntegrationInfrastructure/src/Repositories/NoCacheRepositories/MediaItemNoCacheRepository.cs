@@ -1,6 +1,5 @@
 using Dapper;
 using MediaIntegration.Application.Configs;
-using MediaIntegration.Application.Extensions;
 using MediaIntegration.Application.Repositories;
 using MediaIntegration.Domain.ApiModels;
 using MediaIntegration.Domain.ApiModels.Common;
@@ -60,7 +59,7 @@ namespace MediaIntegration.Infrastructure.Repositories.NoCacheRepositories
                         
                         // Requested plan ids that matched no rows are rejected as not found, in
                         // ascending order; with no filter given, nothing is rejected.
-                        media_plan_ids?.Except(media_plan_ids_to_update).OrderBy(x => x).ToList().ForEach(x => result.RejectedItems.Add(new RejectedItem<int>(x, ReasonType.OBJECT_NOT_FOUND, null)));
+                        media_plan_ids?.Except(media_plan_ids_to_update).OrderBy(x => x).ToList().ForEach(x => result.RejectedItems.Add(new RejectedItem<int>(x, ReasonType.NotFound, null)));
 
                         // With nothing to delete, the transaction is rolled back and the result
                         // carries only the rejections, if any.

@@ -168,7 +168,7 @@ namespace MediaIntegration.Infrastructure.Repositories.NoCacheRepositories
                         
                         result.UpdatedItems = new ObservableCollection<int>(success_ids);
                         result.RejectedItems = new ObservableCollection<RejectedItem<int>>(rejected_ids.Select(x =>
-                            new RejectedItem<int>(x, ReasonType.ItemNotFound)));
+                            new RejectedItem<int>(x, ReasonType.NotFound)));
 
                         // Each chunk of 2000 ids becomes 2000 parameters in one command, keeping
                         // it under the SQL Server limit of 2100 parameters per request.
@@ -282,10 +282,10 @@ namespace MediaIntegration.Infrastructure.Repositories.NoCacheRepositories
                 updated_ids = (await connection.QueryAsync<int>(sb.ToString(), new {api_client_id, player_ids})).ToList();
 
                 // A requested id that was not returned, because it is not this client's or does
-                // not exist, is reported as ItemNotFound. For example, requesting [3,4] and
+                // not exist, is reported as NotFound. For example, requesting [3,4] and
                 // getting [3] back rejects 4.
                 var rejected_ids = player_ids.Where(x => !updated_ids.Contains(x))
-                    .Select(x => new RejectedItem<int>(x, ReasonType.ItemNotFound));
+                    .Select(x => new RejectedItem<int>(x, ReasonType.NotFound));
                 
                 return new GroupUpdateResult<int>
                 {
@@ -297,7 +297,7 @@ namespace MediaIntegration.Infrastructure.Repositories.NoCacheRepositories
 
         /// <summary>
         /// Runs a query that returns the affected ids. Any input id not returned is rejected as
-        /// OtherException with the given message.
+        /// CommitError with the given message.
         /// </summary>
         private async Task<GroupUpdateResult<int>> GroupUpdateAsync(
             IEnumerable<int> ids, string query, object param, string error_message)
@@ -311,7 +311,7 @@ namespace MediaIntegration.Infrastructure.Repositories.NoCacheRepositories
                 {
                     UpdatedItems = new ObservableCollection<int>(updated_ids),
                     RejectedItems = new ObservableCollection<RejectedItem<int>>(ids.Except(updated_ids)
-                        .Select(x => new RejectedItem<int>(x, ReasonType.OtherException, error_message)))
+                        .Select(x => new RejectedItem<int>(x, ReasonType.CommitError, error_message)))
                 };
             }
         }

@@ -2,13 +2,11 @@ using AspNetCoreUtils.CustomActionResult;
 using AutoMapper;
 using CommonUtils;
 using CommonUtils.Exceptions;
-using SelneVia.Functions;
 using MediaIntegration.Application.DtoModels;
 using MediaIntegration.Application.DtoModels.ApiAdministration;
 using MediaIntegration.Application.DtoModels.SolrovanRestApi;
 using MediaIntegration.Application.DtoModels.Mp;
 using MediaIntegration.Application.DtoModels.Mp.FilterHelpers;
-using MediaIntegration.Application.Exceptions;
 using MediaIntegration.Application.Repositories;
 using MediaIntegration.Application.Services;
 using MediaIntegration.Application.Services.Api;
@@ -21,7 +19,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
-using ApiUtils = SelneVia.Functions.ApiUtils;
 
 namespace MediaIntegration.Infrastructure.Services.Api
 {
@@ -252,9 +249,9 @@ namespace MediaIntegration.Infrastructure.Services.Api
             var tariff_type = baseCost.GetTariffScaleType();
             switch (tariff_type)
             {
-                case TariffScaleType.Default:
+                case TariffScaleType.PerSecond:
                     {
-                        // For a default scale, Cost is treated as a per-unit price and multiplied
+                        // For a per-second scale, Cost is treated as a per-unit price and multiplied
                         // by the spot duration. A cost of 2 with a duration of 30 gives 60.
                         return new HourCostInfo
                         {
@@ -264,10 +261,10 @@ namespace MediaIntegration.Infrastructure.Services.Api
                             TariffType = tariff_type
                         };
                     }
-                case TariffScaleType.Matrix:
-                case TariffScaleType.Step:
+                case TariffScaleType.ForPlacement:
+                case TariffScaleType.ForStepping:
                     {
-                        // For matrix and step scales the cost is passed through unchanged and
+                        // For placement and stepping scales the cost is passed through unchanged and
                         // SpotDuration is left unset. The duration is priced through the step
                         // tariffications sent along with the day.
                         return new HourCostInfo

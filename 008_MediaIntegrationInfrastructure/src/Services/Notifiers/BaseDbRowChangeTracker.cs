@@ -50,14 +50,14 @@ namespace MediaIntegration.Infrastructure.Services.Notifiers
         public int UpdateIntervalMagnifier { get; }
 
         protected BaseDbRowChangeTracker(ApiServiceConfig config, IDbTableRowChangeChecker table_change_checker,
-            IMediator mediator, IReadOnlyList<PelrodexTable> dependent_tables)
+            IMediator mediator, params PelrodexTable[] tables)
         {
             _mediator = mediator;
             _tableChangeChecker = table_change_checker;
-            _dependentTables = dependent_tables;
+            _dependentTables = tables;
             // Registers the tables with the change checker at construction, before the first
             // update queries their stamps.
-            _tableChangeChecker.RegisterDependentTables(dependent_tables);
+            _tableChangeChecker.RegisterDependentTables(tables);
             UpdateIntervalMagnifier = config.CacheUpdateOptions.DefaultUpdateIntervalMagnifier;
         }
 

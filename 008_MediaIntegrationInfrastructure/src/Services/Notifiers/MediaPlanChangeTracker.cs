@@ -2,7 +2,6 @@ using CommonUtils.Extensions;
 using CommonUtils.Helpers;
 using CommonUtils.Helpers.Collections;
 using Dapper;
-using SelneVia.DbRelatedExtensions;
 using MediaIntegration.Application.Configs;
 using MediaIntegration.Application.UseCases.Notifications;
 using MediaIntegration.Domain.ApiModels.Enums;
@@ -89,12 +88,12 @@ namespace MediaIntegration.Infrastructure.Services.Notifiers
 
                     if (old_item.Status != new_item.Status)
                     {
-                        // A status that fails to parse is reported as Finished, the fallback
+                        // A status that fails to parse is reported as Approved, the fallback
                         // passed to ParseEnum.
                         changed_event.StatusChangedIds.Add(new ItemStatusParams<MediaPlanStatus>()
                         {
                             Id = new_item.Id,
-                            Status = new_item.Status.ParseEnum(MediaPlanStatus.Finished)
+                            Status = new_item.Status.ParseEnum(MediaPlanStatus.Approved)
                         });
                     }
                 },

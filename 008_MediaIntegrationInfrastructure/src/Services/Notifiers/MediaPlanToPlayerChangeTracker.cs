@@ -3,7 +3,6 @@ using CommonUtils.Helpers;
 using CommonUtils.Helpers.Collections;
 using CommonUtils.Models;
 using Dapper;
-using SelneVia.DbRelatedExtensions;
 using MediaIntegration.Application.Configs;
 using MediaIntegration.Application.UseCases.Notifications;
 using MediaIntegration.Domain.ApiModels.Enums;

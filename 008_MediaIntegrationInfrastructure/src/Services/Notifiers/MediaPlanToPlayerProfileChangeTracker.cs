@@ -3,16 +3,13 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.Threading.Tasks;
 using CommonUtils.Helpers.Collections;
-using CommonUtils.Helpers.StaticHelpers;
 using CommonUtils.Extensions;
 using Dapper;
 using MediaIntegration.Application.Configs;
 using MediaIntegration.Application.UseCases.Notifications;
 using MediaIntegration.Domain.ApiModels.WebHooks;
 using MediaIntegration.Domain.ApiModels.WebHooks.EventParams;
-using MediaIntegration.Domain.ApiModels.WebHooks.Filters;
 using MediaIntegration.Infrastructure.DataModels.DbTables;
-using MediaIntegration.Infrastructure.DataModels.Pelrodex;
 using MediaIntegration.Infrastructure.Repositories.DbHelpers;
 using MediaIntegration.Infrastructure.Services.Notifiers;
 using MediatR;
@@ -66,11 +63,11 @@ namespace MediaIntegration.Infrastructure.Services.Notifiers
             // Changed rows are ignored; only added or deleted links produce output. RelationId
             // carries the PlayerProfileId.
             ModelListComparer.Compare(old_db_state, new_db_state, RpPlayerProfileToMediaPlanRow.Comparer.Equals,
-                modified_callback: (old_item, new_item) =>
+                on_found_changed: (old_item, new_item) =>
                 {
                     // do nothing, we don't care about changed elements
                 },
-                added_callback: added_item =>
+                on_added: added_item =>
                 {
                     // The entry is created on a user's first change, so users with no changes
                     // never appear.
@@ -83,7 +80,7 @@ namespace MediaIntegration.Infrastructure.Services.Notifiers
                             RelationId = added_item.PlayerProfileId
                         });
                 },
-                deleted_callback: deleted_item =>
+                on_deleted: deleted_item =>
                 {
                     api_user_changes
                         .GetOrAdd(deleted_item.ApiUserId, (i) => new MediaPlansChangedEventParams())

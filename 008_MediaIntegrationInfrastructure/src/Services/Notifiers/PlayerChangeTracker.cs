@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.Threading.Tasks;
 using CommonUtils.Helpers.Collections;
-using CommonUtils.Helpers.StaticHelpers;
 using CommonUtils.Extensions;
 using CommonUtils.Models;
 using Dapper;
@@ -11,9 +10,7 @@ using MediaIntegration.Application.Configs;
 using MediaIntegration.Application.UseCases.Notifications;
 using MediaIntegration.Domain.ApiModels.WebHooks;
 using MediaIntegration.Domain.ApiModels.WebHooks.EventParams;
-using MediaIntegration.Domain.ApiModels.WebHooks.Filters;
 using MediaIntegration.Infrastructure.DataModels.DbTables;
-using MediaIntegration.Infrastructure.DataModels.Pelrodex;
 using MediaIntegration.Infrastructure.Repositories.DbHelpers;
 using MediaIntegration.Infrastructure.Services.Notifiers;
 using MediatR;
@@ -84,7 +81,7 @@ namespace MediaIntegration.Infrastructure.Services.Notifiers
             // Only a change of owner produces events. Other modifications, such as a Stamp-only
             // change, return early and emit nothing.
             ModelListComparer.Compare(old_db_state, new_db_state, PlayerRow.Comparer.Equals,
-                modified_callback: (old_item, new_item) =>
+                on_found_changed: (old_item, new_item) =>
                 {
                     // Ignore Stamp change (tracked by default), only process changes to ApiUserId
                     // Nullable.Equals compares their values if HasValue == true on both sides, or returns true if both are HasValue == false
@@ -101,7 +98,7 @@ namespace MediaIntegration.Infrastructure.Services.Notifiers
                                         .AddedIds
                                         .Add(new_item.Id);
                 },
-                added_callback: added_item =>
+                on_added: added_item =>
                 {
                     // Here only null is skipped. An ApiUserId of 0 is still grouped under key 0.
                     if (!added_item.ApiUserId.HasValue) return;
@@ -110,7 +107,7 @@ namespace MediaIntegration.Infrastructure.Services.Notifiers
                                     .AddedIds
                                     .Add(added_item.Id);
                 },
-                deleted_callback: deleted_item =>
+                on_deleted: deleted_item =>
                 {
                     if (!deleted_item.ApiUserId.HasValue) return;
 

@@ -2,7 +2,6 @@ using CommonUtils.Extensions;
 using CommonUtils.Helpers;
 using CommonUtils.Helpers.Collections;
 using CommonUtils.Models;
-using SelneVia.DbRelatedExtensions;
 using MediaIntegration.Application.Configs;
 using MediaIntegration.Application.UseCases.Notifications;
 using MediaIntegration.Domain.ApiModels.Enums;

@@ -20,7 +20,7 @@ namespace MediaIntegration.API.Controllers.v1.mp
     /// <summary>
     /// Контроллер работы с медиафайлами
     /// </summary>
-    [Authorize(Roles = "GetRadio, AdOne, MediaBox")]
+    [Authorize(Roles = "MelveNor, JalvoLin, MediaBox")]
     // Подсказываем клиенту - что в ответе нам может быть только JSON
     [Produces("application/json")]
     [Route("api/v{version:apiVersion}/mp/[controller]")]
@@ -46,7 +46,7 @@ namespace MediaIntegration.API.Controllers.v1.mp
         /// </summary>
         /// <returns>Список медиафайлов</returns>
         [HttpGet]
-        [Authorize(Roles = "GetRadio, AdOne")]
+        [Authorize(Roles = "MelveNor, JalvoLin")]
         [MapToApiVersion("1.0")]
         [ProducesResponseType(200)]
         [ProducesResponseType(typeof(string), 400)]
@@ -55,7 +55,7 @@ namespace MediaIntegration.API.Controllers.v1.mp
         public async Task<ActionResult<IEnumerable<MediaItemInfo>>> Get()
         {
             // Controller and action Authorize attributes must both pass. This list therefore
-            // narrows access to GetRadio and AdOne, and MediaBox callers cannot use the 1.0 list.
+            // narrows access to MelveNor and JalvoLin, and MediaBox callers cannot use the 1.0 list.
             var result = await _mediator.Send(new ReadMediaItemsCommand(User.Id()));
             return result.GetActionResult();
         }

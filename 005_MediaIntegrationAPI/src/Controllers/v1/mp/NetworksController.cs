@@ -12,7 +12,7 @@ namespace MediaIntegration.API.Controllers.v1.mp
 {
     /// <summary>
     /// Unlike the media plan routes, this one is also served under version 1.1-mb and to the
-    /// ZalreDor role.
+    /// MediaBox role.
     /// </summary>
     [ApiController]
     [ApiVersion("1.0")]
@@ -20,7 +20,7 @@ namespace MediaIntegration.API.Controllers.v1.mp
     [ApiVersion("1.1-mb")]
     [Route("api/v{version:apiVersion}/mp/[controller]")]
     [Produces("application/json")]
-    [Authorize(Roles = "MelveNor, JalvoLin, ZalreDor")]
+    [Authorize(Roles = "MelveNor, JalvoLin, MediaBox")]
     public class NetworksController : ControllerBase
     {
         private readonly IMediator _mediator;

@@ -12,7 +12,7 @@ using Swashbuckle.AspNetCore.Annotations;
 namespace MediaIntegration.API.Controllers.v1.mp
 {
     /// <summary>
-    /// Same version set and roles as NetworksController, including 1.1-mb and ZalreDor.
+    /// Same version set and roles as NetworksController, including 1.1-mb and MediaBox.
     /// </summary>
     [ApiController]
     [ApiVersion("1.0")]
@@ -20,7 +20,7 @@ namespace MediaIntegration.API.Controllers.v1.mp
     [ApiVersion("1.1-mb")]
     [Route("api/v{version:apiVersion}/mp/[controller]")]
     [Produces("application/json")]
-    [Authorize(Roles = "MelveNor, JalvoLin, ZalreDor")]
+    [Authorize(Roles = "MelveNor, JalvoLin, MediaBox")]
     public class SchedulesController : ControllerBase
     {
         private readonly IMediator _mediator;

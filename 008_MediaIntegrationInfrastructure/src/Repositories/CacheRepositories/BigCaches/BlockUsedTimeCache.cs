@@ -94,7 +94,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.BigCach
             var cache_blocks = new Dictionary<string, BlockUsedTimeInfo>();
             foreach (var spot in runtimes)
             {
-                var block_type = spot.BlockType.ToEnum(BlockMediaType.None);
+                var block_type = spot.BlockType.ToEnum(BlockMediaType.Undefined);
                 var block_id = BlockInfoHelper.ConstructBlockId(spot.Date, spot.Hour, block_type, spot.BlockNumber);
                 var internal_block_id = BlockInfoHelper.ConstructInternalBlockFullId(block_id, spot.NetworkId, spot.ScheduleId);
                 // Several spots fall in the same break, so their runtimes are summed per block.

@@ -145,5 +145,13 @@ ORDER BY network_id, schedules_id, date, block_number
             // each enumeration.
             return data.ToList().Select(x => x.ToDto());
         }
+
+        /// <summary>
+        /// The same rows for the plans of every schedule.
+        /// </summary>
+        public static async Task<IEnumerable<MpPosRuntimeDto>> ReadAllMpPosRuntimeAsync(SqlConnection connection, DateTime date_begin, DateTime date_end) {
+            var schedule_ids = (await connection.QueryAsync<int>("SELECT id FROM SCHEDULES")).ToList();
+            return await ReadMpPosRuntimeAsync(connection, schedule_ids, date_begin, date_end);
+        }
     }
 }

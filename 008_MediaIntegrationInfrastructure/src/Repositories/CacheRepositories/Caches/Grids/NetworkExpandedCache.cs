@@ -5,11 +5,8 @@ using CommonUtils.Models.Helpers;
 using Dapper;
 using MediaIntegration.Application.Configs;
 using MediaIntegration.Application.DtoModels;
-using MediaIntegration.Application.DtoModels.ImportModels;
-using MediaIntegration.Domain.Constants;
 using MediaIntegration.Infrastructure.DataModels;
 using MediaIntegration.Infrastructure.DataModels.DbTables;
-using MediaIntegration.Infrastructure.DataModels.TemporaryModels;
 using MediaIntegration.Infrastructure.Repositories.DbHelpers;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.SqlClient;
@@ -37,7 +34,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
         {
         }
 
-        protected override async Task<(List<int> ids_for_update, List<int> ids_for_delete)> CheckDbStateAsync(
+        protected override async Task<(List<int> ids_to_refresh, List<int> ids_to_delete)> CheckDbStateAsync(
             IReadOnlyDictionary<int, CacheItem<NetworkDto>> cache,
             SqlConnection connection,
             System.Data.Common.DbTransaction transaction)

@@ -65,7 +65,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
         /// <param name="connection"></param>
         /// <param name="transaction"></param>
         /// <returns></returns>
-        protected override async Task<(List<int> ids_to_reload, List<int> ids_to_drop)> CheckDbStateAsync(
+        protected override async Task<(List<int> ids_to_refresh, List<int> ids_to_delete)> CheckDbStateAsync(
             IReadOnlyDictionary<int, CacheItem<CovenanteeDto>> cache,
             SqlConnection connection,
             System.Data.Common.DbTransaction transaction
@@ -410,7 +410,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
                 throw new PublicBusinessException($"MediaPlan not found");
 
             // тут проверяем - лочен ли объект
-            bool is_reseller = api_user.Type == ApiUserType.Reseller;
+            bool is_reseller = api_user.Type == ApiUserType.JalvoLin;
 
             // The record lock is taken only for non-reseller users and only when no external
             // transaction exists. Callers that pass a transaction are expected to handle locking

@@ -7,7 +7,6 @@ using DataUtils.Common.Sql;
 using MediaIntegration.Application.Configs;
 using MediaIntegration.Application.DtoModels.ApiAdministration;
 using MediaIntegration.Application.DtoModels.Mp;
-using MediaIntegration.Application.DtoModels.Oper;
 using MediaIntegration.Application.Repositories;
 using MediaIntegration.Domain.ApiModels;
 using MediaIntegration.Domain.ApiModels.Common;
@@ -236,7 +235,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
             // at another plan is rejected.
             foreach (var ctx in spot_models.Where(x => x.Spot.MediaPlanId != media_plan_id))
             {
-                ctx.ErrorType = ReasonType.InvalidData;
+                ctx.ErrorType = ReasonType.WrongMediaPlanId;
             }
             
             if (VirtualGridRepository != null && spot_models.Any())
@@ -262,7 +261,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
                     foreach (var and in spot_models_with_no_errors
                         .Where(x => !allowed_block_ids.Contains(x.Spot.BlockId)))
                     {
-                        and.ErrorType = ReasonType.ChosenBlockIsNotInAnAppropriateSchedule;
+                        and.ErrorType = ReasonType.BlockIsNotExistOrNotAllowed;
                     }
                 }
             }
@@ -280,13 +279,13 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
             );
 
             // Accepted spots that do not appear among the positions reread after commit are
-            // reported as NotSaved.
+            // reported as CommitError.
             var missing_spots = SpotHelper.FindRejectedSpots(
                 spot_models.Where(x => !x.HasError).Select(x => x.Spot),
                 updated_items);
             foreach (var missing_spot in missing_spots)
             {
-                rejected_items.Add(new RejectedItem<Spot>(missing_spot, ReasonType.NotSaved, null));
+                rejected_items.Add(new RejectedItem<Spot>(missing_spot, ReasonType.CommitError, null));
             }
 
             return new GroupUpdateResult<Spot>
@@ -550,7 +549,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
                 // spots can still use that time.
                 if (grid_block_info.ReservedTime + spot_model.BlockReservedTimeChangeMs > grid_block_info.BlockDuration)
                 {
-                    spot_model.ErrorType = ReasonType.NotEnoughTimeInTheBlock;
+                    spot_model.ErrorType = ReasonType.BlockHasNotEnoughFreeTime;
                     continue;
                 }
 
@@ -724,7 +723,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
                 return false;
             }
 
-            spot_model.ErrorType = ReasonType.InvalidDate;
+            spot_model.ErrorType = ReasonType.WrongPlacementDate;
             spot_model.ErrorMessage = $"Available interval: from '{min_time:g}' to '{max_time:g}'";
 
             return true;
@@ -763,12 +762,12 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
                 return true;
             }
 
-            spot_model.ErrorType = ReasonType.TimeBlockNotFound;
+            spot_model.ErrorType = ReasonType.BlockNotFound;
 
             return false;
         }
 
-        protected override async Task<(List<int> different, List<int> not_in_db)> CheckDbStateAsync(
+        protected override async Task<(List<int> ids_to_refresh, List<int> ids_to_delete)> CheckDbStateAsync(
             IReadOnlyDictionary<int, CacheItem<MediaPlanDto>> cache, SqlConnection connection, DbTransaction transaction)
         {
             var db_stamp_only_items = await ReadDbStampOnlyItemsAsync(cache.Keys, connection, transaction);

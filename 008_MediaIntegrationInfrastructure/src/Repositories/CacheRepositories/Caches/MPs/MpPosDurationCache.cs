@@ -85,10 +85,10 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
                                                                                     FROM mp_mediaplan_scheds AS mp_sch
                                                                                     WHERE mp_sch.schedule_id = @schedule_id
                                                                                       AND mp_sch.mediaplan_id = mp.id)))
-            ", new { schedule_id, dates })
+            ", new { schedule_id, dates }))
                 .Select(x => x.ToDto())
                 .GroupBy(x => x.Date)
-                .ToDictionary(gr => gr.Key, gr => gr.ToList()));
+                .ToDictionary(gr => gr.Key, gr => gr.ToList());
 
             return dtos_by_dates;
         }

@@ -123,7 +123,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
         /// if its base cost or step lists differ. Cached ids with no row in the database count as
         /// removed.
         /// </summary>
-        protected override async Task<(List<int> changed_ids, List<int> removed_ids)> CheckDbStateAsync(
+        protected override async Task<(List<int> ids_to_refresh, List<int> ids_to_delete)> CheckDbStateAsync(
             IReadOnlyDictionary<int, CacheItem<TariffScaleDto>> cache,
             SqlConnection connection,
             DbTransaction transaction)

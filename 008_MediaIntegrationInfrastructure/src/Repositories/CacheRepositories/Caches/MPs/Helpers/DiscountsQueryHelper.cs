@@ -53,7 +53,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
         public static async Task<Dictionary<int, List<MpUsedDiscountDto>>> ReadMpUsedDiscountsAsync(
             List<int> mp_ids,
             SqlConnection connection,
-            DbTransaction transaction)
+            DbTransaction transaction = null)
         {
             // The ids parameter is passed, but the query has no filter on it, so discounts for
             // every media plan are read.

@@ -569,8 +569,8 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
         }
 
         /// <summary>
-        /// Releases grid reservations that have run out: plans in GridReserve whose reserv_from
-        /// plus reserv_term hours lies before now move to Computing and their reservation fields
+        /// Releases grid reservations that have run out: plans in Reserved whose reserv_from
+        /// plus reserv_term hours lies before now move to New and their reservation fields
         /// are cleared. Returns the ids released.
         /// </summary>
         public static async Task<List<int>> ResetMediaPlansFromReserveAsync(SqlConnection connection)
@@ -615,8 +615,8 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
                 ", new
             {
                 time_offset = (int)(2 * 60), // 2 minutes
-                old_status = MediaPlanStatus.GridReserve,
-                new_status = MediaPlanStatus.Computing,
+                old_status = MediaPlanStatus.Reserved,
+                new_status = MediaPlanStatus.New,
                 datetime = DateTime.Now,
                 version = 0
             });

@@ -1,6 +1,5 @@
 using MediaIntegration.Application.DtoModels;
 using System.Collections.Generic;
-using MediaIntegration.Domain.Mp.Xml;
 using MediaIntegration.Application.DtoModels.Mp;
 
 namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.MPs.Helpers

@@ -1,4 +1,3 @@
-using MediaIntegration.Domain.Model.MediaPlan;
 using MediaIntegration.Application.DtoModels.Mp;
 using System.Collections.Generic;
 

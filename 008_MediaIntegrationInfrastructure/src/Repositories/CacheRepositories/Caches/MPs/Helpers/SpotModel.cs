@@ -19,7 +19,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
 		public string ErrorMessage { get; set; }
 		/// <summary>
 		/// When the block id cannot be parsed, DateWithHour, BlockType and BlockNumber keep their
-		/// defaults and ErrorType becomes General, so HasError is true.
+		/// defaults and ErrorType becomes WrongBlockId, so HasError is true.
 		/// </summary>
 		public SpotModel(Spot spot, short position_in_block)
 		{
@@ -36,7 +36,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
 			}
 			else
 			{
-				ErrorType = ReasonType.General;
+				ErrorType = ReasonType.WrongBlockId;
 			}
 		}
 	}

@@ -15,12 +15,11 @@ using MediaIntegration.Infrastructure.DataModels.DbTables;
 using MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches;
 using MediaIntegration.Infrastructure.Repositories.DbHelpers;
 
-namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.BigCaches
+namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.Grids
 {
-    public class GridCache : BaseTrackableCache<GridDto>
+    public class GridIncludeGridDayCache : BaseTrackableCache<GridDto>
     {
-        public override string CacheName { get => "GridCache"; }
-        private readonly VirtualGridCache _virtualGridCache;
+        public override string CacheName { get => "GridIncludeGridDayCache"; }
 
         /// <summary>
         /// A change in any of these tables marks the cache as possibly stale.
@@ -38,25 +37,15 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.BigCach
             PelrodexTable.PlayBlocks
         };
 
-        public GridCache(
+        public GridIncludeGridDayCache(
             ApiServiceConfig config, 
             IMapper mapper, 
-            VirtualGridCache virtual_grid_cache,
             IDbTableRowChangeChecker table_change_checker) : base(config, mapper, table_change_checker, DependentTables)
         {
-            _virtualGridCache = virtual_grid_cache;
-            // Grids may be legitimately absent, so an empty result is not treated as a failed
-            // load.
+            // The stamp read finds every linked grid by itself, so the check runs even while the
+            // cache is empty, and grids stay cached however long nobody asks for them.
             IgnoreZeroCountCheck = true;
             IgnoreModelLifeTime = true;
-        }
-
-        protected override void OnCacheHasChanges()
-        {
-            base.OnCacheHasChanges();
-            // The virtual grid cache is rebuilt from the full local set, blocking until it
-            // finishes, each time this cache changes.
-            _virtualGridCache.RebuildCacheAsync(GetAllLocals()).ConfigureAwait(false).GetAwaiter().GetResult();
         }
 
 
@@ -65,7 +54,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.BigCach
         /// in their days, clock positions, clocks or blocks) and the cached ids that no longer
         /// exist there.
         /// </summary>
-        protected override async Task<(List<int>,List<int>)> CheckDbStateAsync(IReadOnlyDictionary<int, CacheItem<GridDto>> cache, Microsoft.Data.SqlClient.SqlConnection connection, System.Data.Common.DbTransaction transaction)
+        protected override async Task<(List<int> ids_to_refresh, List<int> ids_to_delete)> CheckDbStateAsync(IReadOnlyDictionary<int, CacheItem<GridDto>> cache, Microsoft.Data.SqlClient.SqlConnection connection, System.Data.Common.DbTransaction transaction)
         {
             var read_db_stamp_items = await ReadDbStampOnlyItemsAsync(cache.Keys, connection, transaction);
             // The joins can give more than one row per grid id, so only the first row for each id
@@ -166,7 +155,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.BigCach
             
             // Days are read only for grid ids that came back from the grid query, so days of grids
             // without a network, schedule or API user link are never loaded.
-            var grid_days = await ReadDayClocksWithBlocksFromDbAsync(grid_days_query, grid_dictionary.Keys, connection, transaction);
+            var grid_days = await ReadDayClocksWithBlocksFromDbAsync(Mapper, grid_days_query, grid_dictionary.Keys, connection, transaction);
             foreach (var grid_day in grid_days)
             {
                 if (grid_dictionary.TryGetValue(grid_day.GridId, out var grid))
@@ -187,7 +176,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.BigCach
         }
 
       
-        private async Task<IEnumerable<GridDayDto>> ReadDayClocksWithBlocksFromDbAsync(string query, IEnumerable<int> ids, Microsoft.Data.SqlClient.SqlConnection connection, System.Data.Common.DbTransaction transaction)
+        internal static async Task<IEnumerable<GridDayDto>> ReadDayClocksWithBlocksFromDbAsync(IMapper mapper, string query, IEnumerable<int> ids, Microsoft.Data.SqlClient.SqlConnection connection, System.Data.Common.DbTransaction transaction)
         {
             GRID_DAYS MapParams(GRID_DAYS d, GRID_CLOCK_POS cp, GRID_CLOCKS c, GRID_BLOCKS b, PLAY_BLOCKS pb)
             {
@@ -223,7 +212,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.BigCach
                     return d;
                 }).OrderBy(x => x.id);
 
-            return Mapper.Map<IEnumerable<GridDayDto>>(db_grid_days);
+            return mapper.Map<IEnumerable<GridDayDto>>(db_grid_days);
         }
 
 
