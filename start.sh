@@ -10,7 +10,7 @@ ROOT="$(cd "$(dirname "$0")" && pwd)"
 SQLSERVER_STANDIN_PORT="${SQLSERVER_STANDIN_PORT:-14330}"
 SOLROVAN_STANDIN_PORT="${SOLROVAN_STANDIN_PORT:-5081}"
 API_PORT="${API_PORT:-5080}"
-RUN_DIR="$ROOT/.run"
+RUN_DIR="${RUN_DIR:-$ROOT/.run}"
 ARTIFACTS="$RUN_DIR/build"
 
 SQL_FILES=("$ROOT/008_MediaIntegrationInfrastructure/sql/pelrodex.sql")

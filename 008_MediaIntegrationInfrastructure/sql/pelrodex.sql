@@ -145,6 +145,7 @@ CREATE TABLE PH (
     Freq int NOT NULL,
     SmplSize int NOT NULL,
     ModifyDate datetime NOT NULL DEFAULT (getdate()),
+    AddDate datetime NOT NULL DEFAULT (getdate()),
     Deleted int NOT NULL,
     StartThis int NOT NULL,
     Archive int NOT NULL,

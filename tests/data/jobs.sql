@@ -227,3 +227,28 @@ INSERT INTO dmdb_Player_PlayerProfile (playerId, playerProfileId) VALUES (1, 3) 
 INSERT INTO dmdb_Player_PlayerProfile (playerId, playerProfileId) VALUES (2, 4)  -- 2
 INSERT INTO dmdb_Player_PlayerProfile (playerId, playerProfileId) VALUES (4, 5)  -- 3
 GO
+
+-- ---------------------------------------------------------------- issue 15: web hooks
+-- 'Hooks at start' (key-hooks-start, MelveNor, no network): the test fixture gives it a hook before the program starts,
+-- so that the ServiceRestarted of the start reaches it.
+INSERT INTO USERS (Login, password) VALUES ('hooks-start', 'hooks-start-pw')
+GO
+INSERT INTO mp_covenantees (users_id, name) SELECT id, 'Hooks at start' FROM USERS WHERE Login = 'hooks-start'
+GO
+INSERT INTO ApiUsers (name, type, apiKey, covenanteeId) SELECT 'Hooks at start', 1, 'key-hooks-start', id FROM mp_covenantees WHERE name = 'Hooks at start'
+GO
+
+-- ---------------------------------------------------------------- issue 12: media plans
+-- 'MelveNor strict' (key-melvenor-strict, MelveNor): network 1, schedule 1 (scale 1); its changeMediaPlanStatusMap lets a
+-- New plan go only to Agreed (the map's other statuses keep the default: every status).
+INSERT INTO USERS (Login, password) VALUES ('melvenor-strict', 'melvenor-strict-pw')
+GO
+INSERT INTO mp_covenantees (users_id, name) SELECT id, 'MelveNor strict' FROM USERS WHERE Login = 'melvenor-strict'
+GO
+INSERT INTO ApiUsers (name, type, apiKey, details, covenanteeId, networkId, configJson, deleted)
+    SELECT 'MelveNor strict', 1, 'key-melvenor-strict', 'mp partner with a status map', id, 1,
+    '{"apiConfig":{"permissions":{"changeMediaPlanStatusMap":{"New":["Agreed"]}}},"allowedBlocks":"AllMedia"}', 0
+    FROM mp_covenantees WHERE name = 'MelveNor strict'
+GO
+INSERT INTO ApiUser_Schedules (apiUserId, scheduleId, tariffScaleId) SELECT id, 1, 1 FROM ApiUsers WHERE apiKey = 'key-melvenor-strict'
+GO

@@ -232,6 +232,7 @@ namespace MediaIntegration.Infrastructure.DataModels
 		public int Freq { get; set; }
 		public int SmplSize { get; set; }
 		public DateTime ModifyDate { get; set; }
+		public DateTime AddDate { get; set; }
 		public int Deleted { get; set; }
 		public int StartThis { get; set; }
 		public int Archive { get; set; }

@@ -34,6 +34,7 @@ namespace MediaIntegration.Infrastructure.MapProfiles
             this.CreateMap<PhDto, MediaItemInfo>()
                 .IncludeBase<PhDto, MediaItem>()
                 .ForMember(d => d.LastModified, o => o.MapFrom(s => s.ModifyDate))
+                .ForMember(d => d.Created, o => o.MapFrom(s => s.AddDate))
                 .ForMember(d => d.Status, o => o.MapFrom(ph => ph.GetStatus()))
                 .ForMember(d => d.Runtime, o => o.MapFrom(s => s.RuntimeMs));
 

@@ -10,10 +10,11 @@ namespace MediaIntegration.Infrastructure.MapProfiles
     {
         public RpDomainProfile()
         {
-            // The DTO stores the player's name in ExtName, and Player maps back into it at 33.
+            // The DTO stores the player's name in ExtName, and Player maps back into it at 34.
             CreateMap<PlayerDto, PlayerInfo>()
                 .ForMember(d => d.Name, o => o.MapFrom(s => s.ExtName))
-                .ForMember(d => d.LastSync, o => o.MapFrom(s => s.LastSync));
+                .ForMember(d => d.LastSync, o => o.MapFrom(s => s.LastSync))
+                .ForMember(d => d.ComputerName, o => o.MapFrom(s => s.RemoteName));
 
             CreateMap<PlayerProfileDto, PlayerProfile>()
                 .ForMember(d => d.PathToRootId, o => o.MapFrom(s => s.PathToRootId));

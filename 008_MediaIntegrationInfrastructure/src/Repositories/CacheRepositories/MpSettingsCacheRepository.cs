@@ -98,17 +98,19 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
         {
             var result = await _mpSettingsCache.GetAsync(DISABLE_EQUALS_MEDIA_PLAN_NAME_CHECK_STR, connection, transaction);
 
-            // This key disables the name check, so the default false keeps the uniqueness check
-            // active.
+            // This key disables the name check, while the value given back tells whether to check:
+            // without the key the uniqueness check stays active, and a stored true turns it off.
             if (result == null)
                 return new Setting<bool>()
                 {
                     Enabled = true,
                     Name = DISABLE_EQUALS_MEDIA_PLAN_NAME_CHECK_STR,
-                    Value = false
+                    Value = true
                 };
 
-            return MpSettingDtoToSetting<bool>(result);
+            var setting = MpSettingDtoToSetting<bool>(result);
+            setting.Value = !setting.Value;
+            return setting;
         }
 
         public async Task<MpSettings> GetMpSettings(SqlConnection connection = null, DbTransaction transaction = null)

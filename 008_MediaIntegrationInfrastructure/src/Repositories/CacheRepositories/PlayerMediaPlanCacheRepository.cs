@@ -31,6 +31,8 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
     {
         private readonly MpIncludePlayerMpPosCache _mpIncludeMpPosCache;
 
+        private readonly CovenanteeIncludePlayerMpCache _covenanteeCache;
+
         private readonly ApiServiceConfig _config;
         
         public PlayerMediaPlanCacheRepository(
@@ -40,6 +42,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
             ApiServiceConfig config) : base(api_user_cache, covenantee_cache, mp_include_mp_pos_cache)
         {
             _mpIncludeMpPosCache = mp_include_mp_pos_cache;
+            _covenanteeCache = covenantee_cache;
             
             _config = config;
         }
@@ -314,6 +317,8 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
             await connection.OpenAsync();
 
             await using var transaction = await connection.BeginTransactionAsync();
+
+            var media_plan_id = 0;
             
             try
             {
@@ -323,7 +328,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
                 // checks access to the new plan inside the same transaction.
                 var result_media_plan = await CreateMediaPlanAsync(api_client_id, media_plan_full_dto.MediaPlan, interval, check_unique_name, connection, transaction);
                 
-                var media_plan_id = result_media_plan.Id;
+                media_plan_id = result_media_plan.Id;
                 
                 // Every spot's Id is set to the new media plan id before the spots are saved, so
                 // any Id sent by the caller is overwritten.
@@ -356,6 +361,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
             catch (Exception)
             {
                 await transaction.RollbackAsync();
+                RemoveFromCaches(api_user.CovenanteeId.Value, media_plan_id);
                 throw;
             }
         }
@@ -434,8 +440,19 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
             catch (Exception)
             {
                 await transaction.RollbackAsync();
+                RemoveFromCaches(api_user.CovenanteeId.Value, mediaplan_id);
                 throw;
             }
+        }
+
+        /// <summary>
+        /// The steps inside a rolled back transaction have already put their plan into the caches;
+        /// dropping it there makes the next read come from the database.
+        /// </summary>
+        private void RemoveFromCaches(int covenantee_id, int media_plan_id)
+        {
+            _covenanteeCache.RemoveFromCache(covenantee_id);
+            _mpIncludeMpPosCache.RemoveFromCache(media_plan_id);
         }
     }
 }

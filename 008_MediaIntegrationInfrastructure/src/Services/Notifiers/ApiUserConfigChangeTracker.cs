@@ -35,7 +35,8 @@ namespace MediaIntegration.Infrastructure.Services.Notifiers
             PelrodexTable.ApiUserHooks,
             PelrodexTable.ApiUserSchedules,
             PelrodexTable.ApiUsersPlayBlocks,
-            PelrodexTable.AttributeValues
+            PelrodexTable.AttributeValues,
+            PelrodexTable.ApiUserAttribVals
         };
 
         public override string DbCheckerName { get; } = "ApiUserConfigChangeTracker";

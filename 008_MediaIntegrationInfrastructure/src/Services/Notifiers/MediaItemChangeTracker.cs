@@ -31,7 +31,7 @@ namespace MediaIntegration.Infrastructure.Services.Notifiers
         public MediaItemChangeTracker(ApiServiceConfig config,
             IDbTableRowChangeChecker table_change_checker,
             IMediator mediator) : base(config, table_change_checker, mediator,
-                new PelrodexTable[] { PelrodexTable.Ph })
+                new PelrodexTable[] { PelrodexTable.Ph, PelrodexTable.PhToAttributeValues })
         {
 
         }

@@ -25,7 +25,7 @@ namespace MediaIntegration.Application.DtoModels.Mp.FilterHelpers
             // The name prefix is matched against ExtName, not a Name property, ignoring case.
             if (!string.IsNullOrEmpty(filter_params.NameStartWith))
             {
-                players = players.Where(x => x.ExtName.ToUpperInvariant()
+                players = players.Where(x => x.ExtName != null && x.ExtName.ToUpperInvariant()
                     .StartsWith(filter_params.NameStartWith.ToUpperInvariant()));
             }
 

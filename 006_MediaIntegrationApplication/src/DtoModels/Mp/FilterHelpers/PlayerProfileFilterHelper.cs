@@ -32,13 +32,13 @@ namespace MediaIntegration.Application.DtoModels.Mp.FilterHelpers
 
             if (!string.IsNullOrEmpty(filter_params.AddressStartWith))
             {
-                profiles = profiles.Where(x => x.Address.ToUpperInvariant()
+                profiles = profiles.Where(x => x.Address != null && x.Address.ToUpperInvariant()
                     .StartsWith(filter_params.AddressStartWith.ToUpperInvariant()));
             }
 
             if (!string.IsNullOrEmpty(filter_params.PathToRootIdStartWith))
             {
-                profiles = profiles.Where(x => x.PathToRootId.ToUpperInvariant()
+                profiles = profiles.Where(x => x.PathToRootId != null && x.PathToRootId.ToUpperInvariant()
                     .StartsWith(filter_params.PathToRootIdStartWith.ToUpperInvariant()));
             }
 

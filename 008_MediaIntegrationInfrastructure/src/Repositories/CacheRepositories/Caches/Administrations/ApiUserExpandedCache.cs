@@ -30,6 +30,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
             PelrodexTable.ApiUserSchedules,
             PelrodexTable.ApiUsersPlayBlocks,
             PelrodexTable.AttributeValues,
+            PelrodexTable.ApiUserAttribVals,
         };
 
         public override string CacheName { get; } = "ApiUserExpandedCache";

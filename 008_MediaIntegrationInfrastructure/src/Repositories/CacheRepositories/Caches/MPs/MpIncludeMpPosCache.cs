@@ -183,6 +183,11 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
             var updated_mp = await MediaPlanQueryHelper
                 .GetMediaPlanExtendedAsync(
                     Mapper, media_plan_id, connection_proxy.Instance, connection_proxy.Transaction);
+            // The reread has no discounts: they are read as ReadDbItemsAsync reads them, so the
+            // costs below and the cached plan keep them.
+            if ((await DiscountsQueryHelper.ReadMpUsedDiscountsAsync(new List<int> { media_plan_id },
+                    connection_proxy.Instance, connection_proxy.Transaction)).TryGetValue(media_plan_id, out var used_discounts))
+                updated_mp.UsedDiscounts = used_discounts;
 
             AddToTempCache(updated_mp);
             CovenanteeIncludeMpCache.UpdateLocalMediaPlan(updated_mp);
@@ -586,10 +591,15 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
                 .Distinct()
                 .ToList();
 
-            // Phonograms with no PhId, or whose PhId no added or updated spot uses, are deleted.
-            // This also covers items still referenced by positions outside the requested window.
+            // Phonograms with no PhId, or whose PhId no added or updated spot uses, are deleted,
+            // unless a position left as it is (e.g. outside the requested window) still uses them.
+            var kept_plan_numbers = media_plan.MpPositions
+                .Where(mp_pos => mp_pos_config.ToUpdate.All(x => x.Spot.Id != mp_pos.Id))
+                .Select(mp_pos => mp_pos.PlanNumber)
+                .ToList();
+
             foreach (var old_mp_phonogram in media_plan.MpPhonograms.Where(
-                mp_ph => !mp_ph.PhId.HasValue || !new_ph_ids.Contains(mp_ph.PhId.Value)))
+                mp_ph => (!mp_ph.PhId.HasValue || !new_ph_ids.Contains(mp_ph.PhId.Value)) && !kept_plan_numbers.Contains(mp_ph.PlanNumber)))
             {
                 mp_ph_update_query_config.ToDelete.Add(old_mp_phonogram.Id);
             }

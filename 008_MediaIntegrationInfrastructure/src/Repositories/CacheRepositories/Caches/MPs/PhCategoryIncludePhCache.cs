@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
@@ -131,8 +132,8 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
         {
             await using var connection = new SqlConnection(Config.PelrodexConnectionString);
             await connection.ExecuteAsync(
-                "UPDATE PH SET Name = @Name, Type = @Type, Duration = @Duration WHERE id = @Id;",
-                new { ph_dto.Name, Type = (int)ph_dto.Type, ph_dto.Duration, ph_dto.Id });
+                "UPDATE PH SET Name = @Name, Type = @Type, Duration = @Duration, ModifyDate = @ModifyDate WHERE id = @Id;",
+                new { ph_dto.Name, Type = (int)ph_dto.Type, ph_dto.Duration, ModifyDate = DateTime.Now, ph_dto.Id });
         }
 
         /// <summary>

@@ -39,7 +39,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
 
         /// <summary>
         /// Adds the spots to the plan: the plan's spots already in the time range are saved again
-        /// with them, so the update keeps them.
+        /// with them, in their order in the block, so the update keeps them as they are.
         /// </summary>
         public async Task<GroupUpdateResult<Spot>> AddMpSpots(
             ApiUserDto api_user,
@@ -50,8 +50,11 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
             DateTime max_time)
         {
             var old_spots = await GetMpSpots(api_user, media_plan_id, min_time, max_time, null, null);
+            var mp = await GetAsync(media_plan_id);
 
-            return await UpdateMpSpots(api_user, schedule_id, media_plan_id, old_spots.Concat(spots).ToList(), min_time, max_time);
+            return await UpdateMpSpots(api_user, schedule_id, media_plan_id,
+                old_spots.OrderBy(x => mp.MpPositions.FirstOrDefault(mp_pos => mp_pos.Id == x.Id)?.BlockNumber).Concat(spots).ToList(),
+                min_time, max_time);
         }
     }
 }
