@@ -108,6 +108,8 @@ namespace MediaIntegration.Tests.Jobs
             Refused(HttpMethod.Put, PLANS, new { id = 0, name = "h14 no id" }, "'Id' must not be empty.");
             // Another MediaBox user's covenantee does not see the plan.
             int id = CreatePlan("h14 mine");
+            string name = (string)Ok(HttpMethod.Get, $"{PLANS}/{id}")["name"];
+            Refused(HttpMethod.Post, PLANS, new { name, scheduleId = 2, status = "New" }, $"MediaPlan with the name '{name}' already exists");
             Refused(HttpMethod.Put, PLANS, new { id, name = "h14 theirs" }, $"MediaPlan with id: {id} not found", "key-mediabox-2");
         }
 
@@ -301,6 +303,8 @@ namespace MediaIntegration.Tests.Jobs
             Refused(HttpMethod.Get, $"{PLANS}/{mp_plan_id}", null, "not found");
             Refused(HttpMethod.Get, $"{PLANS}/{mp_plan_id}/Spots", null, "not found");
             Refused(HttpMethod.Get, $"{PLANS}/{mp_plan_id}/ToPlayerAndProfiles", null, "Mediaplan not found");
+            // Names are unique within a kind only.
+            Ok(HttpMethod.Post, PLANS, new { name = $"h14 mp {tag}", scheduleId = 2, status = "New" }, HttpStatusCode.Created);
         }
     }
 }

@@ -51,7 +51,7 @@ namespace MediaIntegration.Infrastructure.Services.Brains
         private DateTime GetNextStartDateTime()
         {
             var date = DateTime.Today.AddDays(1);
-            // Next(60, 240) gives 60 to 239 minutes, so tomorrow between 01:00 and 04:59.
+            // Next(60, 240) gives 60 to 239 minutes, so tomorrow between 01:00 and 03:59.
             return date.AddMinutes(_random.Next(60, 240));
         }
     }
