@@ -3,14 +3,17 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Dapper;
+using MediaIntegration.Application.DtoModels.ApiAdministration;
+using MediaIntegration.Domain.ApiModels.Enums;
+using MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.MPs.Helpers;
 using MediaIntegration.Tests.Fixtures;
 using Microsoft.Data.SqlClient;
 using Xunit;
 
 namespace MediaIntegration.Tests
 {
-    /// <summary>The SQL engine side of the SQL Server stand-in: the T-SQL batches of MediaPlanQueryHelper (R1-R3 as in the
-    /// code, R7 and R18 with their layout condensed) on the pelrodex.sql schema, through the real SqlClient and Dapper.</summary>
+    /// <summary>The SQL engine side of the SQL Server stand-in: the T-SQL batches of MediaPlanQueryHelper (R1-R3 and R18
+    /// through its own methods, R7 with its layout condensed) on the pelrodex.sql schema, through the real SqlClient and Dapper.</summary>
     [Collection(SqlServerCollection.Name)]
     public class SqlServerStandInEngineTests
     {
@@ -38,79 +41,33 @@ namespace MediaIntegration.Tests
             return (plan_id, covenantee_id);
         }
 
-        // R1-R3: statements split by new lines only, DECLARE from a subquery, IF EXISTS ... ELSE, DATEDIFF, string +
-        private const string CheckUnlock = @"
-                DELETE
-                FROM locked_objects
-                WHERE DATEDIFF(second, last_update, GETDATE()) > @time_offset
-
-                DECLARE @obj_name NVARCHAR(1024) = (SELECT (name + '_' + CONVERT(NVARCHAR, id))
-                              FROM mp_mediaplans
-                              WHERE id = @media_plan_id);
-
-                SELECT COUNT(*)
-                FROM locked_objects
-                WHERE obj_name = @obj_name
-            ";
-
-        private const string SetLock = @"
-                --check leak
-                DELETE
-                FROM locked_objects
-                WHERE DATEDIFF(second, last_update, GETDATE()) > @time_offset
-
-                DECLARE @obj_name NVARCHAR(1024) = (SELECT (name + '_' + CONVERT(NVARCHAR, id))
-                              FROM mp_mediaplans
-                              WHERE id = @media_plan_id);
-
-                IF exists(SELECT *
-                          FROM locked_objects
-                          WHERE obj_name = @obj_name)
-                    BEGIN
-                        UPDATE locked_objects 
-                        SET last_update=GETDATE(), owner_name=@owner_name + CONVERT (NVARCHAR, GETDATE()) 
-                        WHERE obj_name = @obj_name
-                    END
-                ELSE
-                    BEGIN
-                        INSERT INTO locked_objects (obj_name, last_update, owner_name) 
-                        VALUES (@obj_name, GETDATE(), @owner_name + CONVERT (NVARCHAR, GETDATE()))
-                    END
-            ";
-
-        private const string ResetLock = @"
-                DECLARE @obj_name NVARCHAR(1024) = (SELECT (name + '_' + CONVERT(NVARCHAR, id))
-                              FROM mp_mediaplans
-                              WHERE id = @media_plan_id);
-
-                DELETE
-                FROM locked_objects
-                WHERE obj_name=@obj_name
-            ";
-
         [Fact]
         public async Task Lock_batches_take_refresh_expire_and_release_the_plan_lock()
         {
             await using var connection = _sql.Connection();
             string name = Unique("lock");
             var (plan_id, _) = await CreatePlanAsync(connection, name, 1, 1);
-            var args = new { media_plan_id = plan_id, time_offset = 120, owner_name = "ApiUser(7)_" };
-            Assert.Equal(0, await connection.ExecuteScalarAsync<int>(CheckUnlock, new { args.media_plan_id, args.time_offset }));
+            var api_user = new ApiUserDto { Id = 7 };
+            const string COUNT = "SELECT COUNT(*) FROM locked_objects WHERE obj_name = @obj";
+            var obj = new { obj = $"{name}_{plan_id}" };
+            Assert.True(await MediaPlanQueryHelper.CheckMediaPlanDbObjectUnlockAsync(plan_id, connection));
 
-            await connection.ExecuteAsync(SetLock, args);
-            await connection.ExecuteAsync(SetLock, args);  // the existing lock is refreshed, not doubled
-            Assert.Equal(1, await connection.ExecuteScalarAsync<int>(CheckUnlock, new { args.media_plan_id, args.time_offset }));
-            string owner = await connection.QuerySingleAsync<string>("SELECT owner_name FROM locked_objects WHERE obj_name = @obj", new { obj = $"{name}_{plan_id}" });
+            await MediaPlanQueryHelper.SetMediaPlanDbObjectLockAsync(api_user, plan_id, connection);
+            await MediaPlanQueryHelper.SetMediaPlanDbObjectLockAsync(api_user, plan_id, connection);  // the existing lock is refreshed, not doubled
+            Assert.False(await MediaPlanQueryHelper.CheckMediaPlanDbObjectUnlockAsync(plan_id, connection));
+            Assert.Equal(1, await connection.ExecuteScalarAsync<int>(COUNT, obj));
+            string owner = await connection.QuerySingleAsync<string>("SELECT owner_name FROM locked_objects WHERE obj_name = @obj", obj);
             Assert.StartsWith("ApiUser(7)_", owner);
             Assert.True(owner.Length > "ApiUser(7)_".Length);
 
             // a lock older than the offset counts as expired and goes
-            await connection.ExecuteAsync("UPDATE locked_objects SET last_update = DATEADD(second, -121, GETDATE()) WHERE obj_name = @obj", new { obj = $"{name}_{plan_id}" });
-            Assert.Equal(0, await connection.ExecuteScalarAsync<int>(CheckUnlock, new { args.media_plan_id, args.time_offset }));
+            await connection.ExecuteAsync("UPDATE locked_objects SET last_update = DATEADD(second, -121, GETDATE()) WHERE obj_name = @obj", obj);
+            Assert.True(await MediaPlanQueryHelper.CheckMediaPlanDbObjectUnlockAsync(plan_id, connection));
+            Assert.Equal(0, await connection.ExecuteScalarAsync<int>(COUNT, obj));
 
-            await connection.ExecuteAsync(SetLock, args);
-            await connection.ExecuteAsync(ResetLock, new { media_plan_id = plan_id });
-            Assert.Equal(0, await connection.ExecuteScalarAsync<int>(CheckUnlock, new { args.media_plan_id, args.time_offset }));
+            await MediaPlanQueryHelper.SetMediaPlanDbObjectLockAsync(api_user, plan_id, connection);
+            await MediaPlanQueryHelper.ResetMediaPlanDbObjectLockAsync(plan_id, connection);
+            Assert.True(await MediaPlanQueryHelper.CheckMediaPlanDbObjectUnlockAsync(plan_id, connection));
         }
 
         [Fact]
@@ -164,7 +121,7 @@ namespace MediaIntegration.Tests
         [Fact]
         public async Task Update_output_into_table_variable_from_join_resets_expired_reserves()
         {
-            const int reserved = 8, released = 9;
+            const int reserved = (int)MediaPlanStatus.Reserved, released = (int)MediaPlanStatus.New;
             await using var connection = _sql.Connection();
             var (expired, covenantee_id) = await CreatePlanAsync(connection, Unique("exp"), reserved, 1, DateTime.Now.AddHours(-3), 2);
             var (current, _) = await CreatePlanAsync(connection, Unique("cur"), reserved, 1, DateTime.Now.AddHours(-1), 2);
@@ -173,21 +130,7 @@ namespace MediaIntegration.Tests
             await connection.ExecuteAsync(@"INSERT INTO mp_positions (mediaplans_id, users_id, date, block_number, plan_number, version, type, position, placementMethod, sort_position)
                 SELECT id, users_id, begin_date, 1, 1, 5, 1, 0, 0, 0 FROM mp_mediaplans WHERE id IN @ids", new { ids = new[] { expired, current } });
 
-            var ids = (await connection.QueryAsync<int>(@"
-                    DELETE FROM locked_objects WHERE DATEDIFF(second, last_update, GETDATE()) > @time_offset;
-                    DECLARE @id_updated table(id int NOT NULL);
-                    UPDATE mp_mediaplans  
-                    SET prev_status = @old_status, status = @new_status, reserv_from = NULL, reserv_term = NULL 	
-                    OUTPUT INSERTED.id AS id INTO @id_updated
-                    FROM mp_mediaplans as mp
-	                    INNER JOIN ApiUsers as api ON api.covenanteeId = mp.covenantees_id
-	                    LEFT OUTER JOIN locked_objects as lock ON lock.obj_name = (SELECT (mp.name + '_' + CONVERT(NVARCHAR, mp.id)))
-                    WHERE obj_name IS NULL AND status = @old_status AND reserv_term != 2147483647 AND (DATEADD(HOUR,reserv_term,reserv_from)) < @datetime;
-                    UPDATE mp_positions SET version = @version
-                    FROM mp_positions as pos INNER JOIN @id_updated as ids ON pos.mediaplans_id = ids.id
-                    WHERE version <> @version;
-                    SELECT id FROM @id_updated;",
-                new { time_offset = 120, old_status = reserved, new_status = released, datetime = DateTime.Now, version = 0 })).ToList();
+            var ids = await MediaPlanQueryHelper.ResetMediaPlansFromReserveAsync(connection);
 
             Assert.Equal(new[] { expired }, ids);
             var plans = (await connection.QueryAsync<(int id, int status, int? prev_status, DateTime? reserv_from, int version)>(

@@ -127,10 +127,15 @@ namespace MediaIntegration.Tests.Fixtures
             public void Post(WebHookNotification notification) => Posted.Enqueue(notification);
         }
 
-        public HttpResponseMessage Get(string uri, string api_key)
+        public HttpResponseMessage Get(string uri, string api_key) => Send(HttpMethod.Get, uri, api_key);
+
+        /// <summary>A call with the integration key; a body that is no HttpContent goes as JSON.</summary>
+        public HttpResponseMessage Send(HttpMethod method, string uri, string api_key, object body = null)
         {
-            var request = new HttpRequestMessage(HttpMethod.Get, uri);
+            var request = new HttpRequestMessage(method, uri);
             request.Headers.Add("integration_api_key", api_key);
+            if (body != null)
+                request.Content = body as HttpContent ?? new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
             return Client.SendAsync(request).Result;
         }
 

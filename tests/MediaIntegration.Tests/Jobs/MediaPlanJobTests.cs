@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Text;
 using System.Threading;
 using Dapper;
 using MediaIntegration.Application.Repositories;
@@ -51,13 +50,7 @@ namespace MediaIntegration.Tests.Jobs
         private static object Spot(string block_id, int media_item_id, int id = 0, int media_plan_id = 0) =>
             new { id, mediaPlanId = media_plan_id, blockId = block_id, mediaItemId = media_item_id };
 
-        private HttpResponseMessage Send(HttpMethod method, string uri, object body = null, string key = MELVENOR)
-        {
-            var request = new HttpRequestMessage(method, uri);
-            request.Headers.Add("integration_api_key", key);
-            if (body != null) request.Content = new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
-            return _api.Client.SendAsync(request).Result;
-        }
+        private HttpResponseMessage Send(HttpMethod method, string uri, object body = null, string key = MELVENOR) => _api.Send(method, uri, key, body);
 
         private JToken Ok(HttpMethod method, string uri, object body = null, string key = MELVENOR, HttpStatusCode expected = HttpStatusCode.OK)
         {

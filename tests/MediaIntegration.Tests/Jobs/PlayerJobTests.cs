@@ -3,11 +3,9 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Text;
 using System.Threading;
 using Dapper;
 using MediaIntegration.Tests.Fixtures;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -29,10 +27,7 @@ namespace MediaIntegration.Tests.Jobs
 
         private (HttpStatusCode status, JToken body) Call(HttpMethod method, string uri, object body = null, string key = "key-mediabox")
         {
-            var request = new HttpRequestMessage(method, RP + uri);
-            request.Headers.Add("integration_api_key", key);
-            if (body != null) request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-            var response = _api.Client.SendAsync(request).Result;
+            var response = _api.Send(method, RP + uri, key, body);
             var text = response.Content.ReadAsStringAsync().Result;
             return (response.StatusCode, text.Length == 0 ? null : JToken.Parse(text));
         }

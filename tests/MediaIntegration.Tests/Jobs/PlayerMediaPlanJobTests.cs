@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Text;
 using System.Threading;
 using Dapper;
 using MediaIntegration.Tests.Fixtures;
@@ -41,10 +40,7 @@ namespace MediaIntegration.Tests.Jobs
 
         private (HttpStatusCode status, string body) Send(HttpMethod method, string uri, object body = null, string key = KEY)
         {
-            var request = new HttpRequestMessage(method, uri);
-            request.Headers.Add("integration_api_key", key);
-            if (body != null) request.Content = new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
-            var response = _api.Client.SendAsync(request).Result;
+            var response = _api.Send(method, uri, key, body);
             return (response.StatusCode, response.Content.ReadAsStringAsync().Result);
         }
 

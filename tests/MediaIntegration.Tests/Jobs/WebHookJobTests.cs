@@ -84,12 +84,8 @@ namespace MediaIntegration.Tests.Jobs
             return c.QuerySingle<int>(sql + "; SELECT CAST(SCOPE_IDENTITY() AS int)", values);
         }
 
-        private HttpResponseMessage Send(HttpMethod method, string uri, User user, string json = null)
-        {
-            var request = new HttpRequestMessage(method, uri) { Content = json == null ? null : new StringContent(json, Encoding.UTF8, "application/json") };
-            request.Headers.Add("integration_api_key", user.Key);
-            return _api.Client.SendAsync(request).Result;
-        }
+        private HttpResponseMessage Send(HttpMethod method, string uri, User user, string json = null) =>
+            _api.Send(method, uri, user.Key, json == null ? null : new StringContent(json, Encoding.UTF8, "application/json"));
 
         /// <summary>The id that a create answered with (201).</summary>
         private int Created(HttpResponseMessage response)

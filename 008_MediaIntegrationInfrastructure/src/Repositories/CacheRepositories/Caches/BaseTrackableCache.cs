@@ -72,7 +72,15 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches
         /// Compares the cached stamps with the database: ids whose stamp differs go to reload,
         /// cached ids missing from the database go to delete.
         /// </summary>
-        protected virtual async Task<(List<int> ids_to_refresh, List<int> ids_to_delete)> CheckDbStateAsync(IReadOnlyDictionary<int, CacheItem<TDtoModel>> cache, SqlConnection connection, DbTransaction transaction)
+        protected virtual Task<(List<int> ids_to_refresh, List<int> ids_to_delete)> CheckDbStateAsync(IReadOnlyDictionary<int, CacheItem<TDtoModel>> cache, SqlConnection connection, DbTransaction transaction)
+        {
+            return CheckDbStateAsync(cache, connection, transaction, (a, b) => a.DtoIsEqualTo(b));
+        }
+
+        /// <summary>
+        /// The same check with the caller's comparison of a cached item and its stamp-only read.
+        /// </summary>
+        protected async Task<(List<int> ids_to_refresh, List<int> ids_to_delete)> CheckDbStateAsync(IReadOnlyDictionary<int, CacheItem<TDtoModel>> cache, SqlConnection connection, DbTransaction transaction, Func<TDtoModel, TDtoModel, bool> stamps_are_equal)
         {
             var db_items = (await ReadDbStampOnlyItemsAsync(cache.Keys, connection, transaction))
                 .OrderBy(x => x.Id)
@@ -85,7 +93,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches
             var ids_to_refresh = new List<int>();
             var ids_to_delete = new List<int>();
             ModelListComparer.Compare(cached_items, db_items,
-                (a, b) => a.DtoIsEqualTo(b),
+                stamps_are_equal,
                 (old_item, new_item) => ids_to_refresh.Add(new_item.Id),
                 new_item => ids_to_refresh.Add(new_item.Id),
                 old_item => ids_to_delete.Add(old_item.Id));

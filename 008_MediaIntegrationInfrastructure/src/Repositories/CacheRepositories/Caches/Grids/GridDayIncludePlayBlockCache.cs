@@ -39,19 +39,9 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
         /// A day is reloaded when a stamp anywhere in its tree differs, and dropped when the
         /// database no longer returns it.
         /// </summary>
-        protected override async Task<(List<int> ids_to_refresh, List<int> ids_to_delete)> CheckDbStateAsync(IReadOnlyDictionary<int, CacheItem<GridDayDto>> cache, SqlConnection connection, DbTransaction transaction)
+        protected override Task<(List<int> ids_to_refresh, List<int> ids_to_delete)> CheckDbStateAsync(IReadOnlyDictionary<int, CacheItem<GridDayDto>> cache, SqlConnection connection, DbTransaction transaction)
         {
-            var db_stamp_state = (await ReadDbStampOnlyItemsAsync(cache.Keys, connection, transaction))
-                .ToDictionary(x => x.Id);
-
-            var ids_to_refresh = cache
-                .Where(x => db_stamp_state.TryGetValue(x.Key, out var db_item) &&
-                            !GridCompareHelper.CompareStampExtended(x.Value.Model, db_item))
-                .Select(x => x.Key)
-                .ToList();
-            var ids_to_delete = cache.Keys.Where(id => !db_stamp_state.ContainsKey(id)).ToList();
-
-            return (ids_to_refresh, ids_to_delete);
+            return CheckDbStateAsync(cache, connection, transaction, GridCompareHelper.CompareStampExtended);
         }
 
         protected override async Task<List<GridDayDto>> ReadDbItemsAsync(IEnumerable<int> ids, SqlConnection connection, DbTransaction transaction)

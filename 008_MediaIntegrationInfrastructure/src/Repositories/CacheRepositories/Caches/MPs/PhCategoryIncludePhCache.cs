@@ -176,19 +176,9 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
                 .FirstOrDefault(x => x?.Id == id);
         }
 
-        protected override async Task<(List<int> ids_to_refresh, List<int> ids_to_delete)> CheckDbStateAsync(IReadOnlyDictionary<int, CacheItem<PhCategoryDto>> cache, SqlConnection connection, DbTransaction transaction)
+        protected override Task<(List<int> ids_to_refresh, List<int> ids_to_delete)> CheckDbStateAsync(IReadOnlyDictionary<int, CacheItem<PhCategoryDto>> cache, SqlConnection connection, DbTransaction transaction)
         {
-            var db_stamp_state = (await ReadDbStampOnlyItemsAsync(cache.Keys, connection, transaction))
-                .ToDictionary(x => x.Id);
-
-            var ids_to_refresh = cache
-                .Where(x => db_stamp_state.TryGetValue(x.Key, out var db_item) &&
-                            !PhCategoryCompareHelper.CompareStampExtended(x.Value.Model, db_item))
-                .Select(x => x.Key)
-                .ToList();
-            var ids_to_delete = cache.Keys.Where(id => !db_stamp_state.ContainsKey(id)).ToList();
-
-            return (ids_to_refresh, ids_to_delete);
+            return CheckDbStateAsync(cache, connection, transaction, PhCategoryCompareHelper.CompareStampExtended);
         }
 
         protected override async Task<List<PhCategoryDto>> ReadDbItemsAsync(IEnumerable<int> ids, SqlConnection connection, DbTransaction transaction)
