@@ -256,6 +256,24 @@ namespace MediaIntegration.Tests.Jobs
         }
 
         [Fact]
+        public void A_spot_sent_again_without_its_id_gives_its_time_back_and_stays_the_plans_one_spot()
+        {
+            int id = CreatePlan("resent");
+            // A 70 s item of MelveNor's (the block's reserved time is summed from samples): more than half of the 120 s ads :15.
+            int item = Sql<int>("INSERT INTO PH (Name, FileName, Duration, Type, StartNext, Ph_Start, Ph_Stop, Freq, SmplSize, Deleted, StartThis, Archive, Cmd2) " +
+                "VALUES ('h18 70s', 'h18.mp3', 70000, 1, 0, 0, 0, 44100, 3087000, 0, 0, 0, 8); SELECT CAST(SCOPE_IDENTITY() AS int)");
+            Execute("INSERT INTO PH_TO_ATTRVALS (ph_id, attrval_id) VALUES (@item, 1)", new { item });
+            for (var waited = System.Diagnostics.Stopwatch.StartNew(); Send(HttpMethod.Get, $"api/v1/mp/MediaItems/{item}").StatusCode != HttpStatusCode.OK; Thread.Sleep(200))
+                Assert.True(waited.Elapsed < TimeSpan.FromSeconds(30), "the item did not show");
+            string ads = Block(Day, 19, "C00");
+            Assert.Single(Ok(HttpMethod.Put, $"{PLANS}/{id}/Spots", new[] { Spot(ads, item) })["updatedItems"]);
+
+            var result = Ok(HttpMethod.Put, $"{PLANS}/{id}/Spots", new[] { Spot(ads, item) });
+            Assert.Empty(result["rejectedItems"]);
+            Assert.Equal((ads, item), Ok(HttpMethod.Get, $"{PLANS}/{id}/Spots").Select(x => ((string)x["blockId"], (int)x["mediaItemId"])).Single());
+        }
+
+        [Fact]
         public void A_locked_plan_is_refused_and_the_lock_that_a_call_takes_is_released()
         {
             int id = CreatePlan("lock");

@@ -486,10 +486,10 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
                     continue;
                 }
 
+                var ph = media_plan.GetPhByMpPosId(mp_pos.Id, phs);
+
                 mp_pos_update_query_tmp_config.ToDelete.Add(mp_pos);
                 media_plan.MpPositions.Remove(mp_pos);
-
-                var ph = media_plan.GetPhByMpPosId(mp_pos.Id, phs);
 
                 if (ph == null)
                 {
