@@ -21,6 +21,8 @@ namespace MediaIntegration.Application.Configs
 
         public SolrovanRestApiServiceOptions SolrovanRestApiServiceOptions { get; set; }
 
+        public TelemetryServiceOptions TelemetryServiceOptions { get; set; }
+
         public CacheUpdateOptions CacheUpdateOptions { get; set; }
     }
 
@@ -35,6 +37,14 @@ namespace MediaIntegration.Application.Configs
         /// File extensions accepted for media content, with the leading dot (".mp3").
         /// </summary>
         public string[] MediaItemExtensions { get; set; }
+    }
+
+    public class TelemetryServiceOptions
+    {
+        /// <summary>
+        /// Absolute address of the telemetry server; request paths are relative to it.
+        /// </summary>
+        public string BaseAddress { get; set; }
     }
 
     public class CacheUpdateOptions

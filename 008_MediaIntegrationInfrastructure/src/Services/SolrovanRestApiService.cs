@@ -156,7 +156,7 @@ namespace MediaIntegration.Infrastructure.Services
 
             await Authorize(request_model.AuthRequest, request);
 
-            var response = await GetHttpResponseMessage(request);
+            using var response = await GetHttpResponseMessage(request);
 
             // Only success is reported; any failure status has already thrown inside
             // GetHttpResponseMessage.
@@ -258,10 +258,12 @@ namespace MediaIntegration.Infrastructure.Services
             }
             else if (response.StatusCode == HttpStatusCode.InternalServerError)
             {
+                response.Dispose();
                 throw new BusinessException(HttpStatusCode.ServiceUnavailable, SOLROVAN_API_SERVICE_INTERNAL_ERROR);
             }
             else if (response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
             {
+                response.Dispose();
                 throw new PublicBusinessException(response.StatusCode, response.ReasonPhrase);
             }
 

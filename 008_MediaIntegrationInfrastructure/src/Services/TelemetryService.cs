@@ -47,7 +47,7 @@ namespace MediaIntegration.Infrastructure.Services
 
         public TelemetryService(HttpClient client, ApiServiceConfig config, ILogger<TelemetryService> logger, ITariffScaleRepository tariff_scale_repository, ISolrovanRestApiService solrovan_rest_api_service, IMpSettingsRepository mp_settings_repository, IPlayHistoryRepository play_history_repository, IWebHostEnvironment web_host_environment)
         {
-            client.BaseAddress = new Uri("http://localhost:59205");
+            client.BaseAddress = new Uri(config.TelemetryServiceOptions.BaseAddress);
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             _httpClient = client;
             _config = config;
@@ -83,8 +83,8 @@ namespace MediaIntegration.Infrastructure.Services
             {
                 var url = QueryHelpers.AddQueryString(PLAY_HISTORY_URL, query_params);
                 var content = ContentHelper.GetStringContent(telemetry_play_history_items);
-                var response = await _httpClient.PostAsync(url, content);
-                response.IsSuccessStatusCode.ToString();
+                using var response = await _httpClient.PostAsync(url, content);
+                response.EnsureSuccessStatusCode();
             }
         }
 
@@ -156,6 +156,7 @@ namespace MediaIntegration.Infrastructure.Services
             catch (Exception e)
             {
                 _logger.ApiLog(LoggingEvents.SendTelemetry, e);
+                items.Clear();
             }
 
             return items;

@@ -56,7 +56,7 @@ namespace MediaIntegration.Infrastructure.Services
             }
 
             var notification_event = NotificationEventFactory.BuildHookSubscriptionEvent(subscription.CallbackCustomHeaders);
-            _mediator.Publish(new WebHookNotification(api_client_id, notification_event));
+            await _mediator.Publish(new WebHookNotification(api_client_id, notification_event));
 
             return new BusinessActionResult();
         }

@@ -65,12 +65,12 @@ namespace MediaIntegration.Infrastructure.Services
                 client.Timeout = TimeSpan.FromSeconds(30);
                 client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
 
-                var request = BuildHttpRequestMessage(item, hook, _logger);
+                using var request = BuildHttpRequestMessage(item, hook, _logger);
 
                 string response_result = string.Empty;
                 try
                 {
-                    var http_response = await client.SendAsync(request);
+                    using var http_response = await client.SendAsync(request);
                     response_result = $"{(int)http_response.StatusCode} - {http_response.StatusCode}";
                     return http_response.IsSuccessStatusCode;
                 }

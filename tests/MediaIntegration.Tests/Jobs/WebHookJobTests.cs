@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using CommonUtils.Exceptions;
 using Dapper;
+using MediaIntegration.Application.Configs;
 using MediaIntegration.Application.Services;
 using MediaIntegration.Application.UseCases.Hooks;
 using MediaIntegration.Domain.ApiModels.WebHooks;
@@ -16,9 +17,12 @@ using MediaIntegration.Infrastructure.Services;
 using MediaIntegration.Infrastructure.Services.Brains;
 using MediaIntegration.Tests.Fixtures;
 using MediatR;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -367,6 +371,18 @@ namespace MediaIntegration.Tests.Jobs
             // The refusal shows in the log of the content server's client.
             Assert.Contains(log.Lines, x => x.StartsWith("System.Net.Http.HttpClient.ISolrovanRestApiService") && x.EndsWith("api/Info/LicenseKey"));
             Assert.Contains(log.Lines, x => x.StartsWith("System.Net.Http.HttpClient.ISolrovanRestApiService") && x.EndsWith(" - 403"));
+        }
+
+        [Fact]
+        public void The_nightly_telemetry_goes_to_the_configured_server()
+        {
+            var config = new ApiServiceConfig(new ConfigurationBuilder()
+                .AddInMemoryCollection(new Dictionary<string, string> { ["TelemetryServiceOptions:BaseAddress"] = "http://telemetry.example.com/" })
+                .Build());
+            using var client = new HttpClient();
+            new TelemetryService(client, config, NullLogger<TelemetryService>.Instance, null, null, null, null,
+                _api.Services.GetRequiredService<IWebHostEnvironment>());
+            Assert.Equal(new Uri("http://telemetry.example.com/"), client.BaseAddress);
         }
 
         private class LogLines : ILoggerProvider

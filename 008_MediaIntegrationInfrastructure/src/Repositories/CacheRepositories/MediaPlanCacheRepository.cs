@@ -57,6 +57,10 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
             DbTransaction transaction)
         {
             var api_user = await ApiUserCache.GetAsync(api_client_id, null, null);
+            if (api_user is null)
+            {
+                throw new PublicBusinessException("Api User was not found");
+            }
 
             // Creation needs both a covenantee and a network; each missing one raises a public
             // business error before any cache write.
@@ -130,9 +134,8 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
             }
 
             var covenantee = await _covenanteeCache.GetAsync(api_user.CovenanteeId.Value, connection, transaction);
-            // Returns null when the plan id is absent; unlike the list read, a null covenantee is
-            // not guarded here.
-            return covenantee.MediaPlans is null || !covenantee.MediaPlans.Any() 
+            // Returns null when the covenantee or the plan id is absent.
+            return covenantee?.MediaPlans is null || !covenantee.MediaPlans.Any() 
                 ? null
                 : covenantee.MediaPlans.TryGetValue(id, out var value) ? value : null;
         }      

@@ -111,7 +111,7 @@ namespace MediaIntegration.Infrastructure.Repositories.DbHelpers
         private static async Task<(int row_count, long max_stamp)> GetTableRowCountAndMaxStamp(IDbConnection connection, PelrodexTable table)
         {
             var query = PelrodexTableHelper.BuildSelectRowCountAndMaxStampQuery(table);
-            var multi_result = await connection.QueryMultipleAsync(query);
+            using var multi_result = await connection.QueryMultipleAsync(query);
             var row_count = await multi_result.ReadFirstOrDefaultAsync<int>();
             // A null max stamp, as from an empty table, is stored as 0.
             var max_stamp = (await multi_result.ReadFirstOrDefaultAsync<long?>()) ?? 0;

@@ -279,7 +279,10 @@ namespace MediaIntegration.Infrastructure.Repositories.NoCacheRepositories
 
             using (var connection = new SqlConnection(_config.PelrodexConnectionString))
             {
-                updated_ids = (await connection.QueryAsync<int>(sb.ToString(), new {api_client_id, player_ids})).ToList();
+                // Chunks of 2000 ids keep each command under the limit of 2100 parameters.
+                updated_ids = new List<int>();
+                foreach (var bunch_ids in player_ids.ToChunk(2000))
+                    updated_ids.AddRange(await connection.QueryAsync<int>(sb.ToString(), new {api_client_id, player_ids = bunch_ids}));
 
                 // A requested id that was not returned, because it is not this client's or does
                 // not exist, is reported as NotFound. For example, requesting [3,4] and

@@ -66,8 +66,9 @@ namespace MediaIntegration.Infrastructure.Services.Notifiers
                 // reports an addition.
                 var old_item_deleted = old_item.Archive != 0 || old_item.Deleted != 0;
                 var new_item_deleted = new_item.Archive != 0 || new_item.Deleted != 0;
-                // The entry for this user is created before the branch below, even when nothing is
-                // recorded for it.
+                // A row that stays deleted records nothing, so it gets no entry for this user.
+                if (old_item_deleted && new_item_deleted) return;
+
                 var api_user_change = api_user_changes.GetOrAdd(
                     new_item.ApiUserId,
                     i => new MediaItemsChangedEventParams());

@@ -23,7 +23,7 @@ using Newtonsoft.Json.Linq;
 namespace MediaIntegration.Infrastructure.Services.Notifiers
 {
     /// <summary>
-    /// ApiUserId is null for players without an owner. Such players are skipped when added or
+    /// ApiUserId is null or 0 for players without an owner. Such players are skipped when added or
     /// deleted.
     /// </summary>
     public struct PlayerRow : IBaseModel
@@ -100,8 +100,8 @@ namespace MediaIntegration.Infrastructure.Services.Notifiers
                 },
                 on_added: added_item =>
                 {
-                    // Here only null is skipped. An ApiUserId of 0 is still grouped under key 0.
-                    if (!added_item.ApiUserId.HasValue) return;
+                    // As above, null and 0 mean no owner and are skipped.
+                    if (!added_item.ApiUserId.HasValue || added_item.ApiUserId == 0) return;
 
                     api_user_changes.GetOrAdd(added_item.ApiUserId.Value, (i) => new PlayersChangedEventParams())
                                     .AddedIds
@@ -109,7 +109,7 @@ namespace MediaIntegration.Infrastructure.Services.Notifiers
                 },
                 on_deleted: deleted_item =>
                 {
-                    if (!deleted_item.ApiUserId.HasValue) return;
+                    if (!deleted_item.ApiUserId.HasValue || deleted_item.ApiUserId == 0) return;
 
                     api_user_changes.GetOrAdd(deleted_item.ApiUserId.Value, (i) => new PlayersChangedEventParams())
                                     .DeletedIds

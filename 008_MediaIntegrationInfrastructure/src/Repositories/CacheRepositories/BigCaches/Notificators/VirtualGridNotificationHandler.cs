@@ -45,9 +45,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.BigCach
 
                 var notification = NotificationEventFactory.BuildGridChangedEvent(changed_dates, free_time_infos);
 
-                // The returned task is not awaited, so HandleAsync can return before the webhook
-                // handlers have finished.
-                _mediator.Publish(new WebHookNotification(api_user.Id, notification));
+                await _mediator.Publish(new WebHookNotification(api_user.Id, notification));
             }
         }
     }
