@@ -67,6 +67,14 @@ namespace MediaIntegration.Tests
         }
 
         [Fact]
+        public void WeekHelper_counts_january_weeks_when_the_1st_is_in_the_last_week_of_the_year_before()
+        {
+            // 2021-01-01 is a Friday in week 53 of 2020; Monday 2021-01-04 starts week 1.
+            Assert.Equal(1, WeekHelper.GetWeekOfMonth(new DateTime(2021, 1, 3)));
+            Assert.Equal(2, WeekHelper.GetWeekOfMonth(new DateTime(2021, 1, 4)));
+        }
+
+        [Fact]
         public void DayHelpers_pick_fixed_date_then_specific_week_day_then_any_day()
         {
             var any = new GenericTemplateDay<int> { WeekDay = 0 };
@@ -82,6 +90,21 @@ namespace MediaIntegration.Tests
             Assert.Null(DayHelpers.GetPriorityDay(new List<ITemplateDay> { new_year }, new DateTime(2026, 1, 2)));
             Assert.False(new_year.CheckDayForDate(new DateTime(2026, 2, 1)));
             Assert.True(weekend.CheckDayForDate(new DateTime(2026, 1, 4)));
+        }
+
+        [Fact]
+        public void DayHelpers_match_odd_and_even_weeks_by_parity()
+        {
+            var odd = new GenericTemplateDay<int> { Week = (int)PeriodicWeeks.WeekOdd };
+            var even = new GenericTemplateDay<int> { Week = (int)PeriodicWeeks.WeekEven };
+            var days = new List<ITemplateDay> { odd, even };
+
+            // Weeks 11, 12 and 14 of 2026; 2026-03-30 is also the sixth week of March.
+            Assert.Same(odd, DayHelpers.GetPriorityDay(days, new DateTime(2026, 3, 9)));
+            Assert.Same(even, DayHelpers.GetPriorityDay(days, new DateTime(2026, 3, 16)));
+            Assert.Same(even, DayHelpers.GetPriorityDay(days, new DateTime(2026, 3, 30)));
+            Assert.True(odd.CheckDayForDate(new DateTime(2026, 3, 9)));
+            Assert.False(odd.CheckDayForDate(new DateTime(2026, 3, 16)));
         }
 
         [Flags]

@@ -45,9 +45,9 @@ namespace SelneVia.Helpers
                     continue;
                 }
 
-                // A Week of null or WeekAny matches every week. Any other value must equal the
-                // week of the month or the week of the year.
-                if (((d.Week ?? (int)PeriodicWeeks.WeekAny) != (int)PeriodicWeeks.WeekAny) && (d.Week != week.WeekOfMonth) && (d.Week != week.WeekOfYear))
+                // A Week of null or WeekAny matches every week. Week1 to Week5 must equal the week
+                // of the month; WeekOdd and WeekEven must match the parity of the week of the year.
+                if (((d.Week ?? (int)PeriodicWeeks.WeekAny) != (int)PeriodicWeeks.WeekAny) && (d.Week != ((d.Week < (int)PeriodicWeeks.WeekOdd) ? week.WeekOfMonth : (week.IsEvenWeek ? (int)PeriodicWeeks.WeekEven : (int)PeriodicWeeks.WeekOdd))))
                 {
                     continue;
                 }
@@ -87,7 +87,7 @@ namespace SelneVia.Helpers
                 return false;
             }
 
-            if (((day.Week ?? (int)PeriodicWeeks.WeekAny) != (int)PeriodicWeeks.WeekAny) && (day.Week != week.WeekOfMonth) && (day.Week != week.WeekOfYear))
+            if (((day.Week ?? (int)PeriodicWeeks.WeekAny) != (int)PeriodicWeeks.WeekAny) && (day.Week != ((day.Week < (int)PeriodicWeeks.WeekOdd) ? week.WeekOfMonth : (week.IsEvenWeek ? (int)PeriodicWeeks.WeekEven : (int)PeriodicWeeks.WeekOdd))))
             {
                 return false;
             }

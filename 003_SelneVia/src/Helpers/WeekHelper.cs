@@ -29,14 +29,17 @@ namespace SelneVia.Helpers
         public static int GetWeekOfMonth(DateTime date)
         {
             // Counts weeks from the week that holds the 1st of the month. For example, if the date
-            // falls in week 10 and the 1st in week 9, the result is 2.
-            return GetWeekOfYear(date) - GetWeekOfYear(new DateTime(date.Year, date.Month, 1)) + 1;
+            // falls in week 10 and the 1st in week 9, the result is 2. A 1st of January that still
+            // lies in week 52 or 53 of the year before counts as week 0 for the weeks after it.
+            int first_week = GetWeekOfYear(new DateTime(date.Year, date.Month, 1));
+            int date_week = GetWeekOfYear(date);
+            return date_week - ((date_week < first_week) ? 0 : first_week) + 1;
         }
         public static WeekData GetCurrentWeek(DateTime date)
         {
             int week_of_month = GetWeekOfMonth(date);
             int week_of_year = GetWeekOfYear(date);
-            // Parity of the week of the year. Matching does not read it.
+            // Parity of the week of the year, which WeekOdd and WeekEven templates match.
             bool even = (week_of_year % 2) == 0;
 
             return new WeekData(week_of_month, week_of_year, even);

@@ -125,6 +125,13 @@ namespace MediaIntegration.Tests.Jobs
         }
 
         [Fact]
+        public void Reserving_without_an_interval_is_refused()
+        {
+            int id = CreatePlan("h14 reserve");
+            Refused(HttpMethod.Put, $"{PLANS}/{id}/ChangeStatus?status=Reserved", null, "'Interval' must not be empty.");
+        }
+
+        [Fact]
         public void Spots_are_replaced_inside_the_window_only_and_rejected_ones_come_back_with_their_reasons()
         {
             int id = CreatePlan("h14 spots");
@@ -230,6 +237,12 @@ namespace MediaIntegration.Tests.Jobs
             Assert.Empty(Ok(HttpMethod.Get, $"{PLANS}/{id}/ToPlayerAndProfiles")["playerIds"]);
 
             Refused(HttpMethod.Get, $"{PLANS}/Full/{id}?{Window(Day.AddDays(1), Day)}", null, "'End Time' must be greater than");
+        }
+
+        [Fact]
+        public void A_full_update_without_its_media_plan_is_refused()
+        {
+            Refused(HttpMethod.Put, $"{PLANS}/Full?interval=6", new { status = "Reserved", spots = new object[0] }, "'Media Plan' must not be empty.");
         }
 
         [Fact]

@@ -97,7 +97,7 @@ namespace MediaIntegration.Application.UseCases.MediaItems
         /// </summary>
         public async Task<BusinessActionResult<MediaItemInfo>> Handle(CreateMediaItemWithContentCommand request, CancellationToken cancellation_token)
         {
-            _logger.ApiLog(LoggingEvents.MediaPlanUpdate, "Executing create media item with content: {request}", request);
+            _logger.ApiLog(LoggingEvents.MediaItemCreate, "Executing create media item with content: {request}", request);
 
             return await _integrationApi.CreateMediaItemWithContentAsync(request.ApiUserId, request.MediaItem, request.FormFile, request.CheckUniqueName);
         }

@@ -58,7 +58,7 @@ namespace MediaIntegration.Application.UseCases.PlayerMediaPlan
             // With any other status Interval is not checked and is passed on as given.
             When(x => x.MediaPlanStatus == MediaPlanStatus.Reserved, () =>
             {
-                RuleFor(x => x.Interval).InclusiveBetween(1, 72);
+                RuleFor(x => x.Interval).NotNull().InclusiveBetween(1, 72);
             });
         }
     }

@@ -54,9 +54,10 @@ namespace MediaIntegration.Application.UseCases.PlayerMediaPlan
             // nested MediaPlan.
             When(x => x.Interval != null, () =>
             {
-                // This rule has no null guard, so a set Interval with a null plan or a null
-                // MediaPlan fails on the property access instead of giving a validation message.
-                RuleFor(x => x.PlayerMediaPlanFull.MediaPlan.Status).NotEmpty();
+                // A null plan fails the NotNull rule above and a null MediaPlan fails here, so
+                // Status is read only when both are there.
+                RuleFor(x => x.PlayerMediaPlanFull.MediaPlan).NotNull().When(x => x.PlayerMediaPlanFull != null);
+                RuleFor(x => x.PlayerMediaPlanFull.MediaPlan.Status).NotEmpty().When(x => x.PlayerMediaPlanFull?.MediaPlan != null);
             });
 
             When(x => x.PlayerMediaPlanFull?.MediaPlan?.Status == MediaPlanStatus.Reserved, () =>

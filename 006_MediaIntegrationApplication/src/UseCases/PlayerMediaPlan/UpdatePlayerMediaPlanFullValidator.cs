@@ -9,11 +9,11 @@ namespace MediaIntegration.Application.UseCases.PlayerMediaPlan
         {
             RuleFor(x => x.ApiClientId)
                 .NotEmpty();
-            // ChildRules reads MediaPlan.Id, so a null MediaPlan inside a non-null
-            // PlayerMediaPlanFull is not guarded here.
+            // A null MediaPlan inside a non-null PlayerMediaPlanFull fails NotNull, and its Id is
+            // checked only when it is there.
             RuleFor(x => x.PlayerMediaPlanFull)
                 .NotNull()
-                .ChildRules(x => { x.RuleFor(i => i.MediaPlan.Id).NotEmpty(); });
+                .ChildRules(x => { x.RuleFor(i => i.MediaPlan).NotNull(); x.RuleFor(i => i.MediaPlan.Id).NotEmpty().When(i => i.MediaPlan != null); });
             // Interval is required only for Reserved plans; the null check keeps this condition
             // from throwing when PlayerMediaPlanFull itself is missing.
             RuleFor(x => x.Interval)
