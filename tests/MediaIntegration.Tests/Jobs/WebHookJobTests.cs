@@ -295,8 +295,7 @@ namespace MediaIntegration.Tests.Jobs
             while (date.DayOfWeek == DayOfWeek.Saturday || date.DayOfWeek == DayOfWeek.Sunday || (date.Month == 12 && date.Day == 31)) date = date.AddDays(1);
             string block = $"{date:yyyy.MM.dd}_{random.Next(24):00}_C00";
 
-            // The first booking of the schedule in the block is not compared; the plan's spots put again with a second one
-            // take 10 s more.
+            // The plan's spots put again with a second one take 10 s more.
             var spot = $"{{\"blockId\":\"{block}\",\"mediaItemId\":{item}}}";
             Assert.StartsWith("{\"updatedItems\":[{", Send(HttpMethod.Put, $"api/v1.0/mp/MediaPlans/{plan}/Spots", user, $"[{spot}]").Content.ReadAsStringAsync().Result);
             WaitFor(user, $"\"spotsChangedIds\":[{plan}]");
@@ -305,6 +304,43 @@ namespace MediaIntegration.Tests.Jobs
             var grid_changed = JObject.Parse(WaitFor(user, $"{{\"blockId\":\"{block}\",\"freeTimeMs\":100000}}"));
             Assert.Equal("GridChanged", grid_changed.Value<string>("type"));
             Assert.Contains(grid_changed["params"]["freeTimeChangeInfos"], x => x.Value<int>("scheduleId") == 1);
+        }
+
+        /// <summary>A user's new plan on schedule 1, a 10 s item, and an ads :15 block (120 s) that no other test books: a
+        /// working day 200 to 300 days ahead, at a random hour.</summary>
+        private (User user, int plan, string spot, string block) NewPlanAndBlock()
+        {
+            var user = NewUser(1);
+            int item = AddItem(user);
+            int plan = Created(Send(HttpMethod.Post, "api/v1.0/mp/MediaPlans", user, $"{{\"name\":\"{user.Key}\",\"scheduleId\":1,\"status\":\"New\"}}"));
+            WaitFor(user, $"\"addedIds\":[{plan}]");
+            var random = new Random();
+            var date = DateTime.Today.AddDays(200 + random.Next(100));
+            while (date.DayOfWeek == DayOfWeek.Saturday || date.DayOfWeek == DayOfWeek.Sunday || (date.Month == 12 && date.Day == 31)) date = date.AddDays(1);
+            string block = $"{date:yyyy.MM.dd}_{random.Next(24):00}_C00";
+            return (user, plan, $"{{\"blockId\":\"{block}\",\"mediaItemId\":{item}}}", block);
+        }
+
+        [Fact]
+        public void The_first_booking_of_the_schedule_in_a_block_reaches_the_users_of_the_schedule_as_GridChanged()
+        {
+            var (user, plan, spot, block) = NewPlanAndBlock();
+            Assert.StartsWith("{\"updatedItems\":[{", Send(HttpMethod.Put, $"api/v1.0/mp/MediaPlans/{plan}/Spots", user, $"[{spot}]").Content.ReadAsStringAsync().Result);
+            WaitFor(user, $"{{\"blockId\":\"{block}\",\"freeTimeMs\":110000}}");
+        }
+
+        [Fact]
+        public void The_last_booking_of_the_schedule_taken_out_of_a_block_reaches_the_users_of_the_schedule_as_GridChanged()
+        {
+            var (user, plan, spot, block) = NewPlanAndBlock();
+            Assert.StartsWith("{\"updatedItems\":[{", Send(HttpMethod.Put, $"api/v1.0/mp/MediaPlans/{plan}/Spots", user, $"[{spot}]").Content.ReadAsStringAsync().Result);
+            WaitFor(user, $"\"spotsChangedIds\":[{plan}]");
+            Assert.StartsWith("{\"updatedItems\":[{", Send(HttpMethod.Put, $"api/v1.0/mp/MediaPlans/{plan}/Spots", user, $"[{spot},{spot}]").Content.ReadAsStringAsync().Result);
+            WaitFor(user, $"{{\"blockId\":\"{block}\",\"freeTimeMs\":100000}}");
+
+            // The plan deleted with its spots gives the block's whole time back.
+            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Delete, $"api/v1.0/mp/MediaPlans/{plan}", user).StatusCode);
+            WaitFor(user, $"{{\"blockId\":\"{block}\",\"freeTimeMs\":120000}}");
         }
 
         [Fact]

@@ -330,18 +330,16 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.BigCach
                             if (!old_day_hour_blocks.TryGetValue(block_number, out var old_block))
                                 continue;
                             string block_id = null;
-                            foreach (var (schedule_id, new_schedule_block) in new_block.ScheduleBlocks)
+                            // Schedules booked in either block are compared, a missing booking
+                            // counting as 0 used time, so a schedule that gets its first booking, or
+                            // loses its last one, is reported too.
+                            foreach (var schedule_id in new_block.ScheduleBlocks.Keys.Union(old_block.ScheduleBlocks.Keys))
                             {
-                                // Only schedules that already had booked time in the old block are
-                                // compared. A schedule that gets its first booking, or loses its
-                                // last one, produces no entry.
-                                if (!old_block.ScheduleBlocks.TryGetValue(schedule_id, out var old_schedule_block)) 
-                                    continue;
                                 // Free time is full time minus used time, for example 60000 -
                                 // 45000 = 15000 ms. It can go negative if more time is booked than
                                 // the block holds.
-                                var old_free_time_ms = old_block.FullTimeMs - old_schedule_block.UsedTimeMs;
-                                var new_free_time_ms = new_block.FullTimeMs - new_schedule_block.UsedTimeMs;
+                                var old_free_time_ms = old_block.FullTimeMs - old_block.GetUsedTimeMs(schedule_id);
+                                var new_free_time_ms = new_block.FullTimeMs - new_block.GetUsedTimeMs(schedule_id);
                                 if (old_free_time_ms == new_free_time_ms)
                                     continue;
                                 //есть изменения во времени
