@@ -39,8 +39,8 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.BigCach
         public async Task<IReadOnlyList<GridDto>> CheckAndGetGridsAsync(SqlConnection connection)
         {
             // typical cost is 6 request by average of 3 rows
-            var stamps_isnt_changed = !await CheckDbChangedAsync(connection);
-            if (stamps_isnt_changed)
+            var (is_changed, new_table_stamps) = await CheckDbChangedAsync(connection);
+            if (!is_changed)
                 return _grids;
 
             // swap readonly lists
@@ -48,12 +48,15 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.BigCach
             // A new list is built and published by one volatile write, so readers holding the
             // previous list never see it modified.
             _grids = grids.ToList();
+            // Stamps are stored only after the reload; if the reload fails, or another caller
+            // checks while it runs, the next check still sees the change and reloads.
+            _tableStamps = new_table_stamps;
 
             Interlocked.Increment(ref TestReadDbItemsCount);
             return _grids;
         }
 
-        private async Task<bool> CheckDbChangedAsync(SqlConnection connection)
+        private async Task<(bool is_changed, List<TableStamp> new_table_stamps)> CheckDbChangedAsync(SqlConnection connection)
         {
             var new_table_stamps = await ReadTableStamps(connection);
 
@@ -61,11 +64,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.BigCach
             // unchanged, are still detected.
             var is_changed = !_tableStamps.IsEqualTo(new_table_stamps);
 
-            // Stamps are stored before the reload; if the reload then fails, the next call sees no
-            // change and keeps serving the old grids.
-            _tableStamps = new_table_stamps;
-
-            return is_changed;
+            return (is_changed, new_table_stamps);
         }
 
         public static async Task<List<TableStamp>> ReadTableStamps(SqlConnection connection)
