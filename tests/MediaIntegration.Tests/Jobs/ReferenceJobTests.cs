@@ -12,6 +12,7 @@ using MediaIntegration.Application.UseCases.DayCostInfos;
 using MediaIntegration.Domain.ApiModels;
 using MediaIntegration.Domain.ApiModels.Enums;
 using MediaIntegration.Domain.D2Models.Enums;
+using MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.Grids;
 using MediaIntegration.Tests.Fixtures;
 using MediatR;
 using Microsoft.Extensions.DependencyInjection;
@@ -276,6 +277,21 @@ namespace MediaIntegration.Tests.Jobs
             var working = NextDay(working: true);
             var blocks = Blocks(rows, working, working.AddDays(1), x => x.Count > 0);
             Assert.Equal(new[] { $"{working:yyyy.MM.dd}_09_C01", $"{working:yyyy.MM.dd}_10_C01" }, blocks.Select(x => x.Id));
+        }
+
+        // ------------------------------------------------------------------ the expanded network cache (refreshed by the tick)
+
+        [Fact]
+        public void The_expanded_network_follows_an_edit_of_the_networks_own_row()
+        {
+            var rows = CreateOwnRows();
+            var cache = _api.Services.GetRequiredService<NetworkExpandedCache>();
+            Assert.Equal(rows.Key, cache.GetAsync(rows.NetworkId).Result.Name);
+
+            string name = rows.Key + " renamed";
+            using (var connection = _api.Sql.Connection())
+                connection.Execute("UPDATE NETWORKS SET name = @name WHERE id = @NetworkId", new { name, rows.NetworkId });
+            Assert.Equal(name, Eventually(() => cache.GetAsync(rows.NetworkId).Result.Name, x => x == name));
         }
 
         // ------------------------------------------------------------------ GetBlocksWithUsedTimeCommand

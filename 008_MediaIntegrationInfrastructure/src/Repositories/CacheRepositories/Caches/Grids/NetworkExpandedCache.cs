@@ -16,10 +16,10 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
     public class NetworkExpandedCache : BaseTrackableCache<NetworkDto>
     {
         /// <summary>
-        /// Changes to these tables must invalidate entries, since each network carries its
-        /// schedules and grids.
+        /// Changes to these tables must invalidate entries, since each network carries its own
+        /// row, its schedules and grids.
         /// </summary>
-        private static readonly PelrodexTable[] DependentTables = {PelrodexTable.Schedules, PelrodexTable.Grids};
+        private static readonly PelrodexTable[] DependentTables = {PelrodexTable.Networks, PelrodexTable.Schedules, PelrodexTable.Grids};
         public override string CacheName => "NetworkExpandedCache";
 
         public NetworkExpandedCache(
@@ -49,9 +49,10 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
             var ids_for_update = new List<int>();
             foreach (var (key, value) in db_stamp_state)
             {
-                // A network is reloaded when it is new or when its schedule or grid stamps differ
-                // in content or order from the cached copy.
+                // A network is reloaded when it is new or when its own, schedule or grid stamps
+                // differ in content or order from the cached copy.
                 if (!cache.TryGetValue(key, out var old_value) ||
+                    !old_value.Model.DtoIsEqualTo(value) ||
                     !old_value.Model.Schedules.DtoListAreEqualTo(value.Schedules) ||
                     !old_value.Model.Grids.DtoListAreEqualTo(value.Grids))
                 {
