@@ -84,10 +84,10 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.BigCach
             }
 
             var now = DateTime.Now;
-            // The window reaches back by the used-time start shift but forward by the grid's end
+            // The window reaches back by the used-time start shift and forward by the used-time end
             // shift, and both ends are truncated to whole days.
             var start_time = now - TimeSpan.FromDays(start_shift);
-            var end_time = now + TimeSpan.FromDays(config.VirtualGridEndDayShift);
+            var end_time = now + TimeSpan.FromDays(end_shift);
 
             var runtimes = await MpPosRuntimeProvider.ReadAllMpPosRuntimeAsync(connection, start_time.Date, end_time.Date);
 
