@@ -10,7 +10,7 @@
 --                                  allowedBlocks OnlyExplicitly (play blocks 1 and 4), daysLimit 30,
 --                                  createMediaPlan/modifyMediaPlan only New, Agreed, Reserved.
 --   3  key-none          None      matches no API version; configJson NULL.
---   4  key-deleted       MelveNor  deleted = 1: the key is still found, the user is not; configJson NULL.
+--   4  key-deleted       MelveNor  deleted = 1: the key is refused; configJson NULL.
 --   5  key-mediabox      MediaBox  rp 1.1-mb: schedules 1 (scale 1) and 2 (scale 2), phCategoryId 4, allowedBlocks All;
 --                                  players 1-3, profiles 1-4. Also the user that api/Test/mp/MediaItems/{id}/Content uses (id 5).
 --   6  key-mediabox-2    MediaBox  "another user": schedule 1 (scale 1), phCategoryId 5, apiConfig {} (all defaults),

@@ -160,6 +160,46 @@ namespace MediaIntegration.Tests.Jobs
             Assert.Equal(HttpStatusCode.OK, Status("api/v1.1-mb/mp/Networks", new_key));
         }
 
+        /// <summary>An API user of its own (MelveNor, network 1, no grants), under covenantee 1 or none.</summary>
+        private (int id, string key) NewUser(int? covenantee_id = 1)
+        {
+            string key = "access-" + Guid.NewGuid().ToString("N");
+            using var connection = _api.Sql.Connection();
+            int id = connection.QuerySingle<int>("INSERT INTO ApiUsers (name, type, apiKey, covenanteeId, networkId) VALUES (@key, 1, @key, @covenantee_id, 1); " +
+                "SELECT CAST(SCOPE_IDENTITY() AS int)", new { key, covenantee_id });
+            return (id, key);
+        }
+
+        [Fact]
+        public void A_key_whose_user_is_flagged_deleted_stops_authenticating_after_the_cache_refresh()
+        {
+            var (id, key) = NewUser();
+            Assert.Equal(HttpStatusCode.OK, Status("api/v1/mp/Networks", key));
+            using (var connection = _api.Sql.Connection())
+                connection.Execute("UPDATE ApiUsers SET deleted = 1 WHERE id = @id", new { id });
+            Assert.True(Eventually(() => Status("api/v1/mp/Networks", key) == HttpStatusCode.Unauthorized), _api.Output);
+        }
+
+        [Fact]
+        public void A_user_without_a_covenantee_gets_its_network()
+        {
+            var (_, key) = NewUser(covenantee_id: null);
+            var response = Send("api/v1/mp/Networks", key);
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal(1, (int)JArray.Parse(response.Content.ReadAsStringAsync().Result).Single()["id"]);
+        }
+
+        [Fact]
+        public void A_first_schedule_granted_to_a_cached_user_reaches_it_after_the_cache_refresh()
+        {
+            var (id, key) = NewUser();
+            int[] Schedules() => JArray.Parse(Send("api/v1/mp/Schedules?network_id=1", key).Content.ReadAsStringAsync().Result).Select(x => (int)x["id"]).ToArray();
+            Assert.Empty(Schedules());
+            using (var connection = _api.Sql.Connection())
+                connection.Execute("INSERT INTO ApiUser_Schedules (apiUserId, scheduleId, tariffScaleId) VALUES (@id, 1, 1)", new { id });
+            Assert.True(Eventually(() => Schedules().Length == 1), _api.Output);
+        }
+
         private static bool Eventually(Func<bool> condition)
         {
             for (var waited = Stopwatch.StartNew(); waited.Elapsed < TimeSpan.FromSeconds(20); Thread.Sleep(200))

@@ -1,14 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
 using Dapper;
+using MediaIntegration.Application.Configs;
 using MediaIntegration.Application.Repositories;
 using MediaIntegration.Application.UseCases.MediaPlans;
 using MediaIntegration.Domain.ApiModels;
 using MediaIntegration.Domain.ApiModels.Enums;
 using MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.MPs;
+using MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.MPs.Helpers;
 using MediaIntegration.Infrastructure.Services.Brains;
 using MediaIntegration.Tests.Fixtures;
 using MediatR;
@@ -286,6 +289,60 @@ namespace MediaIntegration.Tests.Jobs
             Ok(HttpMethod.Put, $"{PLANS}/{id}/Spots", new[] { Spot(Block(Day, 14, "C00"), 1) });
             Ok(HttpMethod.Put, $"{PLANS}/{id}/ChangeStatus?status=Agreed");
             Assert.Equal(0, Sql<int>("SELECT COUNT(*) FROM locked_objects WHERE obj_name = @obj_name", new { obj_name }));
+        }
+
+        [Fact]
+        public void A_spot_update_that_fails_while_saving_releases_the_lock_it_took()
+        {
+            // A user of its own, whose network is taken away after it made a plan: saving its spots then fails.
+            string key = "h20-" + Guid.NewGuid().ToString("N");
+            int user = Sql<int>("INSERT INTO ApiUsers (name, type, apiKey, covenanteeId, networkId, configJson) VALUES (@key, 1, @key, 1, 1, " +
+                "'{\"apiConfig\":{\"daysLimit\":180},\"allowedBlocks\":\"AllMedia\"}'); SELECT CAST(SCOPE_IDENTITY() AS int)", new { key });
+            Execute("INSERT INTO ApiUser_Schedules (apiUserId, scheduleId, tariffScaleId) VALUES (@user, 1, 1)", new { user });
+            int id = CreatePlan("save fails", key);
+            void SetNetwork(int? network_id, HttpStatusCode networks)
+            {
+                Execute("UPDATE ApiUsers SET networkId = @network_id WHERE id = @user", new { network_id, user });
+                for (var waited = System.Diagnostics.Stopwatch.StartNew(); Send(HttpMethod.Get, "api/v1/mp/Networks", key: key).StatusCode != networks; Thread.Sleep(200))
+                    Assert.True(waited.Elapsed < TimeSpan.FromSeconds(30), "the user cache keeps the network");
+            }
+            SetNetwork(null, HttpStatusCode.BadRequest);
+            Refused(HttpMethod.Put, $"{PLANS}/{id}/Spots", new[] { Spot(Block(Day, 15, "C00"), 1) }, "has no Network", key);
+
+            SetNetwork(1, HttpStatusCode.OK);
+            Ok(HttpMethod.Put, $"{PLANS}/{id}/Spots", new[] { Spot(Block(Day, 15, "C00"), 1) }, key);
+        }
+
+        [Fact]
+        public void Positions_on_the_end_day_of_a_range_that_ends_earlier_in_the_day_than_it_starts_are_read()
+        {
+            int id = CreatePlan("durations");
+            int position = (int)Ok(HttpMethod.Put, $"{PLANS}/{id}/Spots", new[] { Spot(Block(Day, 2, "C00"), 1) })["updatedItems"].Single()["id"];
+            var cache = new MpPosDurationCache(_api.Services.GetRequiredService<ApiServiceConfig>());
+            var durations = cache.GetMpPosDurationsAsync(1, Day.AddDays(-1).AddHours(18), Day.AddHours(6)).Result;
+            Assert.Contains(durations[Day], x => x.Id == position);
+        }
+
+        [Fact]
+        public void The_used_discounts_are_read_for_the_plans_asked_for_only()
+        {
+            int asked = CreatePlan("discounts asked"), other = CreatePlan("discounts other");
+            Execute("INSERT INTO mp_used_discounts (mediaplans_id, discount_values_id, discount_enabled, manager_value_f, apply_type) VALUES (@asked, 1, 1, 10, 0), (@other, 1, 1, 10, 0)", new { asked, other });
+            using var connection = _api.Sql.Connection();
+            Assert.Equal(new[] { asked }, DiscountsQueryHelper.ReadMpUsedDiscountsAsync(new List<int> { asked }, connection).Result.Keys);
+        }
+
+        [Fact]
+        public void A_covenantee_renamed_in_the_database_is_reloaded_by_the_cache()
+        {
+            string name = NewName("covenantee");
+            int covenantee = Sql<int>("INSERT INTO USERS (Login, password) VALUES (@name, 'pw'); " +
+                "INSERT INTO mp_covenantees (users_id, name) VALUES (CAST(SCOPE_IDENTITY() AS int), @name); SELECT CAST(SCOPE_IDENTITY() AS int)", new { name });
+            var cache = _api.Services.GetRequiredService<CovenanteeIncludeMpCache>();
+            Assert.Equal(name, cache.GetAsync(covenantee).Result.Name);
+            Execute("UPDATE mp_covenantees SET name = @new_name WHERE id = @covenantee", new { new_name = name + " renamed", covenantee });
+            for (var waited = System.Diagnostics.Stopwatch.StartNew(); cache.GetAsync(covenantee).Result.Name != name + " renamed"; Thread.Sleep(200))
+                Assert.True(waited.Elapsed < TimeSpan.FromSeconds(30), "the covenantee cache keeps the old name");
         }
 
         [Fact]

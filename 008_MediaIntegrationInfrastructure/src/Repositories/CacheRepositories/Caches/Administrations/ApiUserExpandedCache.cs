@@ -73,7 +73,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
                 SELECT *
                 FROM ApiUsers AS au
                     LEFT JOIN mp_covenantees AS c ON au.covenanteeId = c.id
-                    JOIN USERS AS u ON c.users_id = u.id
+                    LEFT JOIN USERS AS u ON c.users_id = u.id
                 WHERE au.id IN @ids;
 
                 SELECT *
@@ -108,26 +108,26 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
                 SELECT au.id, au.stamp, c.id, c.stamp, u.id, u.stamp
                 FROM ApiUsers AS au
                     LEFT JOIN mp_covenantees AS c ON au.covenanteeId = c.id
-                    JOIN USERS AS u ON c.users_id = u.id
+                    LEFT JOIN USERS AS u ON c.users_id = u.id
                 WHERE au.id IN @ids;
 
-                SELECT h.id, h.stamp
+                SELECT h.id, h.stamp, h.apiUserId
                 FROM ApiUsers AS au
                     JOIN ApiUserHooks AS h ON au.id = h.apiUserId
                 WHERE au.id IN @ids;
 
-                SELECT auav.id, auav.stamp, av.id, av.TmStamp
+                SELECT auav.id, auav.stamp, auav.apiUserId, av.id, av.TmStamp
                 FROM ApiUsers AS au
                     LEFT JOIN ApiUser_AttribVals AS auav ON auav.apiUserId = au.id
                     JOIN ATTRIB_VALS AS av ON auav.attribValsId = av.id
                 WHERE au.id IN @ids;
 
-                SELECT s.id, s.stamp
+                SELECT s.id, s.stamp, s.apiUserId
                 FROM ApiUsers AS au
                     JOIN ApiUser_Schedules AS s ON au.id = s.apiUserId
                 WHERE au.id IN @ids;
 
-                SELECT aupb.id, aupb.stamp
+                SELECT aupb.id, aupb.stamp, aupb.api_user_id
                 FROM ApiUsers AS au
                     JOIN ApiUsers_PlayBlocks aupb ON au.id = aupb.api_user_id
                 WHERE au.id IN @ids; ",
@@ -325,7 +325,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
                 SELECT *
                 FROM ApiUsers AS au
                     LEFT JOIN mp_covenantees AS c ON au.covenanteeId = c.id
-                    JOIN USERS AS u ON c.users_id = u.id;
+                    LEFT JOIN USERS AS u ON c.users_id = u.id;
 
                 SELECT h.*
                 FROM ApiUsers AS au

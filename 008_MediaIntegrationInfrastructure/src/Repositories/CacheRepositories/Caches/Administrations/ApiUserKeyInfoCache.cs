@@ -57,8 +57,8 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
 
             try
             {
-                var get_by_key_query = "SELECT id, name, type, apiKey, stamp FROM ApiUsers WHERE apiKey = @api_key";
-                var tables = (await connection.QueryAsync<ApiUsers>(get_by_key_query, new { api_key })).FirstOrDefault();
+                var get_by_key_query = "SELECT id, name, type, apiKey, stamp, deleted FROM ApiUsers WHERE apiKey = @api_key";
+                var tables = (await connection.QueryAsync<ApiUsers>(get_by_key_query, new { api_key })).FirstOrDefault(x => x.deleted == 0);
 
                 Interlocked.Increment(ref TestReadDbItemsCount);
 
@@ -73,7 +73,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
 
         protected override async Task<List<ApiUserKeyInfoDto>> ReadDbItemsAsync(IEnumerable<int> ids, SqlConnection connection, DbTransaction transaction)
         {
-            var sql = "SELECT id, name, type, apiKey, stamp FROM ApiUsers WHERE id IN @ids";
+            var sql = "SELECT id, name, type, apiKey, stamp, deleted FROM ApiUsers WHERE id IN @ids";
             var rows = await ReadFromDbAsync(sql, ids, connection, transaction);
             Interlocked.Increment(ref TestReadDbItemsCount);
             return rows.ToList();
@@ -81,7 +81,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
 
         protected override async Task<List<ApiUserKeyInfoDto>> ReadDbStampOnlyItemsAsync(IEnumerable<int> ids, SqlConnection connection, DbTransaction transaction)
         {
-            var sql = "SELECT id, stamp FROM ApiUsers WHERE id IN @ids";
+            var sql = "SELECT id, stamp, deleted FROM ApiUsers WHERE id IN @ids";
             var rows = await ReadFromDbAsync(sql, ids, connection, transaction);
             Interlocked.Increment(ref TestReadDbStampCount);
             return rows.ToList();

@@ -91,9 +91,9 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
                     continue;
                 }
 
-                // Only the media plan id and stamp lists are compared. The stamp of the covenantee
-                // row itself does not decide a reload here.
-                if (!cache_item.Model.MediaPlans.DtoListAreEqualTo(covenantee_dto.MediaPlans))
+                // The covenantee row's stamp and the media plan id and stamp lists are compared.
+                if (!cache_item.Model.DtoIsEqualTo(covenantee_dto) ||
+                    !cache_item.Model.MediaPlans.DtoListAreEqualTo(covenantee_dto.MediaPlans))
                 {
                     ids_to_reload.Add(covenantee_id);
                 }
@@ -193,6 +193,9 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
             var covenantee_dto = await GetAsync(covenantee_id);
             if (covenantee_dto == null)
                 throw new PublicBusinessException($"Covenantee with id '{covenantee_id}' not found");
+
+            // The checked covenantee replaces the one in the DTO, as in UpdateMediaPlanAsync.
+            media_plan_dto.CovenanteeId = covenantee_id;
 
             var data_model = Mapper.Map<mp_mediaplans>(media_plan_dto);
             // A new plan always covers one day, from today's midnight to tomorrow's midnight,

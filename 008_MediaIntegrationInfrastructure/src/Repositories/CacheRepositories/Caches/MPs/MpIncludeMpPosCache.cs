@@ -177,6 +177,12 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
             catch
             {
                 await connection_proxy.RollbackTransactionAsync();
+                // A lock that this method set is released on failure too.
+                if (connection_proxy.Transaction == null)
+                {
+                    await MediaPlanQueryHelper.ResetMediaPlanDbObjectLockAsync(
+                        media_plan_id, connection_proxy.Instance);
+                }
                 throw;
             }
 

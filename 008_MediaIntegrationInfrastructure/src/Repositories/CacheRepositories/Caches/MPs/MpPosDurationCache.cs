@@ -23,9 +23,9 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
 
         public async Task<IDictionary<DateTime, List<MpPosDurationDto>>> GetMpPosDurationsAsync(int schedule_id, DateTime start, DateTime end)
         {
-            // Inclusive of both ends and counted in whole days: start 1st 06:00, end 3rd 00:00
-            // gives two days, the 1st and 2nd, since Days truncates.
-            var range_dates = Enumerable.Range(0, 1 + end.Subtract(start).Days).Select(offset => start.AddDays(offset));
+            // Inclusive of both ends and counted in calendar days: start 1st 18:00, end 2nd 06:00
+            // gives the 1st and 2nd.
+            var range_dates = Enumerable.Range(0, 1 + end.Date.Subtract(start.Date).Days).Select(offset => start.AddDays(offset));
             return await GetMpPosDurationsAsync(schedule_id, range_dates);
         }
 

@@ -55,8 +55,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
             SqlConnection connection,
             DbTransaction transaction = null)
         {
-            // The ids parameter is passed, but the query has no filter on it, so discounts for
-            // every media plan are read.
+            // Only the discounts of the given media plans are read.
             string query = @"
                 SELECT
                        ud.id, ud.mediaplans_id,
@@ -65,7 +64,8 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
                        dv.apply_method, dv.combination_type
                 FROM mp_used_discounts ud
                 LEFT JOIN mp_discount_values dv ON ud.discount_values_id = dv.id
-                LEFT JOIN mp_discount_types dt ON dv.type_id = dt.id;
+                LEFT JOIN mp_discount_types dt ON dv.type_id = dt.id
+                WHERE ud.mediaplans_id IN @ids;
             ";
 
             // The result is keyed by media plan id, and plans with no discounts have no entry.
