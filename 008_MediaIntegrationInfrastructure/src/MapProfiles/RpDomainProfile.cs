@@ -27,8 +27,14 @@ namespace MediaIntegration.Infrastructure.MapProfiles
             CreateMap<PlayerMediaPlanFullInfoDto, PlayerMediaPlanFullInfo>().ReverseMap();
             CreateMap<PlayerMediaPlanFullDto, PlayerMediaPlanFull>().ReverseMap();
             CreateMap<PlayerPlayHistoryItemDto, PlayerPlayHistoryItem>();
-            CreateMap<MediaPlanDto, PlayerMediaPlanInfo>().ReverseMap();
-            CreateMap<MediaPlanDto, PlayerMediaPlan>().ReverseMap();
+            CreateMap<MediaPlanDto, PlayerMediaPlanInfo>()
+                .ForMember(d => d.IgnoreByMediaPlaner, o => o.MapFrom(s => true))
+                .ReverseMap()
+                .ForMember(d => d.IgnoreByMediaPlaner, o => o.MapFrom(s => true));
+            CreateMap<MediaPlanDto, PlayerMediaPlan>()
+                .ForMember(d => d.IgnoreByMediaPlaner, o => o.MapFrom(s => true))
+                .ReverseMap()
+                .ForMember(d => d.IgnoreByMediaPlaner, o => o.MapFrom(s => true));
 
             CreateMap<Player, PlayerDto>()
                 .ForMember(d => d.ExtName, o => o.MapFrom(s => s.Name));

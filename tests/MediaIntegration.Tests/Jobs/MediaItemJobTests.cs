@@ -269,5 +269,24 @@ namespace MediaIntegration.Tests.Jobs
             // Nothing left to remove for another user.
             Assert.Empty(Ok(Send(HttpMethod.Delete, $"api/v1.1-mb/mp/MediaItems/{id}/RemoveRelativeSpots", MEDIABOX_2))["updatedItems"]);
         }
+
+        [Fact]
+        public void Removing_relative_spots_keeps_the_item_of_the_spots_before_start_time()
+        {
+            var id = (int)Create("v1.1-mb", MEDIABOX, Unique("h11 kept"))["id"];
+            var first = DateTime.Today.AddDays(8);
+            while (first.DayOfWeek == DayOfWeek.Saturday || first.DayOfWeek == DayOfWeek.Sunday || (first.Month == 12 && first.Day == 31)) first = first.AddDays(1);
+            // The same item twice in one plan, in the ads block C01 of 09 and of 10; spots from 09:30 on are removed.
+            var plan = Ok(Send(HttpMethod.Post, "api/v1.1-mb/rp/PlayerMediaPlans/Full", MEDIABOX, Json(new
+            {
+                mediaPlan = new { name = Unique("h11 kept plan"), scheduleId = 1, status = "New" },
+                spots = new[] { new { blockId = $"{first:yyyy.MM.dd}_09_C01", mediaItemId = id }, new { blockId = $"{first:yyyy.MM.dd}_10_C01", mediaItemId = id } },
+                mediaPlanToPlayerAndProfiles = new { playerIds = new int[0], playerProfileIds = new int[0] }
+            })), HttpStatusCode.Created);
+            var plan_id = (int)plan["mediaPlan"]["id"];
+
+            Ok(Send(HttpMethod.Delete, $"api/v1.1-mb/mp/MediaItems/{id}/RemoveRelativeSpots?mediaplan_ids={plan_id}&start_time={first:yyyy-MM-dd}T09:30:00", MEDIABOX));
+            Assert.Equal(id, (int)Ok(Send(HttpMethod.Get, $"api/v1.1-mb/rp/PlayerMediaPlans/{plan_id}/Spots", MEDIABOX)).Single()["mediaItemId"]);
+        }
     }
 }

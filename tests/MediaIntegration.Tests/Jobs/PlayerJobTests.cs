@@ -179,8 +179,8 @@ namespace MediaIntegration.Tests.Jobs
         {
             int player = AddPlayer(_tag, 1, true), unscheduled = AddPlayer(_tag + " none", null, false);
             var played = DateTime.Today.AddDays(-3).AddHours(8);
-            // Before the month back and later today: outside the range that play history clamps to.
-            int plan = AddPlanWithSpots(player, played, DateTime.Today.AddDays(-45).AddHours(8), DateTime.Today.AddHours(12));
+            // Before the start asked for and later today: outside the range that play history clamps to.
+            int plan = AddPlanWithSpots(player, played, DateTime.Today.AddDays(-75).AddHours(8), DateTime.Today.AddHours(12));
             int profile = (int)Call(HttpMethod.Post, "PlayerProfiles", new { name = _tag }).body["id"];
             Sql("INSERT INTO dmdb_PlayerProfile_MediaPlan (playerProfileId, mediaPlanId) VALUES (@profile, @plan)", new { profile, plan });
 
@@ -205,6 +205,18 @@ namespace MediaIntegration.Tests.Jobs
                 (int)item["playSize"], (string)item["blockType"], (string)item["blockName"]));
             Assert.Equal(HttpStatusCode.BadRequest, Call(HttpMethod.Get, $"PlayHistory/{player}?start_date=2026-02-01&end_date=2026-01-01").status);
             Assert.Empty(Call(HttpMethod.Get, $"PlayHistory/4?start_date={DateTime.Today.AddDays(-60):yyyy-MM-dd}&end_date={DateTime.Today:yyyy-MM-dd}").body);
+        }
+
+        [Fact]
+        public void Play_history_by_player_reaches_back_six_months()
+        {
+            int player = AddPlayer(_tag, 1, true);
+            var played = DateTime.Today.AddDays(-45).AddHours(8);
+            // Seven months back is before the six months that play history clamps the start to.
+            AddPlanWithSpots(player, played, DateTime.Today.AddMonths(-7).AddHours(8));
+            var (status, history) = Call(HttpMethod.Get, $"PlayHistory/{player}?start_date={DateTime.Today.AddMonths(-8):yyyy-MM-dd}&end_date={DateTime.Today:yyyy-MM-dd}");
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Equal(played, (DateTime)history.Single()["playTime"]);
         }
 
         [Fact]

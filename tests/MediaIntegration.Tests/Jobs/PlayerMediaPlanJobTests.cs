@@ -246,6 +246,22 @@ namespace MediaIntegration.Tests.Jobs
         }
 
         [Fact]
+        public void A_full_create_takes_spots_copied_from_another_plan_as_new_spots_of_its_own()
+        {
+            int source = CreatePlan("Copied spots source");
+            Ok(HttpMethod.Put, $"{PLANS}/{source}/Spots?{Window(Day, Day.AddDays(1))}", new[] { Spot(Block(Day, 19, "C00"), 7), Spot(Block(Day, 19, "C01"), 8) });
+            var created = Ok(HttpMethod.Post, $"{PLANS}/Full", new
+            {
+                mediaPlan = new { name = "Copied spots " + Guid.NewGuid().ToString("N"), scheduleId = 2, status = "New" },
+                spots = Ok(HttpMethod.Get, $"{PLANS}/{source}/Spots"),
+                mediaPlanToPlayerAndProfiles = new { playerIds = new int[0], playerProfileIds = new int[0] },
+            }, HttpStatusCode.Created);
+            int id = (int)created["mediaPlan"]["id"];
+            Assert.Empty(created["spotUpdateResults"]["rejectedItems"]);
+            Assert.Equal(new[] { 7, 8 }, Ok(HttpMethod.Get, $"{PLANS}/{id}/Spots").Select(x => (int)x["mediaItemId"]).OrderBy(x => x));
+        }
+
+        [Fact]
         public void A_full_create_or_update_that_fails_in_one_part_leaves_nothing_behind()
         {
             string name = "h14 failed " + Guid.NewGuid().ToString("N");

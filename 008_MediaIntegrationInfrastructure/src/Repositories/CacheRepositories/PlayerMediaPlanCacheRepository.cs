@@ -330,9 +330,9 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
                 
                 media_plan_id = result_media_plan.Id;
                 
-                // Every spot's Id is set to the new media plan id before the spots are saved, so
-                // any Id sent by the caller is overwritten.
-                media_plan_full_dto.Spots.ForEach(x => x.Id = media_plan_id);
+                // Every spot's MediaPlanId is set to the new media plan id before the spots are
+                // saved, so any MediaPlanId sent by the caller is overwritten.
+                media_plan_full_dto.Spots.ForEach(x => x.MediaPlanId = media_plan_id);
 
                 var schedule_id = result_media_plan.ScheduleId;
                 

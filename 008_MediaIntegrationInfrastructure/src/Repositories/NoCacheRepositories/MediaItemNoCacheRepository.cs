@@ -71,8 +71,8 @@ namespace MediaIntegration.Infrastructure.Repositories.NoCacheRepositories
 
                         // Both deletes use the same row set read at the start within one
                         // transaction, so the plan links and positions are removed together or not
-                        // at all.
-                        await RemoveMpPhonograms(data_models, connection, transaction);
+                        // at all; a link that positions up to start_time still use is kept.
+                        await RemoveMpPhonograms(data_models, start_time, connection, transaction);
                         await RemoveMpPositions(data_models, connection, transaction);
 
                         // Each plan's dates are recomputed from its remaining positions after the
@@ -146,9 +146,10 @@ namespace MediaIntegration.Infrastructure.Repositories.NoCacheRepositories
         }
 
         private static async Task RemoveMpPhonograms(
-            IEnumerable<RemoveSpotDataModel> data_models, System.Data.IDbConnection connection, System.Data.IDbTransaction transaction = null)
+            IEnumerable<RemoveSpotDataModel> data_models, DateTime start_time, System.Data.IDbConnection connection, System.Data.IDbTransaction transaction = null)
         {
-            const string qry = "DELETE FROM mp_phonograms WHERE id IN @ids;";
+            const string qry = @"DELETE FROM mp_phonograms WHERE id IN @ids AND NOT EXISTS (SELECT 1 FROM mp_positions as mp_pos
+                WHERE mp_pos.mediaplans_id = mp_phonograms.mediaplan_id AND mp_pos.plan_number = mp_phonograms.plan_number AND mp_pos.date <= @start_time);";
             // Ids are de-duplicated because one link can cover many positions.
             var ids = data_models.Select(x => x.mp_phonograms_id).Distinct().ToList();
 
@@ -156,7 +157,7 @@ namespace MediaIntegration.Infrastructure.Repositories.NoCacheRepositories
             // parameters per command.
             foreach (var ids_chunk in ids.ToChunk(2000))
             {
-                await connection.ExecuteAsync(qry, new { ids = ids_chunk }, transaction);
+                await connection.ExecuteAsync(qry, new { ids = ids_chunk, start_time }, transaction);
             }
         }
 

@@ -155,9 +155,13 @@ namespace MediaIntegration.Infrastructure.Repositories.NoCacheRepositories
                 WHERE apiUserId = @api_client_id AND id IN @player_ids; ";
 
                         // Dapper expands "IN @player_ids" into one parameter per element, which is
-                        // why the update loop below splits ids into chunks.
-                        var found_ids = (await connection.QueryAsync<int>(find_ids_query, 
-                            new {api_client_id, player_ids}, transaction)).AsList();
+                        // why this lookup and the update loop below split ids into chunks.
+                        var found_ids = new List<int>();
+                        foreach (var ids_chunk in player_ids.ToChunk(2000))
+                        {
+                            found_ids.AddRange(await connection.QueryAsync<int>(find_ids_query,
+                                new {api_client_id, player_ids = ids_chunk}, transaction));
+                        }
                         
                         // Rejected ids are requested ids that were not found for this client.
                         // Success ids keep the request order, and Except also drops duplicates.

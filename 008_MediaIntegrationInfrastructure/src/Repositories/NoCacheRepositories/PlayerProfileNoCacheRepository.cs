@@ -369,10 +369,10 @@ namespace MediaIntegration.Infrastructure.Repositories.NoCacheRepositories
 
             // проверяем что профиль не является родителем
             var parent_profile_path_ids = RootPathToIdList(new_parent_profile_path);
-            // A profile cannot be placed under one of its own descendants, which would make a
-            // cycle. For a create, profile_id is 0, and 0 never appears in a parsed path of real
-            // ids.
-            if (parent_profile_path_ids.Contains(profile_id))
+            // A profile cannot be placed under itself or one of its own descendants, which would
+            // make a cycle. For a create, profile_id is 0, and 0 never appears in a parsed path of
+            // real ids.
+            if (parent_profile_path_ids.Contains(profile_id) || new_parent_id == profile_id)
             {
                 throw new PublicBusinessException($"Parent PlayerProfile with id='{new_parent_id}' is already child of '{profile_id}'");
             }

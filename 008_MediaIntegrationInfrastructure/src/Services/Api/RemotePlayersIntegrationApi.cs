@@ -98,7 +98,7 @@ namespace MediaIntegration.Infrastructure.Services.Api
             var today = DateTime.Today;
             // The requested range is clamped into a fixed window: start is raised to no earlier
             // than this floor, and end is lowered to no later than today.
-            var six_month_before = DateTime.Today.AddMonths(-1);
+            var six_month_before = DateTime.Today.AddMonths(-6);
 
             start_date = new DateTime(Math.Max(six_month_before.Ticks, start_date.Ticks));
             // Today is midnight, so an end later today is cut back to 00:00. For example, an end

@@ -73,11 +73,13 @@ namespace MediaIntegration.Infrastructure.Services.Notifiers
             // example, last 500 and current 500 means nothing to do.
             if (_lastTablesMaxChanged.HasValue && _lastTablesMaxChanged.Value >= last_change_stamp)
                 return;
-            _lastTablesMaxChanged = last_change_stamp;
 
             var old_db_state = _tableState;
 
             var new_data = await ReadAllDbRowsAsync(connection);
+            // The stamp is kept only after a successful read, so a failed read is tried again on
+            // the next update.
+            _lastTablesMaxChanged = last_change_stamp;
 
             // Sorted by Id so old and new states line up in a stable order for the comparison.
             _tableState = new_data.OrderBy(x => x.Id).ToList();
