@@ -170,7 +170,7 @@ namespace MediaIntegration.Infrastructure.Services
             var tariff_scales_dictionary = (await _tariffScaleRepository.GetAsync(usedTariffScaleIds)).ToDictionary(x => x.ID, x => x);
             foreach (var item in items)
             {
-                var discounts = discounts_dictionary.TryGetValue(item.MediaItemId, out var discounts_list) ? discounts_list : new List<MpUsedDiscountDto>();
+                var discounts = discounts_dictionary.TryGetValue(item.MediaPlanId, out var discounts_list) ? discounts_list : new List<MpUsedDiscountDto>();
                 var tariff_scale_dto = tariff_scales_dictionary[item.TariffScaleId];
                 item.Cost = MpPositionCostHelper.CalculatePositionCost(item, discounts, tariff_scale_dto, mp_settings);
             }
