@@ -285,18 +285,9 @@ namespace MediaIntegration.Tests.Jobs
         [Fact]
         public void Booked_time_that_changes_the_free_time_of_a_block_reaches_the_users_of_the_schedule_as_GridChanged()
         {
-            var user = NewUser(1);
-            int item = AddItem(user);
-            int plan = Created(Send(HttpMethod.Post, "api/v1.0/mp/MediaPlans", user, $"{{\"name\":\"{user.Key}\",\"scheduleId\":1,\"status\":\"New\"}}"));
-            WaitFor(user, $"\"addedIds\":[{plan}]");
-            // A working day far enough ahead that no other test books it: ads :15 (120 s) at a random hour.
-            var random = new Random();
-            var date = DateTime.Today.AddDays(200 + random.Next(100));
-            while (date.DayOfWeek == DayOfWeek.Saturday || date.DayOfWeek == DayOfWeek.Sunday || (date.Month == 12 && date.Day == 31)) date = date.AddDays(1);
-            string block = $"{date:yyyy.MM.dd}_{random.Next(24):00}_C00";
+            var (user, plan, spot, block) = NewPlanAndBlock();
 
             // The plan's spots put again with a second one take 10 s more.
-            var spot = $"{{\"blockId\":\"{block}\",\"mediaItemId\":{item}}}";
             Assert.StartsWith("{\"updatedItems\":[{", Send(HttpMethod.Put, $"api/v1.0/mp/MediaPlans/{plan}/Spots", user, $"[{spot}]").Content.ReadAsStringAsync().Result);
             WaitFor(user, $"\"spotsChangedIds\":[{plan}]");
             Assert.StartsWith("{\"updatedItems\":[{", Send(HttpMethod.Put, $"api/v1.0/mp/MediaPlans/{plan}/Spots", user, $"[{spot},{spot}]").Content.ReadAsStringAsync().Result);
