@@ -13,7 +13,7 @@ API_PORT="${API_PORT:-5080}"
 RUN_DIR="${RUN_DIR:-$ROOT/.run}"
 ARTIFACTS="$RUN_DIR/build"
 
-SQL_FILES=("$ROOT/008_MediaIntegrationInfrastructure/sql/pelrodex.sql")
+SQL_FILES=("$ROOT/MediaIntegration.Infrastructure/sql/pelrodex.sql")
 for sql_file in "$@"; do
     SQL_FILES+=("$(realpath "$sql_file")")
 done
@@ -32,7 +32,7 @@ build() {
 mkdir -p "$RUN_DIR"
 SQLSERVER_DLL="$(build stubs/SqlServer/SqlServer.csproj)"
 SOLROVAN_DLL="$(build stubs/Solrovan/Solrovan.csproj)"
-API_DLL="$(build 005_MediaIntegrationAPI/MediaIntegration.API.csproj)"
+API_DLL="$(build MediaIntegration.API/MediaIntegration.API.csproj)"
 
 PIDS=()
 cleanup() {

@@ -26,7 +26,7 @@ namespace MediaIntegration.Tests.Fixtures
             for (string dir = AppContext.BaseDirectory; !Directory.Exists(Path.Combine(tests_dir, "data")) && dir != null; dir = Path.GetDirectoryName(dir))
                 tests_dir = Path.Combine(dir, "tests", "MediaIntegration.Tests");  // the source path of a deterministic build
             string root = Path.GetFullPath(Path.Combine(tests_dir, "..", ".."));
-            string schema = Path.Combine(root, "008_MediaIntegrationInfrastructure", "sql", "pelrodex.sql");
+            string schema = Path.Combine(root, "MediaIntegration.Infrastructure", "sql", "pelrodex.sql");
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SqlServer.dll"));
             start.ArgumentList.Add("--port");
