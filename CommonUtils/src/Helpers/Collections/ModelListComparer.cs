@@ -23,37 +23,37 @@ namespace CommonUtils.Helpers.Collections
             var newIndex = 0;
             while( true )
             {
-                TItem odl_item;
+                TItem old_item;
                 // Once the old list runs out, every remaining new item is an add.
-                if( !old_list.TryGetByIndex(oldIndex, out odl_item))
+                if( !old_list.TryGetByIndex(oldIndex, out old_item))
                 {
-                    TItem new_item_now_old;
-                    while( new_list.TryGetByIndex( newIndex++, out new_item_now_old ) )
-                        on_added?.Invoke( new_item_now_old );
+                    TItem added_item;
+                    while( new_list.TryGetByIndex( newIndex++, out added_item ) )
+                        on_added?.Invoke( added_item );
                     return;
                 }
 
-                TItem mewItem;
+                TItem new_item;
                 // Once the new list runs out, every remaining old item is a delete.
-                if( !new_list.TryGetByIndex( newIndex, out mewItem ) )
+                if( !new_list.TryGetByIndex( newIndex, out new_item ) )
                 {
-                    while( old_list.TryGetByIndex( oldIndex++, out odl_item ) )
-                        on_deleted?.Invoke( odl_item );
+                    while( old_list.TryGetByIndex( oldIndex++, out old_item ) )
+                        on_deleted?.Invoke( old_item );
                     return;
                 }
 
                 // The smaller old Id has no counterpart in the new list, so it was deleted.
-                if( odl_item.Id < mewItem.Id )
+                if( old_item.Id < new_item.Id )
                 {
                     oldIndex++;
-                    on_deleted?.Invoke( odl_item );
+                    on_deleted?.Invoke( old_item );
                     continue;
                 }
                 // The smaller new Id has no counterpart in the old list, so it was added.
-                if( odl_item.Id > mewItem.Id )
+                if( old_item.Id > new_item.Id )
                 {
                     newIndex++;
-                    on_added?.Invoke( mewItem );
+                    on_added?.Invoke( new_item );
                     continue;
                 }
 
@@ -61,10 +61,10 @@ namespace CommonUtils.Helpers.Collections
                 oldIndex++;
                 newIndex++;
 
-                if( exactly_equals( odl_item, mewItem ) )
+                if( exactly_equals( old_item, new_item ) )
                     continue;
 
-                on_found_changed?.Invoke( odl_item, mewItem );
+                on_found_changed?.Invoke( old_item, new_item );
             }
         }
     }
