@@ -14,12 +14,12 @@ namespace MediaPlanner
         }
         public static decimal MathRound(decimal value, int digits)
         {
-            decimal digitsCompareValue = Convert.ToDecimal(Math.Pow(10, digits));
+            decimal scale = Convert.ToDecimal(Math.Pow(10, digits));
             // Scales by 10^digits, adds 0.5 to the magnitude and floors, so halves round away from
             // zero: 2.345 at 2 digits gives 235 then 2.35; sign is restored afterwards.
-            decimal digitsCompared = Math.Floor((Math.Abs(value) * digitsCompareValue) + 0.5m);
+            decimal scaledRounded = Math.Floor((Math.Abs(value) * scale) + 0.5m);
 
-            return Math.Sign(value) * digitsCompared / digitsCompareValue;
+            return Math.Sign(value) * scaledRounded / scale;
         }
     }
     public enum PrecissionType
