@@ -18,8 +18,8 @@ namespace CommonUtils.Helpers.Json
 		{
 			// Relies on the enum's ToString joining flag names with ", "; for example, "Read,
 			// Write" is written as ["Read", "Write"].
-			var v = value.ToString().Split( new[]{ ", " }, StringSplitOptions.RemoveEmptyEntries ).Select( f => "\"" + f + "\"" );
-			var js = "[" + string.Join( ", ", v ) + "]";
+			var quoted_flags = value.ToString().Split( new[]{ ", " }, StringSplitOptions.RemoveEmptyEntries ).Select( f => "\"" + f + "\"" );
+			var js = "[" + string.Join( ", ", quoted_flags ) + "]";
 			writer.WriteRawValue( js );
 		}
 
