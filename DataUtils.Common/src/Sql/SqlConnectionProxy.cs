@@ -61,8 +61,7 @@ namespace DataUtils.Common.Sql
             if (Instance.State == System.Data.ConnectionState.Closed)
             { await Instance.OpenAsync(); }
 
-            var trans = await Instance.BeginTransactionAsync();
-            Transaction = trans;
+            Transaction = await Instance.BeginTransactionAsync();
         }
 
         /// <summary>
