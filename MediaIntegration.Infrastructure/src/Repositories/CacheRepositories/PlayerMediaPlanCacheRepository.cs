@@ -75,14 +75,14 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
             
             // With no outer connection the proxy presumably opens its own from the connection
             // string; access is checked before anything is read.
-            var mediaplan_access_stage_3 =
+            var has_access =
                 await MpIncludeMpPosCache.CheckAccessToMediaPlan(mediaplan_id, 
                     api_user.CovenanteeId.Value,
                     MediaPlanIgnoreType.IgnoreByMediaPlanner, 
                     db_wrapper.Instance, 
                     db_wrapper.Transaction);
                 
-            if (!mediaplan_access_stage_3)
+            if (!has_access)
                 throw new PublicBusinessException("Mediaplan not found");
 
             var result = await ReadMediaPlanToPlayerAndProfilesDtoAsync(mediaplan_id, db_wrapper.Instance, db_wrapper.Transaction);
@@ -107,14 +107,14 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
 
             using var db_wrapper = new SqlConnectionProxy(_config.PelrodexConnectionString, ext_connection, ext_transaction);
             
-            var mediaplan_access_stage_3 =
+            var has_access =
                 await MpIncludeMpPosCache.CheckAccessToMediaPlan(new_state.MediaPlanId, 
                     api_user.CovenanteeId.Value,
                     MediaPlanIgnoreType.IgnoreByMediaPlanner, 
                     db_wrapper.Instance, 
                     db_wrapper.Transaction);
                 
-            if (!mediaplan_access_stage_3)
+            if (!has_access)
                 throw new PublicBusinessException("Mediaplan not found");
 
             // With an outer transaction the proxy is expected to reuse it, so commit and rollback
@@ -264,14 +264,14 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
             
             // Access is checked on the open connection with no transaction, before the transaction
             // begins.
-            var mediaplan_access_stage_3 =
+            var has_access =
                 await MpIncludeMpPosCache.CheckAccessToMediaPlan(mediaplan_id, 
                     api_user.CovenanteeId.Value,
                     MediaPlanIgnoreType.IgnoreByMediaPlanner, 
                     connection, 
                     null);
                 
-            if (!mediaplan_access_stage_3)
+            if (!has_access)
                 throw new PublicBusinessException("Mediaplan not found");
             
             await using var transaction = await connection.BeginTransactionAsync();
@@ -383,14 +383,14 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
 
             await connection.OpenAsync();
             
-            var mediaplan_access_stage_3 =
+            var has_access =
                 await MpIncludeMpPosCache.CheckAccessToMediaPlan(mediaplan_id, 
                     api_user.CovenanteeId.Value,
                     MediaPlanIgnoreType.IgnoreByMediaPlanner, 
                     connection,
                     null);
                 
-            if (!mediaplan_access_stage_3)
+            if (!has_access)
                 throw new PublicBusinessException($"Mediaplan not found");
             
             // The lock check runs before the transaction, so a plan that is in use fails fast
