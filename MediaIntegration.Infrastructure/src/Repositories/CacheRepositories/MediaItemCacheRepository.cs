@@ -45,7 +45,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
         public async Task<IEnumerable<PhDto>> ReadPhAsync(int api_client_id, SqlConnection connection = null, DbTransaction transaction = null)
         {
             var api_user_dto =
-                (ApiUserDto) await _apiUserCache.GetAsync(api_client_id, connection, transaction);
+                await _apiUserCache.GetAsync(api_client_id, connection, transaction);
             if (api_user_dto == null)
                 throw new PublicBusinessException($"Api User with id: {api_client_id} not found");
 
@@ -62,7 +62,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
         public async Task<bool> DeletePhAsync(int api_client_id, int id)
         {
             var api_user_dto =
-                (ApiUserDto)await _apiUserCache.GetAsync(api_client_id);
+                await _apiUserCache.GetAsync(api_client_id);
             if (api_user_dto == null)
                 throw new PublicBusinessException($"Api User with id={api_client_id} not found");
 
@@ -83,7 +83,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
         public async Task<PhDto> UpdatePhAsync(int api_client_id, PhDto ph_dto, bool check_unique_name)
         {
             var api_user_dto =
-                (ApiUserDto)await _apiUserCache.GetAsync(api_client_id);
+                await _apiUserCache.GetAsync(api_client_id);
             if (api_user_dto == null)
                 throw new PublicBusinessException($"Api User with id={api_client_id} not found");
 
@@ -119,7 +119,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
         public async Task<PhDto> CreatePhWithoutContentAsync(int api_client_id, PhonogramDto ph_dto, bool check_unique_name)
         {
             var api_user_dto =
-                (ApiUserDto)await _apiUserCache.GetAsync(api_client_id);
+                await _apiUserCache.GetAsync(api_client_id);
             if (api_user_dto == null)
                 throw new PublicBusinessException($"Api User with id={api_client_id} not found");
 
@@ -146,7 +146,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
         public async Task<PhDto> UploadMediaItemContentAsync(int api_client_id, int id, IFormFile form_file)
         {
             var api_user_dto =
-                (ApiUserDto)await _apiUserCache.GetAsync(api_client_id);
+                await _apiUserCache.GetAsync(api_client_id);
             if (api_user_dto == null)
                 throw new PublicBusinessException($"Api User with id={api_client_id} not found");
 
@@ -175,7 +175,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
         public async Task<PhDto> CreatePhWithContentAsync(int api_client_id, PhDto ph_dto, IFormFile form_file, bool check_unique_name)
         {
             var api_user_dto =
-                (ApiUserDto)await _apiUserCache.GetAsync(api_client_id);
+                await _apiUserCache.GetAsync(api_client_id);
             if (api_user_dto == null)
                 throw new PublicBusinessException($"Api User with id: {api_client_id} not found");
 
@@ -200,7 +200,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
         public async Task<PhDto> UpdatePhWithContentAsync(int api_client_id, PhDto ph_dto, IFormFile form_file, bool check_unique_name)
         {
             var api_user_dto =
-                (ApiUserDto)await _apiUserCache.GetAsync(api_client_id);
+                await _apiUserCache.GetAsync(api_client_id);
             if (api_user_dto == null)
                 throw new PublicBusinessException($"Api User with id={api_client_id} not found");
 

@@ -23,7 +23,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories
         {
             // Passing no connection or transaction leaves the cache to obtain the data by its own
             // means on a miss.
-            var network = await _networkCache.GetAsync(network_id, (SqlConnection)null, (DbTransaction)null);
+            var network = await _networkCache.GetAsync(network_id, null, null);
             return network;
         }
     }
