@@ -25,7 +25,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
         {
             // Locks whose last_update is older than 120 seconds count as expired and are deleted
             // before the check, so a holder must refresh within that window or lose the lock.
-            const int time_offset = (int)(2 * 60); // 2 minutes
+            const int time_offset = 2 * 60; // 2 minutes
             var count = await connection.ExecuteScalarAsync<int>(@"
                 DELETE
                 FROM locked_objects
@@ -57,7 +57,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
             // The owner text is this caption plus the current server time, e.g. "ApiUser(7)_"
             // followed by the date.
             string api_user_caption = $"ApiUser({api_user.Id})_";
-            const int time_offset = (int)(2 * 60); // 2 minutes
+            const int time_offset = 2 * 60; // 2 minutes
             await connection.ExecuteAsync(@"
                 --check leak
                 DELETE
@@ -179,14 +179,14 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
         {
             List<GridBlockInfo> result = block_infos.ToList();
             // One grid day lookup per calendar date rather than per info.
-            foreach (var b_i in result.GroupBy(x => x.DateWithHour.Date))
+            foreach (var day_block_infos in result.GroupBy(x => x.DateWithHour.Date))
             {
-                GridDayDto grid_day = await GridHelper.GetGridDayByDateAsync(grid_repository, network_id, b_i.Key);
+                GridDayDto grid_day = await GridHelper.GetGridDayByDateAsync(grid_repository, network_id, day_block_infos.Key);
                 if (grid_day != null)
                 {
                     List<GridClockPosDto> grid_clock_with_blocks = (await grid_repository.GetDayClocksWithBlocksAsync(grid_day.Id)).ToList();
 
-                    foreach (GridBlockInfo grid_block_info in b_i)
+                    foreach (GridBlockInfo grid_block_info in day_block_infos)
                     {
                         GridClockPosDto clock_pos = grid_clock_with_blocks?.FirstOrDefault(x => x.HourNum == grid_block_info.DateWithHour.Hour);
                         GridClockDto grid_clock = clock_pos?.GridClock;
@@ -318,18 +318,18 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
             // Rows come back from #tmpTable with only DateWithHour, BlockType, BlockTypePosition
             // and ReservedTime filled; the grid lookup below adds ids, times and durations.
             List<GridBlockInfo> result = res.ToList();
-            foreach (var b_i in result.GroupBy(x => x.DateWithHour.Date))
+            foreach (var day_block_infos in result.GroupBy(x => x.DateWithHour.Date))
             {
-                GridDayDto g_d = await GridHelper.GetGridDayByDateAsync(grid_repository, network_id, b_i.Key);
-                if (g_d != null)
+                GridDayDto grid_day = await GridHelper.GetGridDayByDateAsync(grid_repository, network_id, day_block_infos.Key);
+                if (grid_day != null)
                 {
-                    List<GridClockPosDto> clpi =
-                        (await grid_repository.GetDayClocksWithBlocksAsync(g_d.Id)).ToList();
+                    List<GridClockPosDto> grid_clock_with_blocks =
+                        (await grid_repository.GetDayClocksWithBlocksAsync(grid_day.Id)).ToList();
 
-                    foreach (GridBlockInfo grid_block_info in b_i)
+                    foreach (GridBlockInfo grid_block_info in day_block_infos)
                     {
                         GridClockPosDto clock_pos =
-                            clpi?.FirstOrDefault(x =>
+                            grid_clock_with_blocks?.FirstOrDefault(x =>
                                 x.HourNum == grid_block_info.DateWithHour.Hour);
                         GridClockDto grid_clock = clock_pos?.GridClock;
                         GridBlockDto grid_block =
@@ -377,7 +377,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
             {
                 // Dapper runs the INSERT once per item; type and plan_number_pos are always
                 // written as 0 and 1.
-                int add_res = await connection.ExecuteAsync(@"
+                await connection.ExecuteAsync(@"
                 INSERT INTO mp_phonograms (ph_id, mediaplan_id, covenantee_id, plan_number, use_planned_duration, type, plan_number_pos)
                 VALUES (@ph_id, @mediaplan_id, @covenantee_id, @plan_number, @use_planned_duration, 0, 1);
             ", data_models, transaction);
@@ -467,7 +467,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
             bool to_add_mp_pos = data_models.Any();
             if (to_add_mp_pos)
             {
-                int add_res = await connection.ExecuteAsync(@"
+                await connection.ExecuteAsync(@"
                     INSERT INTO mp_positions(mediaplans_id, users_id, date, block_number,
                                              plan_number, grid_block_id, block_time, clock_id,
                                              version, type, position, first, placementMethod, sort_position)
@@ -482,7 +482,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
             bool to_update_mp_pos = data_models.Any();
             if (to_update_mp_pos)
             {
-                int update_res = await connection.ExecuteAsync(@"
+                await connection.ExecuteAsync(@"
                     UPDATE mp_positions
                     SET date            = @date,
                         block_number    = @block_number,
@@ -614,7 +614,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
                     SELECT id FROM @id_updated;
                 ", new
             {
-                time_offset = (int)(2 * 60), // 2 minutes
+                time_offset = 2 * 60, // 2 minutes
                 old_status = MediaPlanStatus.Reserved,
                 new_status = MediaPlanStatus.New,
                 datetime = DateTime.Now,
