@@ -166,28 +166,28 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.BigCach
         /// </summary>
         private bool IsBlockInInterval(DateTime date, int hour_num, VirtualBlock virtual_block, DateTime start_interval, DateTime end_interval)
         {
-            var post_time = date.Date + TimeSpan.FromHours(hour_num) + virtual_block.BeginTimeInClock;
-            var block_band_surround = post_time + TimeSpan.FromMilliseconds(virtual_block.FullTimeMs);
+            var block_start_time = date.Date + TimeSpan.FromHours(hour_num) + virtual_block.BeginTimeInClock;
+            var block_end_time = block_start_time + TimeSpan.FromMilliseconds(virtual_block.FullTimeMs);
             // The interval test is an overlap test with open ends. A block from 10:05:00 lasting
             // 30000 ms overlaps [10:05:20, 11:00) because 10:05:30 > 10:05:20, but a block ending
             // exactly at start_interval is excluded.
-            return block_band_surround > start_interval && post_time < end_interval;
+            return block_end_time > start_interval && block_start_time < end_interval;
         }
 
         #region RebuildCacheAsync
 
         private async Task RebuildCacheAsync(SqlConnection connection)
         {
-            using var sw1 = new DebugStopwatch("RebuildCacheAsync time - {0}");
-            using var sw2 = new DebugStopwatch("RebuildCacheAsync.BuildNewCacheAsync time - {0}");
+            using var rebuild_stopwatch = new DebugStopwatch("RebuildCacheAsync time - {0}");
+            using var build_stopwatch = new DebugStopwatch("RebuildCacheAsync.BuildNewCacheAsync time - {0}");
             var new_cache = await BuildNewCacheAsync(connection, _gridsCache);
-            sw2.Dispose();
-            using (var sw3 = new DebugStopwatch("RebuildCacheAsync.CompareCaches time - {0}"))
+            build_stopwatch.Dispose();
+            using (var compare_stopwatch = new DebugStopwatch("RebuildCacheAsync.CompareCaches time - {0}"))
             {
                 CompareCaches(_cache, new_cache,
                     out var changed_networks_with_changed_dates,
                     out var changed_schedules_with_block_ids);
-                sw3.Dispose();
+                compare_stopwatch.Dispose();
                 // The new dictionary replaces the old one in a single volatile write, so a reader
                 // in GetBlockInfo sees either the whole old cache or the whole new one and never a
                 // half-built one. The compare must run before this swap because it reads the old
@@ -395,16 +395,16 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.BigCach
             {
                 if (!virtual_networks.TryGetValue(networkRuntimes.Key, out var virtual_network))
                     continue;
-                foreach (var time_info in networkRuntimes.GroupBy(x => x.Date))
+                foreach (var date_runtimes in networkRuntimes.GroupBy(x => x.Date))
                 {
                     // Runtime rows whose Date key is not an exact midnight date in the cache range
                     // are skipped.
-                    if (!virtual_network.DayBlocks.TryGetValue(time_info.Key, out var virtual_day))
+                    if (!virtual_network.DayBlocks.TryGetValue(date_runtimes.Key, out var virtual_day))
                         continue;
-                    foreach (var messageInfo in time_info)
+                    foreach (var runtime in date_runtimes)
                     {
-                        virtual_day.AddUsedTime(messageInfo.Hour, messageInfo.BlockType, 
-                            messageInfo.BlockTypePosition, messageInfo.ScheduleId, messageInfo.SpotRuntime);
+                        virtual_day.AddUsedTime(runtime.Hour, runtime.BlockType, 
+                            runtime.BlockTypePosition, runtime.ScheduleId, runtime.SpotRuntime);
                     }
                 }
             }
