@@ -223,10 +223,10 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
         protected List<SpotModel> PrepareSpotModels(
             ApiUserDto api_user, int schedule_id, int media_plan_id, List<Spot> spots)
         {
-            foreach (var day in spots
+            foreach (var spot in spots
                 .Where(x => x.MediaPlanId == 0))
             {
-                day.MediaPlanId = media_plan_id;
+                spot.MediaPlanId = media_plan_id;
             }
 
             List<SpotModel> spot_models = new();
@@ -244,9 +244,9 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
 
             // Spots that had no media plan were assigned this plan above. Any spot still pointing
             // at another plan is rejected.
-            foreach (var ctx in spot_models.Where(x => x.Spot.MediaPlanId != media_plan_id))
+            foreach (var spot_model in spot_models.Where(x => x.Spot.MediaPlanId != media_plan_id))
             {
-                ctx.ErrorType = ReasonType.WrongMediaPlanId;
+                spot_model.ErrorType = ReasonType.WrongMediaPlanId;
             }
             
             if (VirtualGridRepository != null && spot_models.Any())
@@ -269,10 +269,10 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
 
                     // Only spots without an earlier error are checked against the blocks this user
                     // may use in the schedule.
-                    foreach (var and in spot_models_with_no_errors
+                    foreach (var spot_model in spot_models_with_no_errors
                         .Where(x => !allowed_block_ids.Contains(x.Spot.BlockId)))
                     {
-                        and.ErrorType = ReasonType.BlockIsNotExistOrNotAllowed;
+                        spot_model.ErrorType = ReasonType.BlockIsNotExistOrNotAllowed;
                     }
                 }
             }
@@ -935,7 +935,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
             MediaPlanIgnoreType media_plan_ignore_type,
             SqlConnection connection, DbTransaction transaction)
         {
-            var are_ok = await connection.ExecuteScalarAsync<int>(@"
+            var is_access_granted = await connection.ExecuteScalarAsync<int>(@"
                 SELECT COUNT(*)
                 FROM mp_mediaplans
                 WHERE id = @media_plan_id 
@@ -948,7 +948,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
                     ignore_type = (int)media_plan_ignore_type
                 }, transaction) == 1;
 
-            return are_ok;
+            return is_access_granted;
         }
     }
 }
