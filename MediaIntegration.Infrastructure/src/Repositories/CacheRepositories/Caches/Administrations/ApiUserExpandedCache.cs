@@ -68,7 +68,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
 
         protected override async Task<List<ApiUserDto>> ReadDbItemsAsync(IEnumerable<int> ids, SqlConnection connection, DbTransaction transaction)
         {
-            var st = await ReadFromDbAsync(
+            var api_users = await ReadFromDbAsync(
             @"
                 SELECT *
                 FROM ApiUsers AS au
@@ -98,12 +98,12 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
             // once.
             Interlocked.Increment(ref TestReadDbItemsCount);
 
-            return st.ToList();
+            return api_users.ToList();
         }
 
         protected override async Task<List<ApiUserDto>> ReadDbStampOnlyItemsAsync(IEnumerable<int> ids, SqlConnection connection, DbTransaction transaction)
         {
-            var st = await ReadFromDbAsync(
+            var api_users = await ReadFromDbAsync(
                  @"
                 SELECT au.id, au.stamp, c.id, c.stamp, u.id, u.stamp
                 FROM ApiUsers AS au
@@ -135,7 +135,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
 
             Interlocked.Increment(ref TestReadDbStampCount);
 
-            return st.ToList();
+            return api_users.ToList();
         }
 
         private async Task<IEnumerable<ApiUserDto>> ReadFromDbAsync(string query, object query_params, SqlConnection connection,
@@ -264,11 +264,11 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
             {
                 throw new PublicBusinessException($"Failed to update ApiUserHooks with api user id={api_user_dto.Id}");
             }
-            var created_model = Mapper.Map<ApiUserHookDto>(raw_result);
+            var updated_model = Mapper.Map<ApiUserHookDto>(raw_result);
 
             // Update result item 
             api_user_dto.ApiUserHooks = api_user_dto.ApiUserHooks
-                .Select(x => x.Id == created_model.Id ? created_model : x)
+                .Select(x => x.Id == updated_model.Id ? updated_model : x)
                 .ToList();
 
             // Update cache

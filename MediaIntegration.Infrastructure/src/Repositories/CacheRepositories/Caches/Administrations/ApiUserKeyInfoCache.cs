@@ -58,11 +58,11 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
             try
             {
                 var get_by_key_query = "SELECT id, name, type, apiKey, stamp, deleted FROM ApiUsers WHERE apiKey = @api_key";
-                var tables = (await connection.QueryAsync<ApiUsers>(get_by_key_query, new { api_key })).FirstOrDefault(x => x.deleted == 0);
+                var api_user = (await connection.QueryAsync<ApiUsers>(get_by_key_query, new { api_key })).FirstOrDefault(x => x.deleted == 0);
 
                 Interlocked.Increment(ref TestReadDbItemsCount);
 
-                return tables == null ? null : Mapper.Map<ApiUserKeyInfoDto>(tables);
+                return api_user == null ? null : Mapper.Map<ApiUserKeyInfoDto>(api_user);
             }
             finally
             {
