@@ -309,11 +309,11 @@ namespace MediaIntegration.Infrastructure.Repositories.NoCacheRepositories
             return result.GroupBy(x => x.id).Select(profile_group =>
             {
                 // A LEFT JOIN with no match gives null objects. These are dropped before grouping.
-                var r_pr = profile_group.SelectMany(x => x.dmdb_Player_PlayerProfile).Where(x => x != null).GroupBy(r_pr => r_pr.id).Select(g => g.First()).ToList();
+                var p_pr = profile_group.SelectMany(x => x.dmdb_Player_PlayerProfile).Where(x => x != null).GroupBy(p_pr => p_pr.id).Select(g => g.First()).ToList();
                 var pr_mp = profile_group.SelectMany(x => x.dmdb_PlayerProfile_MediaPlan).Where(x => x != null).GroupBy(pr_mp => pr_mp.id).Select(g => g.First()).ToList();
 
                 var profile_dm = profile_group.First();
-                profile_dm.dmdb_Player_PlayerProfile = r_pr;
+                profile_dm.dmdb_Player_PlayerProfile = p_pr;
                 profile_dm.dmdb_PlayerProfile_MediaPlan = pr_mp;
 
                 return profile_dm;
