@@ -63,20 +63,20 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
                 .ToDictionary(x => x.Key, x => x.First());
             var to_insert_update_ids = new List<int>();
 
-            foreach (var c in read_db_stamp_items)
+            foreach (var db_grid in read_db_stamp_items)
             {
-                if (!cache.ContainsKey(c.Id))
-                    to_insert_update_ids.Add(c.Id);
+                if (!cache.ContainsKey(db_grid.Id))
+                    to_insert_update_ids.Add(db_grid.Id);
             }
 
-            foreach (var c in cache)
+            foreach (var cached_grid in cache)
             {
                 // A grid missing from the stamp read is queued for reload here and for deletion
                 // below, so it can show up in both lists.
-                if (!db_stamp_state.TryGetValue(c.Key, out var item) || 
-                    !GridCompareHelper.CompareStampExtended(item, c.Value.Model))
+                if (!db_stamp_state.TryGetValue(cached_grid.Key, out var item) || 
+                    !GridCompareHelper.CompareStampExtended(item, cached_grid.Value.Model))
                 {
-                    to_insert_update_ids.Add(c.Key);
+                    to_insert_update_ids.Add(cached_grid.Key);
                 }
             }
             

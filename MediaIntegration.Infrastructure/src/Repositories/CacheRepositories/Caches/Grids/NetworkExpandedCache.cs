@@ -127,7 +127,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
                 transaction,
                 true);
 
-            var expected_result = data
+            var networks = data
                 .GroupBy(n => n.id)
                 .Select(n_grouping =>
                 {
@@ -150,7 +150,7 @@ namespace MediaIntegration.Infrastructure.Repositories.CacheRepositories.Caches.
                 })
                 .OrderBy(x => x.id);
 
-            return Mapper.Map<IEnumerable<NetworkDto>>(expected_result);
+            return Mapper.Map<IEnumerable<NetworkDto>>(networks);
         }
     }
 }
