@@ -23,8 +23,8 @@ namespace MediaIntegration.Application.UseCases.MediaItems {
         /// The JSON form of the command, prefixed with its type name, so logs show every field.
         /// </summary>
         public override string ToString() {
-            var t = JsonConvert.SerializeObject(this);
-            return $"{nameof(GetMediaItemsMpStatCommand)}: {t}";
+            var json = JsonConvert.SerializeObject(this);
+            return $"{nameof(GetMediaItemsMpStatCommand)}: {json}";
         }
     }
 

@@ -24,8 +24,8 @@ namespace MediaIntegration.Application.UseCases.MediaItems {
         /// Serialises the command to JSON so it shows up readably in logs.
         /// </summary>
         public override string ToString() {
-            var t = JsonConvert.SerializeObject(this);
-            return $"{nameof(ReadMediaItemCommand)}: {t}";
+            var json = JsonConvert.SerializeObject(this);
+            return $"{nameof(ReadMediaItemCommand)}: {json}";
         }
     }
 

@@ -21,8 +21,8 @@ namespace MediaIntegration.Application.UseCases.MediaItems {
         }
 
         public override string ToString() {
-            var t = JsonConvert.SerializeObject(this);
-            return $"{nameof(ReadMediaItemsCommand)}: {t}";
+            var json = JsonConvert.SerializeObject(this);
+            return $"{nameof(ReadMediaItemsCommand)}: {json}";
         }
     }
 

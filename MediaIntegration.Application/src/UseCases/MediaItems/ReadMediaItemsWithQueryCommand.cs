@@ -24,8 +24,8 @@ namespace MediaIntegration.Application.UseCases.MediaItems {
         }
 
         public override string ToString() {
-            var t = JsonConvert.SerializeObject(this);
-            return $"{nameof(ReadMediaItemsWithQueryCommand)}: {t}";
+            var json = JsonConvert.SerializeObject(this);
+            return $"{nameof(ReadMediaItemsWithQueryCommand)}: {json}";
         }
     }
 

@@ -39,8 +39,8 @@ namespace MediaIntegration.Application.UseCases.MediaItems {
         }
 
         public override string ToString() {
-            var t = JsonConvert.SerializeObject(this);
-            return $"{nameof(RemoveRelativeMediaItemSpotsCommand)}: {t}";
+            var json = JsonConvert.SerializeObject(this);
+            return $"{nameof(RemoveRelativeMediaItemSpotsCommand)}: {json}";
         }
     }
 

@@ -36,8 +36,8 @@ namespace MediaIntegration.Application.UseCases.MediaItems {
         }
 
         public override string ToString() {
-            var t = JsonConvert.SerializeObject(this);
-            return $"{nameof(UpdateMediaItemWithContentCommand)}: {t}";
+            var json = JsonConvert.SerializeObject(this);
+            return $"{nameof(UpdateMediaItemWithContentCommand)}: {json}";
         }
     }
 

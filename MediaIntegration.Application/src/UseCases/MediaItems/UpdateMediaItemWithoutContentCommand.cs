@@ -27,8 +27,8 @@ namespace MediaIntegration.Application.UseCases.MediaItems {
         }
 
         public override string ToString() {
-            var t = JsonConvert.SerializeObject(this);
-            return $"{nameof(UpdateMediaItemWithoutContentCommand)}: {t}";
+            var json = JsonConvert.SerializeObject(this);
+            return $"{nameof(UpdateMediaItemWithoutContentCommand)}: {json}";
         }
     }
 

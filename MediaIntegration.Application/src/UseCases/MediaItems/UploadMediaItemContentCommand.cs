@@ -29,8 +29,8 @@ namespace MediaIntegration.Application.UseCases.MediaItems {
         }
 
         public override string ToString() {
-            var t = JsonConvert.SerializeObject(this);
-            return $"{nameof(UploadMediaItemContentCommand)}: {t}";
+            var json = JsonConvert.SerializeObject(this);
+            return $"{nameof(UploadMediaItemContentCommand)}: {json}";
         }
     }
 

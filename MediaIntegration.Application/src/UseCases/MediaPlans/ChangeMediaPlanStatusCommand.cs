@@ -29,8 +29,8 @@ namespace MediaIntegration.Application.UseCases.MediaPlans
         /// </summary>
         public override string ToString()
         {
-            var obj = JsonConvert.SerializeObject(this);
-            return $"ChangeMediaPlanStatusCommand: {obj}";
+            var json = JsonConvert.SerializeObject(this);
+            return $"ChangeMediaPlanStatusCommand: {json}";
         }
     }
 }

@@ -23,8 +23,8 @@ namespace MediaIntegration.Application.UseCases.MediaPlans
 
         public override string ToString()
         {
-            var obj = JsonConvert.SerializeObject(this);
-            return $"CreateMediaPlanCommand: {obj}";
+            var json = JsonConvert.SerializeObject(this);
+            return $"CreateMediaPlanCommand: {json}";
         }
     }
 }
