@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FluentValidation;
+using MediaIntegration.Domain.ApiModels.Configs;
 using MediaIntegration.Domain.ApiModels.RemotePlayers;
 
 namespace MediaIntegration.Application.UseCases.PlayerProfiles
@@ -32,7 +33,7 @@ namespace MediaIntegration.Application.UseCases.PlayerProfiles
             if(string.IsNullOrEmpty(root_path))
                 return true;
 
-            var path_ids = root_path.Split('/');
+            var path_ids = root_path.Split(IntegrationApiConfig.PLAYER_PROFILE_PATH_TO_ROOT_ID_DELIMITER);
             try
             {
                 ids.AddRange(path_ids.Select(int.Parse));
@@ -41,10 +42,10 @@ namespace MediaIntegration.Application.UseCases.PlayerProfiles
             {
                 return false;
             }
-            // Despite the name, this holds the distinct ids, so a count mismatch means at least
+            // This holds the distinct ids, so a count mismatch means at least
             // one repeat.
-            var duplicates = ids.Distinct().ToList();
-            return (ids.Count == duplicates.Count);
+            var distinct_ids = ids.Distinct().ToList();
+            return (ids.Count == distinct_ids.Count);
         }
     }
 }
