@@ -1,5 +1,6 @@
 using FluentValidation;
 using MediaIntegration.Domain.ApiModels;
+using MediaIntegration.Domain.ApiModels.Configs;
 using MediaIntegration.Domain.D2Models.Enums;
 
 namespace MediaIntegration.Application.UseCases.MediaItems
@@ -15,7 +16,7 @@ namespace MediaIntegration.Application.UseCases.MediaItems
 			RuleFor(x => x.Type).NotEqual(MediaType.Undefined);
 			// Duration is in milliseconds: 60 * 60 * 1000 = 3,600,000, so zero up to exactly one
 			// hour passes.
-			RuleFor(x => x.Duration).InclusiveBetween(0, 60 * 60 * 1000); // 1 hour
+			RuleFor(x => x.Duration).InclusiveBetween(0, IntegrationApiConfig.MAX_MEDIA_ITEM_DURATION_MS); // 1 hour
 		}
 	}
 }

@@ -1,5 +1,6 @@
 using FluentValidation;
 using MediaIntegration.Domain.ApiModels;
+using MediaIntegration.Domain.ApiModels.Configs;
 using MediaIntegration.Domain.D2Models.Enums;
 
 namespace MediaIntegration.Application.UseCases.MediaItems
@@ -14,7 +15,7 @@ namespace MediaIntegration.Application.UseCases.MediaItems
             // both paths accept the same items.
             RuleFor(x => x.Name).NotEmpty().MaximumLength(260);
             RuleFor(x => x.Type).NotEqual(MediaType.Undefined);
-            RuleFor(x => x.Duration).InclusiveBetween(0, 60 * 60 * 1000); // 1 hour
+            RuleFor(x => x.Duration).InclusiveBetween(0, IntegrationApiConfig.MAX_MEDIA_ITEM_DURATION_MS); // 1 hour
         }
     }
 }

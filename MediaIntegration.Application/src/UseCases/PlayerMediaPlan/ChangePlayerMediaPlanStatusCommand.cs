@@ -6,6 +6,7 @@ using MediaIntegration.Application.Logger;
 using MediaIntegration.Application.Services.Api;
 using MediaIntegration.Application.Utils;
 using MediaIntegration.Domain.ApiModels;
+using MediaIntegration.Domain.ApiModels.Configs;
 using MediaIntegration.Domain.ApiModels.Enums;
 using MediaIntegration.Domain.ApiModels.RemotePlayers;
 using MediaIntegration.Domain.Enums;
@@ -58,7 +59,7 @@ namespace MediaIntegration.Application.UseCases.PlayerMediaPlan
             // With any other status Interval is not checked and is passed on as given.
             When(x => x.MediaPlanStatus == MediaPlanStatus.Reserved, () =>
             {
-                RuleFor(x => x.Interval).NotNull().InclusiveBetween(1, 72);
+                RuleFor(x => x.Interval).NotNull().InclusiveBetween(1, IntegrationApiConfig.MAX_RESERVE_INTERVAL_LIMIT);
             });
         }
     }
