@@ -40,13 +40,13 @@ namespace MediaIntegration.Application.UseCases.Players
     {
         public UnboundPlayersCommandValidator()
         {
-            UpdatePlayerValidator();
+            AddRules();
         }
 
         /// <summary>
         /// Called from the constructor; calling it again would add each rule twice.
         /// </summary>
-        public void UpdatePlayerValidator()
+        public void AddRules()
         {
             RuleFor(x => x.ApiClientId).NotEmpty();
             // Rejects a null or empty list; duplicates and 0 ids inside the list are not checked.

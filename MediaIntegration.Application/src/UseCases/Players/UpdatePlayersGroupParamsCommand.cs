@@ -49,14 +49,14 @@ namespace MediaIntegration.Application.UseCases.Players
     {
         public UpdatePlayersGroupParamsValidator()
         {
-            UpdatePlayerValidator();
+            AddRules();
         }
 
         /// <summary>
         /// This is called from the constructor, and each extra call would register the same rules
         /// again and report duplicate errors.
         /// </summary>
-        public void UpdatePlayerValidator()
+        public void AddRules()
         {
             RuleFor(x => x.ApiClientId).NotEmpty();
             // NotEmpty rejects a null or empty list but allows zero or repeated ids inside it.
