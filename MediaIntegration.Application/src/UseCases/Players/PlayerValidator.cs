@@ -11,8 +11,6 @@ namespace MediaIntegration.Application.UseCases.Players
     {
         public PlayerValidator()
         {
-            // The shown code does not reveal the type of Id, so what counts as empty depends on
-            // that type.
             RuleFor(x => x.Id  ).NotEmpty();
             RuleFor(x => x.Name).NotEmpty();
             RuleFor(x => x.SyncPeriod).GreaterThan(0);
