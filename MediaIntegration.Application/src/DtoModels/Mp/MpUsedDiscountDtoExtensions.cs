@@ -51,17 +51,17 @@ namespace MediaIntegration.Application.DtoModels.Mp
             // position through GetSpecialDiscountGrowth.
             var enabled_non_special_discounts = discounts.Where(d => d.Enabled && !d.IsSpecialDiscount()).ToList();
             
-            foreach (var mp in enabled_non_special_discounts.Where(x => x.CombinationType == DiscountCombinationType.Addition))
+            foreach (var discount in enabled_non_special_discounts.Where(x => x.CombinationType == DiscountCombinationType.Addition))
             {
-                var value = mp.ApplyType == DiscountApplyType.Discount ? -(decimal)mp.Value : (decimal)mp.Value;
+                var value = discount.ApplyType == DiscountApplyType.Discount ? -(decimal)discount.Value : (decimal)discount.Value;
                 ratio += value;
             }
             ratio = decimal.One + ratio / 100;
 
-            foreach (var mp in enabled_non_special_discounts.Where(x => x.CombinationType == DiscountCombinationType.Multiplication))
+            foreach (var discount in enabled_non_special_discounts.Where(x => x.CombinationType == DiscountCombinationType.Multiplication))
             {
-                decimal dd = mp.GetDiscountRate();
-                ratio *= dd;
+                decimal rate = discount.GetDiscountRate();
+                ratio *= rate;
             }
             
             return ratio;
