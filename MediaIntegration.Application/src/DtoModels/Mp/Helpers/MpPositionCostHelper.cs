@@ -113,9 +113,9 @@ namespace MediaIntegration.Application.DtoModels.Mp.Helpers
                 .GetCmnDiscountRatio();
             // Volume ratio 0.85 gives 15%. Capped at MaxPercent 10 that is 10%, giving a factor of
             // 0.9.
-            var percent2 = (decimal.One - base_volume_discount_ratio) * 100;
-            percent2 = System.Math.Min(percent2, tariff_scale.MaxPercent);
-            var factor = (100 - percent2) / 100;
+            var volume_discount_percent = (decimal.One - base_volume_discount_ratio) * 100;
+            volume_discount_percent = System.Math.Min(volume_discount_percent, tariff_scale.MaxPercent);
+            var factor = (100 - volume_discount_percent) / 100;
             return price * factor;
         } 
     }
