@@ -65,7 +65,7 @@ namespace MediaIntegration.Application.DtoModels.Mp
                     case BaseCostDtoExtensions.BASE_COST_SPECIFIC_DAY:
                     {
                         // Specific-day rows without a Date are dropped.
-                        var costs = items_for_day
+                        var specific_days = items_for_day
                             .Where(x => x.Date.HasValue)
                             .GroupBy(x => x.Date.Value.Date)
                             .Select(x => new GenericTemplateDay<BaseCostDto>
@@ -75,7 +75,7 @@ namespace MediaIntegration.Application.DtoModels.Mp
                                 Items = x.ToList()
                             });
 
-                        template_days_and_specific_days.AddRange(costs);
+                        template_days_and_specific_days.AddRange(specific_days);
                     }
                         // Codes outside 0 to 10 match no case and are silently skipped.
                         break;
