@@ -19,9 +19,9 @@ namespace MediaIntegration.Application.Repositories
         /// <param name="media_item_ids"></param>
         Task<IEnumerable<MediaItemMpStat>> GetMediaItemsMpStatAsync(int covenantee_id, IEnumerable<int> media_item_ids);
         /// <summary>
-        /// Removes related spots from start_time onward. A null media_pan_ids list leaves the set
+        /// Removes related spots from start_time onward. A null media_plan_ids list leaves the set
         /// of plans unrestricted.
         /// </summary>
-        Task<GroupUpdateResult<int>> RemoveRelativeMediaItemSpotsAsync(int covenantee_id, int id, System.DateTime start_time, List<int> media_pan_ids = null);
+        Task<GroupUpdateResult<int>> RemoveRelativeMediaItemSpotsAsync(int covenantee_id, int id, System.DateTime start_time, List<int> media_plan_ids = null);
     }
 }
