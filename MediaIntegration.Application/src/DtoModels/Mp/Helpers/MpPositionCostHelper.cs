@@ -53,7 +53,7 @@ namespace MediaIntegration.Application.DtoModels.Mp.Helpers
                 case TariffScaleType.PerSecond:
                     // The divisor is 1000.0, so cost is per second and duration is in ms: 2.5 per
                     // second over 20000 ms gives 50 before rounding.
-                    price = RoundHelper.Round(cost.Cost * duration / new decimal(10000, 0, 0, false, 1),
+                    price = RoundHelper.Round(cost.Cost * duration / 1000.0m,
                         mp_settings.RoundPrecision.Value, mp_settings.PrecisionType.Value);
                     break;
 
