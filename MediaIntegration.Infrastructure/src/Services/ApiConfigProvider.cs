@@ -19,17 +19,17 @@ namespace MediaIntegration.Infrastructure.Services
         
         public async Task<BusinessActionResult<IntegrationApiConfig>> GetConfigAsync(int api_user_id)
         {
-            var action_result = await _authenticationManager.GetApiUserAsync(api_user_id);
+            var api_user = await _authenticationManager.GetApiUserAsync(api_user_id);
 
             // A missing user, missing config or missing API section all fail the same way, so
             // callers never receive a null config.
-            if (action_result?.Config?.ApiConfig is null)
+            if (api_user?.Config?.ApiConfig is null)
             {
                 throw new CommonUtils.Exceptions
                     .PublicBusinessException($"Failed get Api User Configuration with id: {api_user_id}");
             }
             
-            return new BusinessActionResult<IntegrationApiConfig>(action_result.Config.ApiConfig);
+            return new BusinessActionResult<IntegrationApiConfig>(api_user.Config.ApiConfig);
         }
     }
 }

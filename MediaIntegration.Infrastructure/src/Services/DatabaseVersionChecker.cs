@@ -33,17 +33,17 @@ namespace MediaIntegration.Infrastructure.Services
             {
                 // A component with no rows reads as version 0, so a missing component always fails
                 // the check instead of throwing on an empty result.
-                int actually_version = await connection.QuerySingleAsync<int>(
+                int actual_version = await connection.QuerySingleAsync<int>(
                     $"SELECT ISNULL(MAX(veri), 0) FROM components WHERE name = @name",
                     new { name });
 
                 // Newer versions pass; only older ones fail, e.g. a stored 79 against a required
                 // 80 throws.
-                if (actually_version < version)
+                if (actual_version < version)
                 {
                     throw new PublicBusinessException($"Component '{name}' " +
                         $"version must be more or equal: {version}, " +
-                        $"current version: {actually_version}.");
+                        $"current version: {actual_version}.");
                 }
             }
         }

@@ -180,15 +180,15 @@ namespace MediaIntegration.Infrastructure.Services.Api
 
             // The grant itself carries the tariff scale, so each user schedule can be priced on
             // its own scale.
-            var user_sch_ts = user.ApiUserSchedules.FirstOrDefault(x => x.ScheduleId == schedule_id);
-            if (user_sch_ts == null)
+            var user_schedule = user.ApiUserSchedules.FirstOrDefault(x => x.ScheduleId == schedule_id);
+            if (user_schedule == null)
                 return new BusinessActionResult<IEnumerable<DayCostInfo>>(null, $"Schedule with id '{schedule_id}' id not assign to user", true);
 
-            var tariff_scale = await _tariffScaleRepository.GetAsync(user_sch_ts.TariffScaleId);
+            var tariff_scale = await _tariffScaleRepository.GetAsync(user_schedule.TariffScaleId);
             // A missing tariff scale is treated as a data fault and thrown, while an empty scale
             // below is returned as a normal failed result.
             if (tariff_scale == null)
-                throw new PublicBusinessException($"Tariff scale with id '{user_sch_ts.TariffScaleId}' not found");
+                throw new PublicBusinessException($"Tariff scale with id '{user_schedule.TariffScaleId}' not found");
 
             // The costs are materialised once because they are enumerated again for every day in
             // the loop below.

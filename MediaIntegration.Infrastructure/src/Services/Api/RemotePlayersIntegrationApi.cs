@@ -157,8 +157,8 @@ namespace MediaIntegration.Infrastructure.Services.Api
         public async Task<BusinessActionResult<PagingResult<PlayerProfile>>> GetPlayerProfilesAsync(int api_client_id, PlayerProfileFilterParams filter_params)
         {
             // As with players, every profile of the client is loaded before filtering and paging.
-            var players = await _playerProfileRepository.GetPlayerProfilesAsync(api_client_id).ConfigureAwait(false);
-            var filtered_data = PlayerProfileFilterHelper.FilterAndMap(players, filter_params, _mapper);
+            var player_profiles = await _playerProfileRepository.GetPlayerProfilesAsync(api_client_id).ConfigureAwait(false);
+            var filtered_data = PlayerProfileFilterHelper.FilterAndMap(player_profiles, filter_params, _mapper);
 
             return new BusinessActionResult<PagingResult<PlayerProfile>>(filtered_data);
         }
