@@ -17,7 +17,7 @@ namespace MediaIntegration.Infrastructure.DataModels.DbTables
 		{
 			var tableName = GetTableName(table);
 			var idColumnName = GetIdColumnName(table);
-			var timestampColumnName = GetTimestampColumnTableName(table);
+			var timestampColumnName = GetTimestampColumnName(table);
 
 			// Names come only from the fixed switches below, never from caller text, so
 			// interpolation cannot inject input.
@@ -89,7 +89,7 @@ namespace MediaIntegration.Infrastructure.DataModels.DbTables
 			return "id";
 		}
 
-		static string GetTimestampColumnTableName(PelrodexTable table)
+		static string GetTimestampColumnName(PelrodexTable table)
 		{
 			// Only these three tables name their version column TmStamp; every other table falls
 			// through to stamp.

@@ -5,7 +5,7 @@ namespace MediaIntegration.Infrastructure.Services.Notifiers
 {
     public struct ApiUserConfigRow : IBaseModel
     {
-        public static IEqualityComparer<ApiUserConfigRow> Comparer { get; } = new ApiUserConfigRowRowEqualityComparer();
+        public static IEqualityComparer<ApiUserConfigRow> Comparer { get; } = new ApiUserConfigRowEqualityComparer();
 
         public int Id { get; set; }
         public string Config { get; set; }
@@ -17,7 +17,7 @@ namespace MediaIntegration.Infrastructure.Services.Notifiers
         public ulong ApiUserPlayBlocksMaxStamp { get; set; }
         public int ApiUserPlayBlocksCount { get; set; }
 
-        private sealed class ApiUserConfigRowRowEqualityComparer : IEqualityComparer<ApiUserConfigRow>
+        private sealed class ApiUserConfigRowEqualityComparer : IEqualityComparer<ApiUserConfigRow>
         {
             public bool Equals(ApiUserConfigRow x, ApiUserConfigRow y)
             {

@@ -92,8 +92,8 @@ namespace MediaIntegration.Infrastructure.Services.Notifiers
 
             // Each publish runs on its own task and is not awaited, so this update finishes
             // without waiting for handlers, and a handler failure never reaches this method.
-            foreach (var progress_item in notifications)
-                Task.Run(() => _mediator.Publish(progress_item));
+            foreach (var notification in notifications)
+                Task.Run(() => _mediator.Publish(notification));
         }
     }
 }
