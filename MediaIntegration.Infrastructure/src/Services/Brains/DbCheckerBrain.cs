@@ -40,7 +40,7 @@ namespace MediaIntegration.Infrastructure.Services.Brains
             // tick.
             var list = new List<IDbChecker>
             {
-                (IDbChecker) db_table_row_change_checker,
+                db_table_row_change_checker,
                 virtual_grid_cache,
                 virtual_grid_with_used_time_cache,
                 api_user_config_change_tracker,
