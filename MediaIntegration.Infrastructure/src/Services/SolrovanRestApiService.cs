@@ -287,7 +287,7 @@ namespace MediaIntegration.Infrastructure.Services
 
             // 406 from the remote becomes a BusinessException, unlike other statuses, which are
             // passed on as PublicBusinessException.
-            if (problemDetail.Status == 406)
+            if (problemDetail.Status == (int)HttpStatusCode.NotAcceptable)
             {
                 throw new BusinessException(HttpStatusCode.NotAcceptable, $"{SOLROVAN_API_SERVICE}: {problemDetail.Title}");
             }
