@@ -177,16 +177,16 @@ namespace MediaIntegration.Infrastructure.Services.Notifiers
                 }
             }
 
-            var out_list = new List<INotification>();
+            var notifications = new List<INotification>();
 
             foreach (var (api_user_id, api_user_change) in api_user_changes)
             {
                 var ntf = NotificationEventFactory.BuildMediaItemChangedEvent(api_user_change);
 
-                out_list.Add(new WebHookNotification(api_user_id, ntf));
+                notifications.Add(new WebHookNotification(api_user_id, ntf));
             }
 
-            return out_list;
+            return notifications;
         }
 
         #endregion
