@@ -23,8 +23,8 @@ namespace MediaIntegration.Infrastructure.Services
 
         public async Task<BusinessActionResult> SubscribeAsync(int api_client_id, WebHookSubscription subscription)
         {
-            var existed_hooks = await _hookRepository.ReadAllUserApiHooksAsync(api_client_id);
-            var hook = existed_hooks.FirstOrDefault();
+            var existing_hooks = await _hookRepository.ReadAllUserApiHooksAsync(api_client_id);
+            var hook = existing_hooks.FirstOrDefault();
             if (hook == null)
             {
                 hook = new ApiUserHookDto
@@ -63,14 +63,14 @@ namespace MediaIntegration.Infrastructure.Services
 
         public async Task<BusinessActionResult> UnsubscribeAsync(int api_client_id)
         {
-            var existed_hooks = await _hookRepository.ReadAllUserApiHooksAsync(api_client_id);
-            if (!existed_hooks.Any())
+            var existing_hooks = await _hookRepository.ReadAllUserApiHooksAsync(api_client_id);
+            if (!existing_hooks.Any())
             {
                 return new BusinessActionResult();
             }
 
             var result = true;
-            foreach (var hook in existed_hooks)
+            foreach (var hook in existing_hooks)
             {
                 if (!await _hookRepository.DeleteAsync(api_client_id, hook))
                 {

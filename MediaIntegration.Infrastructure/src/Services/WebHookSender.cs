@@ -52,8 +52,8 @@ namespace MediaIntegration.Infrastructure.Services
 
         private async Task<bool> NotificationConsumerHandler(WebHookNotification item)
         {
-            var existed_hooks = await _hookRepository.ReadAllUserApiHooksAsync(item.ApiClientId);
-            var hook = existed_hooks.FirstOrDefault();
+            var existing_hooks = await _hookRepository.ReadAllUserApiHooksAsync(item.ApiClientId);
+            var hook = existing_hooks.FirstOrDefault();
             if (hook?.Url == null)
             {
                 return true;
