@@ -45,13 +45,13 @@ namespace MediaIntegration.API
             options.DocumentFilter<CustomModelDocumentFilter<PlayersChangedEventParams>>();
 
             // Set the comments path for the Swagger JSON and UI.
-            var directory = Directory.EnumerateFiles(System.AppContext.BaseDirectory,"*.xml", SearchOption.TopDirectoryOnly)
+            var xml_files = Directory.EnumerateFiles(System.AppContext.BaseDirectory,"*.xml", SearchOption.TopDirectoryOnly)
                 .Where(x=>new FileInfo(x).Name.StartsWith("MediaIntegration"))
                 .ToList();
 
             // Only XML files whose names start with MediaIntegration are loaded; other XML files
             // in the output folder are ignored.
-            directory.ForEach(xml_file =>
+            xml_files.ForEach(xml_file =>
             {
                         options.IncludeXmlComments(xml_file);
                         

@@ -54,7 +54,7 @@ namespace MediaIntegration.API.Controllers
         /// </summary>
         /// <returns>Список записей лога</returns>
         [HttpGet("DebugLogs")]
-        public ActionResult<List<MemoryLoggerRepoItem>> GetWorkDelaySec([FromHeader(Name = "api_key")] string settings_api_key)
+        public ActionResult<List<MemoryLoggerRepoItem>> GetDebugLogs([FromHeader(Name = "api_key")] string settings_api_key)
         {
             // Ordinal string comparison; a missing header binds to null and fails the check with
             // 400 rather than 401.

@@ -90,9 +90,9 @@ namespace MediaIntegration.API.Middleware
             identity.AddClaim(new Claim(ClaimTypes.Name, api_user.Name));
             identity.AddClaim(new Claim(ClaimTypes.Role, api_user.Type.ToString()));
             
-            var new_pincipal = new ClaimsPrincipal(identity);
+            var principal = new ClaimsPrincipal(identity);
             
-            var ticket = new AuthenticationTicket(new_pincipal, Scheme.Name);
+            var ticket = new AuthenticationTicket(principal, Scheme.Name);
             return ticket;
         }
     }

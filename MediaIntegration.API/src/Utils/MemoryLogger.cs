@@ -67,7 +67,7 @@ namespace MediaIntegration.API.Utils
     public class MemoryLogger: TargetWithLayout
     {
 
-        private readonly List<string> _ignoreZ = new List<string>()
+        private readonly List<string> _ignoredLoggerPrefixes = new List<string>()
         {
            "System.Net.Http.HttpClient"
         };
@@ -77,7 +77,7 @@ namespace MediaIntegration.API.Utils
         {
             // Loggers whose names start with an entry in this list are skipped; a null logger name
             // never matches.
-            if (_ignoreZ.Any(x => logEvent.LoggerName?.StartsWith(x)??false))
+            if (_ignoredLoggerPrefixes.Any(x => logEvent.LoggerName?.StartsWith(x)??false))
             {
                 return;
             }
