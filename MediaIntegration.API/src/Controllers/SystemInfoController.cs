@@ -65,8 +65,7 @@ namespace MediaIntegration.API.Controllers
 
             // Returns what MemoryLoggerRepo holds at call time; an empty log gives an empty list,
             // not an error.
-            var builder = MemoryLoggerRepo.ReadAll();
-            return builder;
+            return MemoryLoggerRepo.ReadAll();
         }
 
         /// <summary>

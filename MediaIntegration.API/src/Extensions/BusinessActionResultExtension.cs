@@ -13,8 +13,7 @@ namespace MediaIntegration.API.Extensions
             // ObjectResult's default.
             if (!result.HasErrors)
             {
-                var obj_result = new ObjectResult(result.Result) {StatusCode = (int?) result.StatusCode};
-                return obj_result;
+                return new ObjectResult(result.Result) {StatusCode = (int?) result.StatusCode};
             }
 
             // Errors without public text are replaced by a generic message so internal details do
@@ -56,8 +55,7 @@ namespace MediaIntegration.API.Extensions
 
             if (!result.HasPublicErrorText)
             {
-                var result_obj = new BadRequestObjectResult(INTERNAL_BUSINESS_LOGIC_ERROR);
-                return result_obj;
+                return new BadRequestObjectResult(INTERNAL_BUSINESS_LOGIC_ERROR);
             }
 
             return ErrorResult(result);
