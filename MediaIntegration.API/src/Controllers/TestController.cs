@@ -44,7 +44,7 @@ namespace MediaIntegration.API.Controllers
 
             if (response.HasErrors)
             {
-                return response.HasPublicErrorText ? response.ErrorResult() : new BadRequestObjectResult("Internal Business Logic Error");
+                return response.HasPublicErrorText ? response.ErrorResult() : new BadRequestObjectResult(BusinessActionResultExtension.INTERNAL_BUSINESS_LOGIC_ERROR);
             }
             else
             {

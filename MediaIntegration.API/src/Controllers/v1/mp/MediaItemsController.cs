@@ -181,7 +181,7 @@ namespace MediaIntegration.API.Controllers.v1.mp
             // becomes a plain 400 with a fixed text, so internal details never reach the client.
             // On success the handler's own action result is returned unchanged. The Range header
             // is passed through as a string and is null when the client sends none.
-            return result.HasErrors ? result.HasPublicErrorText ? result.ErrorResult() : new BadRequestObjectResult("Internal Business Logic Error") : result.Result;
+            return result.HasErrors ? result.HasPublicErrorText ? result.ErrorResult() : new BadRequestObjectResult(BusinessActionResultExtension.INTERNAL_BUSINESS_LOGIC_ERROR) : result.Result;
         }
 
         #endregion v1
