@@ -72,14 +72,14 @@ namespace MediaIntegration.Domain.ApiModels
         /// <summary>
         /// Создает id блока из компонентов
         /// </summary>
-        public static string ConstructBlockId(DateTime date, int block_hour, BlockMediaType block_type, int block_numb) =>
-            $"{date:yyyy.MM.dd}_{block_hour:00}_{block_type.ToShortString()}{block_numb:00}";
+        public static string ConstructBlockId(DateTime date, int block_hour, BlockMediaType block_type, int block_num) =>
+            $"{date:yyyy.MM.dd}_{block_hour:00}_{block_type.ToShortString()}{block_num:00}";
 
         /// <summary>
         /// The hour comes from the date itself as HH, 00 to 23; minutes and seconds are dropped.
         /// </summary>
-        public static string ConstructBlockId(DateTime date_with_hour, BlockMediaType block_type, int block_numb) =>
-            $"{date_with_hour:yyyy.MM.dd_HH}_{block_type.ToShortString()}{block_numb:00}";
+        public static string ConstructBlockId(DateTime date_with_hour, BlockMediaType block_type, int block_num) =>
+            $"{date_with_hour:yyyy.MM.dd_HH}_{block_type.ToShortString()}{block_num:00}";
 
         /// <summary>
         /// Разбирает id блока на компоненты

@@ -49,13 +49,13 @@ namespace MediaIntegration.Domain.ApiModels.Enums
         {
             // Enum ToString on a Flags enum lists member names joined by ", ", which is why the
             // split separator matches it.
-            var properties = value.ToString()
+            var flag_names = value.ToString()
                 .Split(new [] { ", "}, StringSplitOptions.RemoveEmptyEntries)
                 .Select(f => $"\"{f}\"");
 
             // Written raw, so names are not escaped; this works only because member names hold
             // plain identifiers.
-            writer.WriteRawValue($"[{string.Join(", ", properties)}]");
+            writer.WriteRawValue($"[{string.Join(", ", flag_names)}]");
         }
 
         public override MediaPlanPermission ReadJson(JsonReader reader, Type objectType, MediaPlanPermission existingValue, bool hasExistingValue, JsonSerializer serializer)
