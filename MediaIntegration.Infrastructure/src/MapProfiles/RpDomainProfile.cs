@@ -10,7 +10,7 @@ namespace MediaIntegration.Infrastructure.MapProfiles
     {
         public RpDomainProfile()
         {
-            // The DTO stores the player's name in ExtName, and Player maps back into it at 34.
+            // The DTO stores the player's name in ExtName, and Player maps back into it below.
             CreateMap<PlayerDto, PlayerInfo>()
                 .ForMember(d => d.Name, o => o.MapFrom(s => s.ExtName))
                 .ForMember(d => d.LastSync, o => o.MapFrom(s => s.LastSync))
